@@ -1,0 +1,67 @@
+using Resource;
+using System.Data.Odbc;
+using ErrorControl;
+
+namespace DataModule
+{
+    /// <summary>
+    /// Holds the single main module whose connection every data module shares; Start must precede
+    /// all other calls.
+    /// </summary>
+    public static class CDataModuleControl
+    {
+        private static CDataModuleMain DataModuleMain;
+
+        public static void Start()
+        {
+            DataModuleMain = new CDataModuleMain();
+        }
+
+        public static void LoadConfig()
+        {
+            DataModuleMain.LoadConfig();
+            DataModuleMain.Host = DataModuleMain.ApplicationConfig.GDB.Host;
+            DataModuleMain.Password = DataModuleMain.ApplicationConfig.GDB.Password;
+            DataModuleMain.Driver = DataModuleMain.ApplicationConfig.GDB.Driver;
+            DataModuleMain.Alias = DataModuleMain.ApplicationConfig.GDB.Alias;
+            DataModuleMain.User = DataModuleMain.ApplicationConfig.GDB.User;
+        }
+
+        public static bool OpenDatabase()
+        {
+            return DataModuleMain.OpenDatabase();
+        }
+
+        public static int GetEnterpriseCode()
+        {
+            return DataModuleMain.EnterpriseCode;
+        }
+
+        public static OdbcConnection GetConnection()
+        {
+            return DataModuleMain.Connection;
+        }
+
+        /// <summary>
+        /// Each call adds another handler, so calling it twice on one module reopens twice per
+        /// error.
+        /// </summary>
+        public static void SetConnectionTo(CDataModule DataModule)
+        {
+            DataModule.Connection = DataModuleMain.Connection;
+            DataModule.OnSetError += new OnSetErrorHandler(OnSetError);
+        }
+
+        public static void OnSetError(object source, int ErrorCode, int NativeError, string NativeMessage)
+        {
+            // Native error 2006 triggers a full reconnect through OpenDatabase.
+            if (NativeError == 2006)
+                OpenDatabase();
+        }
+
+        public static ApplicationConfig.CApplicationConfig GetApplicationConfig()
+        {
+            return DataModuleMain.ApplicationConfig;
+        }
+    }
+}

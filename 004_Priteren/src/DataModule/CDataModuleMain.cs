@@ -1,0 +1,22 @@
+using M8000DatabaseCommunication;
+using M8000DatabaseLink;
+using M8000EnterpriseDocumentManager;
+using CustomFunction;
+using FrameWorkForm;
+using M8000;
+using ApplicationLog;
+using ApplicationConfig;
+
+namespace DataModule
+{
+    public class CDataModuleMain : CDataModuleCustomMain
+    {
+        public CApplicationConfig ApplicationConfig;
+
+        public void LoadConfig()
+        {
+            ApplicationConfig = new CApplicationConfig();
+            ApplicationConfig =ApplicationConfig.Load();
+        }
+    }
+}
