@@ -928,25 +928,10 @@ namespace DataModule
   #endregion
 }
 
-namespace DataModule
-{
-  #region _16_Delegates
-  public delegate void OnSetErrorHandler(object source, int ErrorCode, int NativeError, string NativeMessage);
-  #endregion
-}
-
 namespace InputBoxSample
 {
   #region _17_Delegates
   public delegate void InputBoxValidatingHandler(object sender, InputBoxValidatingArgs e);
-  #endregion
-}
-
-namespace ServerSocket
-{
-  #region _18_Delegates
-  public delegate void OnConnectHandler(object Source);
-
   #endregion
 }
 
@@ -1210,28 +1195,6 @@ namespace Priteren.Data
   #endregion
 }
 
-namespace Priteren.Data.GuardusG.PROGuard1Data
-{
-  #region _29_Interfaces
-
-  public interface IPROG1DataGenericItem
-  {
-    /// <summary>
-    /// One method serves both directions: it reads when isLoading is true and writes otherwise.
-    /// </summary>
-    bool SerializeData(System.IO.Stream dataStream, bool isLoading);
-    /// <summary>
-    /// Takes the running CRC and returns the updated one, so several items can be chained by
-    /// passing each result to the next.
-    /// </summary>
-    ushort CalculateDataCRC(ushort accumulated);
-    void Empty();
-    void Validate();
-    bool Compare(uint key);
-  }
-
-  #endregion
-}
 
 namespace UsbEject.Library
 {
