@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Priteren.Downloadi;
 
 namespace GuardusTools
 {
@@ -9,7 +10,7 @@ namespace GuardusTools
 		/// The main entry point for the application.
 		/// </summary>
 		[STAThread]
-        static void Main()
+        static void Main(string[] args)
 		{
 			try
             {
@@ -26,12 +27,62 @@ namespace GuardusTools
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run( new fmBootloaderFirmwareUpdate(null));
+            Application.Run(args.Length == 0 ? new fmBootloaderFirmwareUpdate(null) : OpenTool(args));
             
             // Runs only after the update form closes, so the dump path set above is what gets
             // persisted.
             Properties.Settings.Default.Save();
 		}
+
+        /// <summary>
+        /// Opens the tool form named by args[0]. A form that takes an IDownloadi gets the interface
+        /// named by args[1] (or Settings.InterfaceSelected), closed with the form; fmCompareTours
+        /// takes its two file names from args[1] and args[2].
+        /// </summary>
+        private static Form OpenTool(string[] args)
+        {
+            Type type = typeof(GuardusToolsProgram).Assembly.GetType("GuardusTools." + args[0], true, true);
+            if (type == typeof(fmCompareTours))
+            {
+                return new fmCompareTours(args[1], args[2]);
+            }
+            if (type.GetConstructor(new Type[] { typeof(IDownloadi) }) == null)
+            {
+                return (Form)Activator.CreateInstance(type);
+            }
+            IDownloadi downloadi = OpenInterface(args.Length > 1 ? args[1] : Properties.Settings.Default.InterfaceSelected);
+            Form form = (Form)Activator.CreateInstance(type, downloadi);
+            form.FormClosed += delegate { downloadi.Close(); };
+            return form;
+        }
+
+        /// <summary>
+        /// hid, usbcable, serial:PORT, usb:N or ds9490r; opened, with the handshake parameters
+        /// that the SDK server gives an interface.
+        /// </summary>
+        private static IDownloadi OpenInterface(string name)
+        {
+            string[] part = (name ?? "").Split(':');
+            IDownloadi downloadi;
+            switch (part[0].ToLowerInvariant())
+            {
+                case "hid": downloadi = new CDownloadHID(); break;
+                case "usbcable": downloadi = new CUSBCable(); break;
+                case "serial": downloadi = new CDownloadiSerial(part[1]); break;
+                case "usb": downloadi = new CDownloadiUSBv2007(int.Parse(part[1])); break;
+                case "ds9490r": downloadi = new CDownloadDS9490R(); break;
+                default: throw new ArgumentException("Interface: hid, usbcable, serial:PORT, usb:N, ds9490r");
+            }
+            downloadi.Open();
+            if (downloadi.ProcessCommunication != null)
+            {
+                downloadi.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.ApplicationTouch, 650));
+                downloadi.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.Application1Wire, 650));
+                if (downloadi.IrSupport)
+                    downloadi.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.ApplicationIr, 650));
+            }
+            return downloadi;
+        }
 
         private class CTeste
         {

@@ -31,23 +31,23 @@ namespace GuardusTools
         }
 
         /// <summary>
-        /// Splits on "|" and on double spaces with empty entries dropped, so the padding after a
-        /// description never becomes a field. Any missing field or bad hex index throws, and that
+        /// Splits on "|" and trims each field, so the padding after a description never becomes
+        /// part of it. Any missing field or bad hex index ("0x" prefix allowed) throws, and that
         /// is reported as false with every output cleared.
         /// </summary>
         protected bool LineParse(string line, out UInt32 index, out string description, out string reg, out string date, out string time)
         {
             try
             {
-                string[] sp = line.Split(new string[] { "|", "  " }, StringSplitOptions.RemoveEmptyEntries);
-                index = UInt32.Parse(sp[0], System.Globalization.NumberStyles.HexNumber);
-                description = sp[1];
-                reg = sp[2];
+                string[] sp = line.Split('|');
+                index = Convert.ToUInt32(sp[0].Trim(), 16);
+                description = sp[1].Trim();
+                reg = sp[2].Trim();
                 // The fourth field is split again on the "Date Time => " label and on single
-                // spaces; date and time are read as its fourth and fifth tokens.
+                // spaces; date and time are its two tokens.
                 sp = sp[3].Split(new string[] { "Date Time => ", " " }, StringSplitOptions.RemoveEmptyEntries);
-                date = sp[3];
-                time = sp[4];
+                date = sp[0];
+                time = sp[1];
             }
             catch (Exception)
             {

@@ -32,7 +32,7 @@ namespace GuardusTools
 
             Started();
 
-            FileStream fs = new FileStream(@"D:\Desenvolvimento\Firmware\G3V9\G3V9-Mon-Aplicativo\build\G3v9\00001000.BIN", FileMode.Open, FileAccess.Read);
+            FileStream fs = new FileStream(Path.Combine(Properties.Settings.Default.PathToDumpFiles, "00001000.BIN"), FileMode.Open, FileAccess.Read);
 
             byte[] data = new byte[fs.Length];
             fs.Read(data, 0, data.Length);

@@ -11,7 +11,6 @@ using Priteren.Downloadi;
 using Priteren.Protocol;
 using Priteren.Protocol.Hardware.Guardus;
 using Priteren.Protocol.Hardware.GuardusGx;
-using GolWin;
 using Priteren.Communication;
 
 namespace GuardusTools
@@ -101,7 +100,7 @@ namespace GuardusTools
                         continue;
                     }
 
-                    protocol = new CGxFwMonProtocol((CBaseCommunication)m_downloadi);
+                    protocol = new CGxFwMonProtocol(m_downloadi);
 
                     LogWrite("Lendo memória do Guardus.");
                     // Address and length are read from the boxes again on every retry. The length

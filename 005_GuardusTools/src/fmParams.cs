@@ -171,7 +171,7 @@ namespace GuardusTools
             m_guardProgList.Items.Add(new ListViewItem("ReportStart", guardProg.ReportStart));
             m_guardProgList.Items.Add(new ListViewItem("SoundBeginPatrol", guardProg.SoundBeginPatrol.ToString()));
             m_guardProgList.Items.Add(new ListViewItem("LightBeginPatrol", guardProg.LightBeginPatrol.ToString()));
-            m_guardProgList.Items.Add(new ListViewItem("RequireOfficer", guardProg.ReportRemain.ToString()));
+            m_guardProgList.Items.Add(new ListViewItem("RequireOfficer", guardProg.RequireOfficer.ToString()));
             m_guardProgList.Items.Add(new ListViewItem("ReportEnd", guardProg.ReportEnd));
             m_guardProgList.Items.Add(new ListViewItem("SoundEndPatrol", guardProg.SoundEndPatrol.ToString()));
             m_guardProgList.Items.Add(new ListViewItem("LightEndPatrol", guardProg.LightEndPatrol.ToString()));
@@ -253,7 +253,7 @@ namespace GuardusTools
             result.ReportStart = ((ListViewItem)m_guardProgList.Items["ReportStart"]).GetValueByte();
             result.SoundBeginPatrol = ((ListViewItem)m_guardProgList.Items["SoundBeginPatrol"]).GetValueBool();
             result.LightBeginPatrol = ((ListViewItem)m_guardProgList.Items["LightBeginPatrol"]).GetValueBool();
-            result.ReportRemain = ((ListViewItem)m_guardProgList.Items["RequireOfficer"]).GetValueBool();
+            result.RequireOfficer = ((ListViewItem)m_guardProgList.Items["RequireOfficer"]).GetValueBool();
             result.ReportEnd = ((ListViewItem)m_guardProgList.Items["ReportEnd"]).GetValueByte();
             result.SoundEndPatrol = ((ListViewItem)m_guardProgList.Items["SoundEndPatrol"]).GetValueBool();
             result.LightEndPatrol = ((ListViewItem)m_guardProgList.Items["LightEndPatrol"]).GetValueBool();

@@ -19,6 +19,7 @@ using GuardusTools.Properties;
 
 namespace GuardusTools
 {
+    using uns = Priteren.Common.uns;
     public class fmProtocolTest : fmWorker
     {
         private IGuardusAppProtocol m_guardusProtocol;
@@ -253,7 +254,7 @@ namespace GuardusTools
 
                 m_downloadi.SetToIr();
 
-                CGxFwMonProtocol monProtocol = new CGxFwMonProtocol((CBaseCommunication)m_downloadi);
+                CGxFwMonProtocol monProtocol = new CGxFwMonProtocol(m_downloadi);
                 while (!m_canceled)
                 {
                     try
@@ -262,7 +263,7 @@ namespace GuardusTools
                         // NOP, engage, enable learning mode, read it back, then reset the
                         // application.
                         LogClear(this, EventArgs.Empty);
-                        CGxFwAppProtocol gxApProtocol = new CGxFwAppProtocol((CBaseCommunication)m_downloadi);
+                        CGxFwAppProtocol gxApProtocol = new CGxFwAppProtocol(m_downloadi);
 
                         LogWrite(string.Format("{0} NOP(app): ", DateTime.Now.ToString("HH:mm:ss.ffff")));
                         if (!gxApProtocol.TPNop(750, 128))

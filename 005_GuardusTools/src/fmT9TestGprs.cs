@@ -15,6 +15,8 @@ using Priteren.Communication.TCPIP;
 
 namespace GuardusTools
 {
+    using Constants = Priteren.Common.Constants;
+    using Structs = Priteren.Common.Structs;
     /// <summary>
     /// Form with two modes. It either runs a TCP server that shows the connected device's identity,
     /// battery and events, or it dumps every datagram file in a chosen folder.
@@ -293,6 +295,10 @@ namespace GuardusTools
         }
 
         void GuardusGsmProtocol.IListener.OnInvert(Object sender)
+        {
+        }
+
+        void GuardusGsmProtocol.IListener.OnAppVersion(Object sender, Int32 appVersionCode, String appVersionName)
         {
         }
 

@@ -11,7 +11,6 @@ using Priteren.Protocol.Hardware.GuardusGx;
 using Priteren.Common.Structs;
 using System.IO;
 using Priteren.Downloadi;
-using Priteren.Worker;
 using Priteren.Downloadi.ProcessCommunication;
 
 namespace GuardusTools
@@ -500,7 +499,7 @@ namespace GuardusTools
         uint time;
         time = CDateTime.DateTimeToUnixTime(DateTime.Now);
 
-        FileStream fs = new FileStream(string.Format(@"C:\ProgramData\Priteren\PROGuard\Download\~G1{0}.tmp", time.ToString("X4")), FileMode.Create, FileAccess.ReadWrite);
+        FileStream fs = new FileStream(Path.Combine(Properties.Settings.Default.PathToDumpFiles, string.Format("~G1{0}.tmp", time.ToString("X4"))), FileMode.Create, FileAccess.ReadWrite);
         fs.Write(new byte[4] { 0xF8, 0x7F, 0x00, 0x00 }, 0, 4);
         // The whole buffer is written even when the read failed.
         fs.Write(buffer, 0, buffer.Length);
@@ -632,7 +631,7 @@ namespace GuardusTools
             OnProgressNotify(this, dpargs);
           }
           PrintBuffer(buf, sucess);
-          SaveBuffer(@"C:\temp\teste.dmp", buf, sucess);
+          SaveBuffer(Path.Combine(Properties.Settings.Default.PathToDumpFiles, "teste.dmp"), buf, sucess);
           System.Threading.Thread.Sleep(1000);
 
 

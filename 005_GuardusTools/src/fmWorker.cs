@@ -374,11 +374,8 @@ namespace GuardusTools
             if (((object[])ea.Args)[0] is Priteren.Common.Structs._ProcessCommunicationInfo)
             {
                 Priteren.Common.Structs._ProcessCommunicationInfo pInfo = (Priteren.Common.Structs._ProcessCommunicationInfo)((object[])ea.Args)[0];
-                if (pInfo.Status == Priteren.Common.Constants._CommStatus.PROCESSBLOCK)
-                {
-                    // Percentagem
-                    m_progressBar.Value = (int)pInfo.Percentage;
-                }
+                // Percentagem (each screen reports its progress under its own status)
+                m_progressBar.Value = (int)pInfo.Percentage;
             }
         }
         /// <summary>

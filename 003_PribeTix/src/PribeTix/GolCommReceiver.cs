@@ -78,6 +78,15 @@ namespace PribeTix
             SocketError eIO;
             GolCommReceiverAsyncObject golRAsyncObj = (GolCommReceiverAsyncObject)ar.AsyncState;
             var rlen = golRAsyncObj.Socket.EndReceive(ar, out eIO);
+            if (rlen <= 0)
+            {
+                // The server closed its end: the bridge ends the way a Dli stop frame ends it.
+                m_running = false;
+                golRAsyncObj.Frame.Param = 0x04;
+                if (OnDliCommand != null)
+                    OnDliCommand(this, golRAsyncObj);
+                return;
+            }
             if (m_packgedTimeout.Elapsed >= new TimeSpan(0, 0, 0, 0, 250)) golRAsyncObj.Reset();
             m_packgedTimeout.Restart();
 

@@ -11,12 +11,13 @@ using AppDebugNamespace;
 
 using Priteren.Common;
 using Priteren.Downloadi;
-using Priteren.Protocol.Hardware.GuardusXi;
 using System.IO;
 using System.Net;
 
 namespace PribeTix
 {
+    using Structs = Priteren.Common.Structs;
+
     /// <summary>
     /// Web Server class creation and manager to receive connections from 
     /// web browsers.

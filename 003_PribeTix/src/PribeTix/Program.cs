@@ -45,7 +45,7 @@ namespace PribeTix
 
             // set the autostart...
             string path = Application.ExecutablePath;
-            Microsoft.Win32.RegistryKey rkeyCurrentUser = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run\\", true);
+            Microsoft.Win32.RegistryKey rkeyCurrentUser = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run\\");
 
             if (global::PribeTix.Properties.Settings.Default.RunOnSystemStartup)
             {

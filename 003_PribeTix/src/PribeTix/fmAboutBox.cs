@@ -5,7 +5,6 @@ using System.Text;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
-using LibData;
 
 namespace PribeTix
 {

@@ -11,6 +11,26 @@ namespace CRC
     {
         private ushort CRC;
 
+        /// <summary>
+        /// Seed of the 1-Wire CRC16.
+        /// </summary>
+        public const ushort ResetValue = 0;
+
+        public static ushort Calc(ushort seed, byte data)
+        {
+            return Calc(seed, new byte[] { data }, 1);
+        }
+
+        /// <summary>
+        /// CRC of the first len bytes of buffer, going on from seed.
+        /// </summary>
+        public static ushort Calc(ushort seed, byte[] buffer, int len)
+        {
+            CCRC16 crc16 = new CCRC16();
+            crc16.Reset(seed);
+            return crc16.Process(buffer, (ulong)len);
+        }
+
         public void Reset (ushort CRC16)
         {
             CRC = CRC16;

@@ -5,7 +5,7 @@ namespace CRC
     /// <summary>
     /// Standard reflected CRC-32 with polynomial 0xEDB88320 and initial value 0xFFFFFFFF.
     /// </summary>
-    public class CRC32
+    public class CCRC32
     {
         private long CRC;
         public void Reset(uint CRC32)
@@ -18,6 +18,14 @@ namespace CRC
         /// Buffer, and the table is rebuilt each time.
         /// </summary>
         public uint Process(byte[] Buffer, ulong Len)
+        {
+            return Calc(0xFFFFFFFF, Buffer, Buffer.Length);
+        }
+
+        /// <summary>
+        /// Runs from seed over the first Len bytes, with no final XOR either.
+        /// </summary>
+        public static uint Calc(uint seed, byte[] Buffer, int Len)
         {
             uint uCrc32;
             uint ch;
@@ -42,9 +50,9 @@ namespace CRC
                 crc_table[ch] = uCrc32;
             }
 
-            uint uiCRC = 0xFFFFFFFF;
+            uint uiCRC = seed;
 
-            for (ch = 0; ch < Buffer.Length; ch++)
+            for (ch = 0; ch < Len; ch++)
             {
                 uiCRC = (((uiCRC) >> 8) ^ crc_table[(Convert.ToInt16(Buffer[ch]) ^ ((uiCRC) & 0x000000FF))]);
             }

@@ -6,7 +6,7 @@ namespace DataModule
 {
     /// <summary>
     /// Holds the single main module whose connection every data module shares; Start must precede
-    /// all other calls.
+    /// all other calls but GetApplicationConfig, which starts and loads the config when needed.
     /// </summary>
     public static class CDataModuleControl
     {
@@ -21,6 +21,7 @@ namespace DataModule
         {
             DataModuleMain.LoadConfig();
             DataModuleMain.Host = DataModuleMain.ApplicationConfig.GDB.Host;
+            DataModuleMain.Port = DataModuleMain.ApplicationConfig.GDB.Port;
             DataModuleMain.Password = DataModuleMain.ApplicationConfig.GDB.Password;
             DataModuleMain.Driver = DataModuleMain.ApplicationConfig.GDB.Driver;
             DataModuleMain.Alias = DataModuleMain.ApplicationConfig.GDB.Alias;
@@ -61,6 +62,10 @@ namespace DataModule
 
         public static ApplicationConfig.CApplicationConfig GetApplicationConfig()
         {
+            if (DataModuleMain == null)
+                Start();
+            if (DataModuleMain.ApplicationConfig == null)
+                DataModuleMain.LoadConfig();
             return DataModuleMain.ApplicationConfig;
         }
     }

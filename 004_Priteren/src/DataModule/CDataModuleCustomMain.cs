@@ -15,6 +15,7 @@ namespace DataModule
         public OdbcConnection Connection;
         public string Driver;
         public string Host;
+        public int Port;
         public string Alias;
         public string User;
         public string Password;
@@ -28,7 +29,7 @@ namespace DataModule
         {
             bool Result = true;
             EnterpriseCode = 1;
-            string ConnectionString = "DRIVER=" + Driver + ";SERVER=" + Host + ";DATABASE=" + Alias + ";UID=" + User + ";PASSWORD=" + Password + ";OPTION=3";
+            string ConnectionString = "DRIVER=" + Driver + ";SERVER=" + Host + ";PORT=" + Port + ";DATABASE=" + Alias + ";UID=" + User + ";PASSWORD=" + Password + ";OPTION=3";
             if (Connection != null)
             {
                 Connection.Close();

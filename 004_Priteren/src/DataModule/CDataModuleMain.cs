@@ -1,6 +1,3 @@
-using M8000DatabaseCommunication;
-using M8000DatabaseLink;
-using M8000EnterpriseDocumentManager;
 using CustomFunction;
 using FrameWorkForm;
 using M8000;

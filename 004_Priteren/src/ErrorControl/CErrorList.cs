@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Resource;
 using System.Data.Odbc;
-using ApplicationDataClass;
 using FrameWorkForm;
 using ApplicationLog;
 

@@ -29,7 +29,15 @@ namespace Licence
             RSAParameters.P = new byte[64];
             RSAParameters.Q = new byte[64];
 
-            RSA.ImportParameters(RSAParameters);
+            // The placeholder key is refused by the runtime; decryption then fails and every
+            // licence record reads as invalid.
+            try
+            {
+                RSA.ImportParameters(RSAParameters);
+            }
+            catch (Exception)
+            {
+            }
             KeyToXor = 0x46;
         }
 

@@ -123,7 +123,7 @@ namespace Licence
                 FileName = FileNameAndPath;
             }
 
-            Directory.CreateDirectory(ProgramDataPath + Path.DirectorySeparatorChar + "Register");
+            Directory.CreateDirectory(CCustomFunction.PathCombine(false, ProgramDataPath, "Register"));
 
             if (File.Exists(FileName))
             {
@@ -253,7 +253,7 @@ namespace Licence
                                 // Check.
                                 Reader.MoveToAttribute("Check");
                                 DeCryptography.DeCrypt(Reader.Value);
-                                LicenceOptions.Check = DeCryptography.GetLongFromHex();
+                                LicenceProduct.Check = DeCryptography.GetLongFromHex();
                                 Check = DeCryptography.GetString();
 
                                 CheckIsOk = (CLicenceCheck.GetCheck(SBCheckString.ToString()) == Check);

@@ -230,11 +230,11 @@ namespace Priteren
 				protocol = new CBaseProtocol();
 				protocol.Communication = client;
 
-				if(protocol.Receive() && protocol.ProtocolStatus == CBaseProtocol._Status.OK)
+				if(protocol.Receive() && protocol.ProtocolStatus == _BaseProtocolStatus.OK)
 				{
 					protocol.ProcessCommand();
 
-					if(protocol.ProtocolStatus == CBaseProtocol._Status.OK)
+					if(protocol.ProtocolStatus == _BaseProtocolStatus.OK)
 					{
 						switch(protocol.ProtocolType)
 						{
@@ -383,7 +383,7 @@ namespace Priteren
 									transaction.FinishedDateTime,
 									transaction.TransactionCode,
 									(byte)transaction.Status,
-									transaction.ReaderCode.ToString("<SERIAL>"),
+									transaction.ReaderCode.ToString("X12"),
 									transaction.PercentCompleted,
 									transaction.InterfaceName,
 									ref Ex,
@@ -745,6 +745,7 @@ namespace Priteren
 				}
 
 				this.UpdateLicentia();
+				if(this.Exit.WaitOne(0)) break;
 				this.UpdateDataModuleControl();	
 				this.UpdateFileWatcher();
 

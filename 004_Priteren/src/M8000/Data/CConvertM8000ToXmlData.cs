@@ -72,8 +72,8 @@ namespace M8000.data
                 Priteren.Common.CConvetToHexString hexStringConvert = new CConvetToHexString();
                 
                 attr = new InformationAttributesRec();
-                attr.SerialNumber = data.Id.SerialNumber.ToString();
-                attr.Model = data.Id.Model.ToString("<SERIAL>");
+                attr.SerialNumber = data.Id.SerialNumber.ToString("<SERIAL>");
+                attr.Model = string.Format(hexStringConvert, "{0:4}", (ushort)data.Id.Model);
             }
             catch (Exception ex)
             {

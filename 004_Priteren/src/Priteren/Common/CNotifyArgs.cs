@@ -10,7 +10,7 @@ namespace Priteren.Common
          get { return this.m_args; }
       }
 
-      public CNotifyArgs(object[] args)
+      public CNotifyArgs(params object[] args)
       {
          this.m_args = args;
       }

@@ -5,17 +5,19 @@ using System.IO;
 using System.Security.Cryptography;
 
 using Priteren;
-using Priteren.Protocol.Common;
 using Priteren.Communication.USB;
-using Priteren.Communication.Irda;
 using Priteren.Communication;
 using Priteren.Common;
 using Priteren.Downloadi.ProcessCommunication;
 using Priteren.Protocol.C0C1Protocol;
+using Priteren.Protocol.Hardware.GuardusGx;
 
 
 namespace Priteren.Downloadi
 {
+    using Constants = Priteren.Common.Constants;
+    using Structs = Priteren.Common.Structs;
+    using CRC = Priteren.Common.CRC;
     /// <summary>
     /// Presents a portable collector on a removable drive as a download interface. It has no socket
     /// or port; "opening" it starts the process-communication worker.
@@ -383,6 +385,22 @@ namespace Priteren.Downloadi
             return "USB";
 
         }
+        // The collector is read as files on its drive: there is no byte link and no device
+        // protocol, so the link members below do nothing and report failure.
+        public IGuardusAppProtocol GetGuardusAppProtocol() { return null; }
+        public bool ResetInterface(CHardwareProtocol._ErrorCode errorCode, int timeout) { return false; }
+        public bool SetTo1Wire() { return false; }
+        public bool SetToIr() { return false; }
+        public bool SetConfig(CConfigCommunication config) { return false; }
+        public CConfigCommunication GetConfig() { return null; }
+        public bool SetTimeout(int timeout) { return false; }
+        public void SetBytesToReceive(int bytesToReceive) { }
+        public bool Send(byte[] data, int offset, int dataLen) { return false; }
+        public bool Send(byte data) { return false; }
+        public int Receive(byte[] data, int offset, int dataLen) { return 0; }
+        public bool ReceiveByte(ref byte data) { return false; }
+        public int GetMaxBufferSizeToSend() { return 0; }
+        public int GetMaxBufferSizeToReceive() { return 0; }
         #endregion
     }
 }

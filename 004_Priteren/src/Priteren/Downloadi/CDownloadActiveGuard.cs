@@ -1,9 +1,6 @@
 using System.Net.Sockets;
 
 using Priteren.Downloadi.ProcessCommunication;
-using Priteren.Protocol.Download.ActiveGuard;
-using Priteren.Protocol.Download.EncryptProtocol;
-using Priteren.Protocol.Hardware.ActiveGuardPd;
 using Priteren.Communication;
 using Priteren.Communication.TCPIP;
 using Priteren.Common;
@@ -11,6 +8,8 @@ using Priteren.Common;
 
 namespace Priteren.Downloadi
 {
+    using Structs = Priteren.Common.Structs;
+    using Constants = Priteren.Common.Constants;
     /// <summary>
     /// Serves Active Guard devices on the network listener; each connection is processed by the
     /// thread that called ProcessOnConnected.

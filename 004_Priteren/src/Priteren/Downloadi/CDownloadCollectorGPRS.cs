@@ -4,7 +4,6 @@ using System.Net.Sockets;
 
 
 using Priteren.Downloadi.ProcessCommunication;
-using Priteren.Protocol.Download.CollectorGPRS;
 using Priteren.Communication;
 using Priteren.Communication.TCPIP;
 using Priteren.Protocol.Hardware.CollectorGprs;
@@ -13,6 +12,8 @@ using Priteren.Common;
 
 namespace Priteren.Downloadi
 {
+    using Structs = Priteren.Common.Structs;
+    using Constants = Priteren.Common.Constants;
     /// <summary>
     /// Serves GPRS collectors. Each connection runs on its own background worker, and the workers
     /// are tracked so Close can dispose of those still running.

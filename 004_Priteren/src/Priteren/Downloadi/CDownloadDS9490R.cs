@@ -303,7 +303,7 @@ namespace Priteren.Downloadi
         /// <summary>
         /// Each frame is seven 0xFF bytes and a 0x00, followed by the payload. Success requires the
         /// native call to report all dataLen + 8 bytes streamed. For example, 10 data bytes give an
-        /// 18-byte stream. An exception leaves ack at its initial true.
+        /// 18-byte stream. An exception gives false.
         /// </summary>
         public override bool Send(byte[] data, int offset, int dataLen)
         {
@@ -324,7 +324,7 @@ namespace Priteren.Downloadi
                 ack = (DS9490R.TMBlockStream(m_session_handle, ref m_txBuffer, (short)(dataLen + 8)) == dataLen + 8);
                 Thread.Sleep(_DELAY_);
             }
-            catch (Exception) { }
+            catch (Exception) { ack = false; }
             return ack;
         }
         public override void Purge()

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 
 using Priteren.Downloadi.ProcessCommunication;
-using Priteren.Protocol.Download.Gpsi;
-using Priteren.Protocol.Hardware.PersonalTrackerGps;
 using Priteren.Communication;
 using Priteren.Communication.TCPIP;
 using Priteren.Common;
@@ -12,6 +10,8 @@ using Priteren.Common;
 
 namespace Priteren.Downloadi
 {
+    using Structs = Priteren.Common.Structs;
+    using Constants = Priteren.Common.Constants;
     /// <summary>
     /// Serves personal GPS trackers, one background worker per connection.
     /// </summary>

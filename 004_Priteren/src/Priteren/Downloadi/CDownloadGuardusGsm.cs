@@ -8,6 +8,7 @@ using  Priteren.Protocol.Hardware.GuardusGsm;
 
 namespace Priteren.Downloadi
 {
+    using Constants = Priteren.Common.Constants;
     /// <summary>
     /// Serves devices through GuardusGsmProtocolHandle objects, which run on their own after
     /// construction. The list keeps them reachable so Close can cancel them.

@@ -10,11 +10,13 @@ using Priteren.Common;
 using Priteren.Protocol.C0C1Protocol;
 using Priteren.Communication;
 using System.Windows.Forms;
-using Priteren.Events;
 #endregion
 
 namespace Priteren.Downloadi
 {
+    using Structs = Priteren.Common.Structs;
+    using Constants = Priteren.Common.Constants;
+    using CRC = Priteren.Common.CRC;
     public class CDownloadHID : CDownloadHIDComm, IDownloadiCommunication, IDownloadi
     {
         protected static readonly int _DWL_TX_BUFFER_SIZE = 255;
@@ -283,8 +285,12 @@ namespace Priteren.Downloadi
                     // for this value to decide whether to query the device again.
                     m_interfaceId.HardwareId = (Constants._InterfaceCode)0xff;
                 }
-                // ProcessCommunication is created only in the constructor and only when the first
-                // Open succeeded; if it is null here, this line throws.
+                // Created here when no device was present at construction.
+                if (m_processCommunication == null)
+                {
+                    m_processCommunication = new CProcessComunication(this);
+                    m_processCommunication.OnNotify = m_onNotify;
+                }
                 if (!ProcessCommunication.IsRunning())
                     ProcessCommunication.Start();
             }            
@@ -465,8 +471,13 @@ namespace Priteren.Downloadi
         
         public System.EventHandler OnNotify
         {
-            get { return m_onNotify; }
-            set { m_onNotify = value; }
+            get { return m_processCommunication != null ? m_processCommunication.OnNotify : m_onNotify; }
+            set
+            {
+                m_onNotify = value;
+                if (m_processCommunication != null)
+                    m_processCommunication.OnNotify = value;
+            }
         }
 
         public bool IrSupport

@@ -237,7 +237,7 @@ namespace Priteren.Downloadi
       {
         identifier.Empty();
         SetTimeout(timeout);
-        if (base.Send(msgOut, 0, msgOut.Length) && ((count = Receive(result, 0, count)) == count))
+        if (base.Send(msgOut, 0, msgOut.Length) && (Receive(result, 0, count) == count))
         {
           ret = (CCRC8.Calc(0, result, (uint)result.Length) == 0x35);
           if (ret)

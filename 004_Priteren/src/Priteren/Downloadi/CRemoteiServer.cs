@@ -1,10 +1,10 @@
 using System.Text;
 using Priteren.Protocol.Hardware.Guardus;
 using Priteren.Protocol.Hardware.GuardusGx;
-using Priteren.Communication.Multiplexed;
 using Priteren.Communication.RS232;
 using System.IO.Ports;
 using Priteren.Common.Structs;
+using Priteren.Common.Constants;
 using Priteren.Communication.USB;
 using Priteren.Communication.TCPIP;
 using System.Net.Sockets;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Priteren.Protocol.Hardware.Guardus;
 using Priteren.Protocol.Hardware.GuardusGx;
-using Priteren.Communication.Multiplexed;
 using Priteren.Communication.RS232;
 using System.IO.Ports;
 using Priteren.Common.Structs;

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 
 using Priteren.Common;
-using Priteren.Common.Factory;
-using Priteren.Common.Manage;
 using Priteren.Common.Structs;
 using Priteren.Common.CRC;
 

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 using Priteren.Common;
-using Priteren.Common.Factory;
-using Priteren.Common.Manage;
 using Priteren.Common.Structs;
 using Priteren.Common.CRC;
 using Priteren.Common.Constants;

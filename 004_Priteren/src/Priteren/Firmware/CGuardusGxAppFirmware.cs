@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 using Priteren.Common;
-using Priteren.Common.Factory;
-using Priteren.Common.Manage;
 using Priteren.Common.Structs;
 using Priteren.Common.CRC;
 using Priteren.Common.Constants;
@@ -154,11 +152,11 @@ namespace Priteren.Firmware
                     // Runs over every address from LowAddress to HighAddress inclusive.
                     ushort aCRC = 0xFFFF;
                     // Convert the firmware image inside...
-                    for (ushort i = PkgHeader.LowAddress; i <= PkgHeader.HighAddress; i++)
+                    for (int i = PkgHeader.LowAddress; i <= PkgHeader.HighAddress; i++)
                     {
                         // File offset is address minus HdrAddress. An address below HdrAddress
                         // wraps the ushort and throws when indexed, which yields false.
-                        aCRC = CCITT.Calc(aCRC, DescramblerByte(i, m_mainDataBuffer, (ushort)(i - PkgHeader.HdrAddress)));
+                        aCRC = CCITT.Calc(aCRC, DescramblerByte((ushort)i, m_mainDataBuffer, (ushort)(i - PkgHeader.HdrAddress)));
                     }
 
                     if (aCRC != PkgHeader.PkgCRC) throw new Exception("Erro checando a integridade do firmware.");

@@ -37,6 +37,8 @@ namespace Priteren.Common.Constants
     [System.ComponentModel.Description("Registro de alteração do relógio")]
     ClockChanged = 20,
 
+    GuardusGClockChanged = ClockChanged,
+
     [System.ComponentModel.Description("Inicio e fim de comunicação")]
     StartAndFinishCommunications = 36,
 
@@ -143,7 +145,7 @@ namespace Priteren.Common.Constants
 
   /// <summary>
   /// Numbering runs from Monday 1 to Sunday 7. System.DayOfWeek matches for Monday through Saturday
-  /// but has Sunday as 0, which is not a member here, so Sunday must be mapped to 7.
+  /// but has Sunday as 0, which here is None, so Sunday must be mapped to 7.
   /// </summary>
   public enum _RestDay : byte
   {
@@ -154,6 +156,13 @@ namespace Priteren.Common.Constants
     Fri = 5,
     Sat = 6,
     Sun = 7,
+    /// <summary>
+    /// No rest day; Default is the same.
+    /// </summary>
+    None = 0,
+    Default = None,
+    Sunday = Sun,
+    Day_sat = Sat,
   }
 
   public enum _TransactionStatus : byte
@@ -274,6 +283,7 @@ namespace Priteren.Communication.RS232
   {
     Byte = (int)0,
     Buffer = (int)1,
+    tmPairBit = (int)2,
   }
 
   #endregion
@@ -450,7 +460,19 @@ namespace Priteren.Downloadi
     MonitorIr = (int)17,
     ApplicationIr = (int)18,
     ApplicationTTX = (int)13,
-    ThePipe = (int)255
+    ThePipe = (int)255,
+    AP1W_HANDSHAKE = Application1Wire,
+    AP2W_HANDSHAKE = ApplicationTouch,
+    IR_HANDSHAKE = ApplicationIr,
+    IDENTIFIER = Application1Wire,
+    TPHandshake = Monitor1Wire,
+    TEST_BLOCK_MON = Monitor1Wire,
+    DATA_PROTECTED = MonitorIr,
+    /// <summary>
+    /// MODE_GUARDUS_MON | MODE_GUARDUS_GX is MonitorIr (0x11).
+    /// </summary>
+    MODE_GUARDUS_MON = Monitor1Wire,
+    MODE_GUARDUS_GX = (int)0x10
   }
 
   #endregion
@@ -720,7 +742,9 @@ namespace Priteren.Protocol.Hardware.Guardus
     /// Shares the value 8 with TPBL_TOUR_START. The tour and status values 24, 40 and 56 all keep
     /// that 8 bit set and add 16, 32 or both: 56 = 8 + 16 + 32.
     /// </summary>
-    TPBL_CONTROL = (int)8
+    TPBL_CONTROL = (int)8,
+    FirstBeep = TPBL_SUCCESS,
+    GUARDUS_BEEP_3 = TPBL_BEEPS
   }
 
   public enum _GuardusCommand : int
@@ -745,7 +769,26 @@ namespace Priteren.Protocol.Hardware.Guardus
     TPCMD_READ_E2P = (int)18,
     TPCMD_SND_REC = (int)19,
     TPCMD_IMPACT_COUNT = (int)20,
-    TPCMD_INVALID = (int)255
+    TPCMD_INVALID = (int)255,
+    TPEX_RESET = TPCMD_RESET,
+    TPRX_READ_MEMORY = TPCMD_READ,
+    TPEX_WRITE_MEMORY = TPCMD_WRITE,
+    TPRX_SETADDR = TPCMD_SETADDR,
+    TPRX_BEEP = TPCMD_BEEPLED,
+    TPGX_SEND_SEQ = TPCMD_WRITESTR,
+    TPGX_CHECK_SEQ = TPCMD_VERIFYSTR,
+    TPEX_SET_TIME = TPCMD_SETCLOCK,
+    TPEX_GET_TIME = TPCMD_GETCLOCK,
+    TPEX_PROCESS = TPCMD_QUERY,
+    TPEX_BATTERY = TPCMD_BATTERY,
+    TPEX_HOST_ID = TPCMD_PWORD,
+    TPEX_BATTERY_NEW = TPCMD_BATTERY_NEW,
+    /// <summary>
+    /// Reply bytes, the values of _GuardusResponse.
+    /// </summary>
+    TPRS_ACK0 = (int)_GuardusResponse.TPCOM_ACK,
+    TPRS_NAK0 = (int)_GuardusResponse.TPCOM_NACK,
+    TPRS_OKNOTOK = (int)_GuardusResponse.TPCOM_TRUE
   }
 
   /// <summary>
@@ -757,7 +800,8 @@ namespace Priteren.Protocol.Hardware.Guardus
     TPR_SLEEP = (byte)1,
     TPR_CLEAR = (byte)2,
     TPR_CLEAR_SLEEP = (byte)3,
-    TPR_RESET = (byte)4
+    TPR_RESET = (byte)4,
+    RESETBIT_INITIALIZE = TPR_RESET
   }
 
   /// <summary>
@@ -853,7 +897,8 @@ namespace Priteren.Protocol.Hardware.GuardusGx
     PROGuard = 241,
     CommCenter = 242,
     Collector = 243,
-    SDK = 244
+    SDK = 244,
+    RecordDownload = PROGuard
   }
 
   /// <summary>
@@ -904,7 +949,16 @@ namespace Priteren.Protocol.Hardware.GuardusGx
     /// | THRClear | RCAClear: 1 + 2 + 4 = 7.
     /// </summary>
     Programmed = 2,
-    SleepClear = 7
+    SleepClear = 7,
+    Reset = Sleep,
+    COMMAND_RESET = Sleep,
+    CloseComm = Sleep,
+    ResetApp = THRClear,
+    RESETBIT_INITIALIZE = THRClear,
+    BreakWaiting = RCAClear,
+    negUpdateGuardProg = Programmed,
+    GuardusGtReset = 0x08,
+    AndroidGtReset = 0x10
   }
   #endregion
 }
@@ -932,6 +986,10 @@ namespace InputBoxSample
 {
   #region _17_Delegates
   public delegate void InputBoxValidatingHandler(object sender, InputBoxValidatingArgs e);
+
+  public class InputBoxValidatingArgs : EventArgs
+  {
+  }
   #endregion
 }
 

@@ -83,7 +83,7 @@ namespace Priteren.Data.Collector
             String str = "{0}\t{1}";
             // The event value is the numeric code and the count, separated by a tab, matching the
             // tab-separated record line.
-            String eventDescription = String.Format(str, ((Byte)CollectorEventCode.GuardusBadVersionFound).ToString(), count.ToString());
+            String eventDescription = String.Format(str, ((Byte)CollectorEventCode.GuardusDownloadBad).ToString(), count.ToString());
 
             m_recordItens.Add(new CollectorRecord(CollectorRecordType.Event, downloadDateTime, eventDescription));
         }
@@ -139,10 +139,11 @@ namespace Priteren.Data.Collector
                 WriteToFile(outputFile, "\r\n{0}={1}", _KEY_SERIAL_NUMBER,this.SerialNumber);
                 WriteToFile(outputFile, "\r\n[{0}]", _CATEGORY_P8);
 
-                //Inverte a lista de modo que se possa gravar de forma cronologica
-                m_recordItens.Reverse();
+                //Inverte uma cópia da lista de modo que se possa gravar de forma cronologica
+                List<CollectorRecord> records = new List<CollectorRecord>(m_recordItens);
+                records.Reverse();
 
-                foreach (CollectorRecord record in m_recordItens)
+                foreach (CollectorRecord record in records)
                 {
                     // Each line is "unixtime=type<TAB>value". Records with the same second share a
                     // key.

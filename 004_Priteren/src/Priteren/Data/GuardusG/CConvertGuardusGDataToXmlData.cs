@@ -434,6 +434,8 @@ namespace Priteren.Data.GuardusG {
           // Index of the first schedule entry of this circuit. The checkpoint entries of every
           // patrol in the circuit refer back to it.
           ushort firstCheckIndex = 0;
+          if (intervalBeetweenPatrol == 0)
+            throw new CConvertGuardusGDataToXmlDataException("Intervalo entre rondas nulo.");
           for (uint time = beginTime; time < endTime; time += intervalBeetweenPatrol) {
             if (time == beginTime)
               firstCheckIndex = (ushort)guardusGData.GuardSchdTable.Count;
@@ -710,7 +712,7 @@ namespace Priteren.Data.GuardusG {
             }
             byte identifierType = byte.Parse(xmlData.Reader.Program.GroupsTable[index].Type, NumberStyles.HexNumber);
             if (identifierType == (byte)_GuardusButtonType.G1SN_EVENT)
-              item.Events.Add(uint.Parse(xmlData.Reader.Program.GroupsTable[index].Identifier));
+              item.Events.Add(uint.Parse(xmlData.Reader.Program.GroupsTable[index].Identifier, NumberStyles.HexNumber));
             else if (identifierType == (byte)_GuardusButtonType.G1SN_ADDITIONAL) {
               _StButtonEntry entry = new _StButtonEntry();
               entry.SetSerialNum(xmlData.Reader.Program.GroupsTable[index].Identifier);

@@ -43,4 +43,35 @@ namespace Priteren.Data.GuardusG
         //Constants
         public const int G1PROG_NEWFORMAT = 0x0200;
     }
+
+    /// <summary>
+    /// Schedule types of a patrol (G1ST_* above): weekly minutes, daily minutes, week days and
+    /// weekends.
+    /// </summary>
+    public enum _TourType : byte
+    {
+        EveryDay = Constants.G1ST_WEEKLYMIN,
+        EvDayExceptSunday = Constants.G1ST_DAYLYMIN,
+        OnlyOnWeekDays = Constants.G1ST_WEEKDAYMIN,
+        OnlyOnWeekEnds = Constants.G1ST_WEEKENDMIN
+    }
+
+    /// <summary>
+    /// Keys of the numeric keypad, as the Keypad records carry them in their sub type.
+    /// </summary>
+    public enum _NumericButtons : byte
+    {
+        Zero = 0,
+        One = 1,
+        Two = 2,
+        Three = 3,
+        Four = 4,
+        Five = 5,
+        Six = 6,
+        Seven = 7,
+        Eight = 8,
+        Nine = 9,
+        Ok = 10,
+        Cancel = 11
+    }
 }

@@ -252,9 +252,9 @@ namespace Priteren.Data.GuardusG
                 {
                     blnResult = false;
                     CPROGuard1Data PROGuard1Data = (CPROGuard1Data)(obj);
-                    // First tries the expected spot 4 bytes after m_EventEnd. If deserialising
+                    // First tries the spot MemorytoFile writes it to. If deserialising
                     // fails, it searches for the signature and retries once from there.
-                    m_dataStream.Position = m_EventEnd + 4;
+                    m_dataStream.Position = m_EventEnd + 1 + 4 + m_offset;
                     blnResult = PROGuard1Data.Serialize(m_dataStream, true);
                     // When no signature is found, FindProguard1Data throws instead of returning
                     // false, so an exception is what ends this branch.

@@ -6,6 +6,7 @@ using Priteren.Common;
 using OldCConvetToHexString=Priteren.Common.CConvetToHexString;
 using Priteren.Data.Xml;
 using Priteren.Common.Constants;
+using Structs = Priteren.Common.Structs;
 
 namespace Priteren.Data.Mobile
 {

@@ -1,7 +1,8 @@
 namespace Priteren.Downloadi.ProcessCommunication
 {
+    using CConstants = Priteren.Common.Constants;
     using Priteren.Common;
-    using Priteren.Common.CBackGroundWorker;
+    using static Priteren.Common.CBackGroundWorker;
     using Priteren.Common.Constants;
     using Priteren.Common.Structs;
     using Priteren.Communication.TCPIP;

@@ -7,14 +7,13 @@ using System.IO;
 using Priteren.Protocol.Hardware.GuardusGx;
 
 using Priteren.Common.Structs;
-using Priteren.DataModule;
+using DataModule;
 using Priteren.Common.Constants;
 
 namespace Priteren.Downloadi.ProcessCommunication
 {
 	public class CProcessComunication
 	{
-		public delegate void OnIdentifierReadDelegate(_IdentifierCode value);
 		#region internal attributes
 		private bool m_tryToReadButton = true;
 		private bool m_tryToReadGuardus = true;

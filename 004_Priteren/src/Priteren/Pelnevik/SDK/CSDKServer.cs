@@ -269,7 +269,7 @@ namespace Priteren.Pelnevik.SDK
             if (m_lockToRunCommand.WaitOne(1000, false))
                 m_commandRunning = command;
             else
-                throw new CSDKServerException(String.Format("Commando em execução", m_commandRunning.ToString()), CCommCenterCommunicationProtocol._Status.ErrIdentifingProbe);
+                throw new CSDKServerException(String.Format("Commando em execução: {0}", m_commandRunning.ToString()), CCommCenterCommunicationProtocol._Status.ErrIdentifingProbe);
 
             // The lock code is the current tick count, and only the holder of this value can
             // release the lock through Unlock(Int64); a newer Lock replaces it, so a worker thread

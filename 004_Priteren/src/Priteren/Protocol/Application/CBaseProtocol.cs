@@ -558,44 +558,44 @@ namespace Priteren.Protocol.Application
 
         #region Interface IDataBuffer
 
-        void IDataBuffer.AddData(bool data)
+        public void AddData(bool data)
         {
             ((IDataBuffer)this).AddData((byte)(data == true ? 1 : 0));
         }
-        void IDataBuffer.AddData(byte data)
+        public void AddData(byte data)
         {
             m_buffer[10 + DataLen++] = data;
         }
-        void IDataBuffer.AddData(ushort data)
+        public void AddData(ushort data)
         {
             byte[] val = BitConverter.GetBytes(data);
             Array.Reverse(val);
             AddData(val, val.Length);
         }
-        void IDataBuffer.AddData(uint data)
+        public void AddData(uint data)
         {
             byte[] val = BitConverter.GetBytes(data);
             Array.Reverse(val);
             AddData(val, val.Length);
         }
-        void IDataBuffer.AddData(ulong data)
+        public void AddData(ulong data)
         {
             byte[] val = BitConverter.GetBytes(data);
             Array.Reverse(val);
             AddData(val, val.Length);
         }
-        void IDataBuffer.AddBlock(byte[] data, int dataLen)
+        public void AddBlock(byte[] data, int dataLen)
         {
             for (int i = 0; i < dataLen; i++)
                 ((IDataBuffer)this).AddData(data[i]);
         }
-        void IDataBuffer.AddData(byte[] data, int offset, int dataLen)
+        public void AddData(byte[] data, int offset, int dataLen)
         {
             ((IDataBuffer)this).AddData((ushort)dataLen);
             for (int i = offset; i < offset + dataLen; i++)
                 ((IDataBuffer)this).AddData(data[i]);
         }
-        void IDataBuffer.AddData(string data)
+        public void AddData(string data)
         {
             if (data != null)
             {
@@ -604,15 +604,15 @@ namespace Priteren.Protocol.Application
                 ((IDataBuffer)this).AddData((byte)0);
             }
         }
-        void IDataBuffer.AddData(DateTime data)
+        public void AddData(DateTime data)
         {
             ((IDataBuffer)this).AddData(CDateTime.DateTimeToUnixTime(data));
         }
-        void IDataBuffer.AddData(TimeSpan data)
+        public void AddData(TimeSpan data)
         {
             ((IDataBuffer)this).AddData((ulong)data.TotalSeconds);
         }
-        void IDataBuffer.AddData(_Version data)
+        public void AddData(_Version data)
         {
             ((IDataBuffer)this).AddData(data.Major);
             ((IDataBuffer)this).AddData(data.Minor);
@@ -620,11 +620,11 @@ namespace Priteren.Protocol.Application
             ((IDataBuffer)this).AddData(data.Revision);
         }
 
-        bool IDataBuffer.GetNextBool()
+        public bool GetNextBool()
         {
             return ((IDataBuffer)this).GetNextByte() != 0;
         }
-        byte IDataBuffer.GetNextByte()
+        public byte GetNextByte()
         {
             byte retVal = 0;
 
@@ -641,37 +641,37 @@ namespace Priteren.Protocol.Application
             }
             return retVal;
         }
-        ushort IDataBuffer.GetNextWord()
+        public ushort GetNextWord()
         {
             byte[] val = ((IDataBuffer)this).GetNextBlock(2);
             Array.Reverse(val);
             return BitConverter.ToUInt16(val, 0);
         }
-        uint IDataBuffer.GetNextDWord()
+        public uint GetNextDWord()
         {
             byte[] val = ((IDataBuffer)this).GetNextBlock(4);
             Array.Reverse(val);
             return BitConverter.ToUInt32(val, 0);
         }
-        ulong IDataBuffer.GetNextULong()
+        public ulong GetNextULong()
         {
             byte[] val = ((IDataBuffer)this).GetNextBlock(8);
             Array.Reverse(val);
             return BitConverter.ToUInt64(val, 0);
         }
-        byte[] IDataBuffer.GetNextBlock(int blockLength)
+        public byte[] GetNextBlock(int blockLength)
         {
             byte[] retVal = new byte[blockLength];
             for (int i = 0; i < blockLength; i++)
                 retVal[i] = ((IDataBuffer)this).GetNextByte();
             return retVal;
         }
-        byte[] IDataBuffer.GetNextBuffer()
+        public byte[] GetNextBuffer()
         {
             int blockLength = ((IDataBuffer)this).GetNextWord();
             return ((IDataBuffer)this).GetNextBlock(blockLength);
         }
-        string IDataBuffer.GetNextString()
+        public string GetNextString()
         {
             string retVal = "";
             while (m_position < 10 + DataLen)
@@ -683,37 +683,37 @@ namespace Priteren.Protocol.Application
             }
             return retVal;
         }
-        DateTime IDataBuffer.GetNextDateTime()
+        public DateTime GetNextDateTime()
         {
             uint seconds = ((IDataBuffer)this).GetNextDWord();
             return CDateTime.UnixTimeToDateTime(seconds);
         }
-        TimeSpan IDataBuffer.GetNextTimeSpan()
+        public TimeSpan GetNextTimeSpan()
         {
             ulong totalSeconds = ((IDataBuffer)this).GetNextULong();
             return new TimeSpan((int)(totalSeconds / (60 * 60 * 24)), (int)((totalSeconds / (60 * 60)) % 24), (int)((totalSeconds / (60)) % 60), (int)(totalSeconds % 60));
         }
 
-        _Version IDataBuffer.GetNextVersion()
+        public _Version GetNextVersion()
         {
             return new _Version(((IDataBuffer)this).GetNextByte(), ((IDataBuffer)this).GetNextByte(), ((IDataBuffer)this).GetNextByte(), ((IDataBuffer)this).GetNextByte());
         }
 
-        void IDataBuffer.Dump(string fileName)
+        public void Dump(string fileName)
         {
             byte[] val = new byte[DataLen];
-            Array.Copy(m_buffer, 0, val, 0, DataLen);
+            Array.Copy(m_buffer, 10, val, 0, DataLen);
             System.IO.File.WriteAllBytes(fileName, val);
         }
 
-        byte[] IDataBuffer.GetDump()
+        public byte[] GetDump()
         {
             byte[] val = new byte[DataLen];
-            Array.Copy(m_buffer, 0, val, 0, DataLen);
+            Array.Copy(m_buffer, 10, val, 0, DataLen);
             return val;
         }
 
-        System.IO.Stream IDataBuffer.DataStream { get { return new System.IO.MemoryStream(m_buffer); } }
+        public System.IO.Stream DataStream { get { return new System.IO.MemoryStream(m_buffer); } }
 
         #endregion
     }

@@ -785,7 +785,7 @@ namespace Priteren.Protocol.Application
 		{
 			if (EventListener != null)
 			{
-				Empty(EventListener.ProcessDownloadCmd(GetNextWord()));
+				Empty(EventListener.ProcessDownloadCmd(GetNextDWord()));
 			}
 			else
 				Empty(_Status.ErrInvalidHandle);
@@ -921,7 +921,7 @@ namespace Priteren.Protocol.Application
 
 		protected void ProcessProgrammingConfirmation()
 		{
-			Empty();
+			First();
 			if (EventListener != null)
 			{
 				_ProgramSchedule programSchedule = new _ProgramSchedule();

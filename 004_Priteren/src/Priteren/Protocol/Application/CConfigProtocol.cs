@@ -2,10 +2,8 @@ using System;
 
 using Priteren.Common;
 using Priteren.Common.CRC;
-using Priteren.Common.Factory;
 using Priteren.Common.Structs;
 using Priteren.Firmware;
-using Priteren.Devices.Constants;
 
 
 namespace Priteren.Protocol.Application
@@ -192,7 +190,7 @@ namespace Priteren.Protocol.Application
                 {
                     // Requests on the server and OK responses on the client carry an entry; other
                     // frames are skipped but the loop still receives the next one.
-                    if (MessageType == _ProtocolType.Response || GetResponseStatus() == _ConfigProtocolStatus.OK)
+                    if (MessageType == _MessageType.Request || GetResponseStatus() == _ConfigProtocolStatus.OK)
                     {
                         string category = ((IDataBuffer)this).GetNextString();
                         string key = ((IDataBuffer)this).GetNextString();

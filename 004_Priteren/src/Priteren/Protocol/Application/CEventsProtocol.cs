@@ -1,7 +1,6 @@
 using Priteren.Common;
 using Priteren.Common.Constants;
 using Priteren.Common.Structs;
-using Priteren.Protocol.Layers;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -919,14 +918,14 @@ namespace Priteren.Protocol.Application
                     // cancels out of the length. For example, 1 byte of application code, 2 of
                     // transaction code, 1 of event code and an 8-byte item give endPos - startPos
                     // = 12.
-                    startPos = 10 + DataLen;
+                    startPos = (UInt32)(10 + DataLen);
 
                     AddData((byte)param.ApplicationCode);
                     AddData(param.TransactionCode);
                     AddData((byte)param.EventCode);
                     param.Items[i].AddToBuffer(this);
 
-                    endPos = 10 + DataLen;
+                    endPos = (UInt32)(10 + DataLen);
 
                     // The cast to ushort caps a record at 65535 bytes. Larger lengths wrap
                     // silently.

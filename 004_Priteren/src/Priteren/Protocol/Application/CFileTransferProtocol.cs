@@ -3,11 +3,8 @@ using System.IO;
 
 using Priteren.Common.CRC;
 using Priteren.Common;
-using Priteren.Common.Factory;
-using Priteren.Common.Manage;
 using Priteren.Common.Structs;
 using Priteren.Firmware;
-using Priteren.Devices.Constants;
 
 
 

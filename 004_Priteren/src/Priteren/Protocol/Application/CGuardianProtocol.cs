@@ -2,7 +2,6 @@ using System;
 
 using Priteren.Common;
 using Priteren.Common.CRC;
-using Priteren.Common.Factory;
 using Priteren.Common.Structs;
 using Priteren.Firmware;
 

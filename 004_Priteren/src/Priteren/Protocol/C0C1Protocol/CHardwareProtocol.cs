@@ -16,6 +16,7 @@ namespace Priteren.Protocol.C0C1Protocol
             /// </summary>
             NoError =                       Ok, 
             Ok = 0x0,
+            OK =                            Ok,
             BadSize = 0x1,
             BadParameter = 0x2,
             UnknownCommand = 0x3,
@@ -231,6 +232,8 @@ namespace Priteren.Protocol.C0C1Protocol
                 // Purges stale input before sending, so an older reply is not taken as the answer
                 // to this command.
                 Communication.Purge();
+                // A partial frame left by an earlier timeout is dropped with the purged bytes.
+                count = 0;
                 if (Communication.Send(InfraredBufferToSend.DataBuffer, 0,
                     InfraredBufferToSend.DataLen))
                 {
@@ -319,7 +322,7 @@ namespace Priteren.Protocol.C0C1Protocol
             {
             }
         }
-        protected void SendResponse(byte retCode, object[] args)
+        protected void SendResponse(byte retCode, params object[] args)
         {
             try
             {

@@ -520,7 +520,7 @@ namespace Priteren.Data.GuardusG.PROGuard1Data
                     // conversion.
                     PrefixPhoneNumber = (modemData.PrefixPhoneNumberSpecified ? modemData.PrefixPhoneNumber : -1);
                     TonePulse = (modemData.TonePulseSpecified ? modemData.TonePulse : Common.ModemDrv.TonePulseDial.ToneDial);
-                    SpeakerVolume = (modemData.SpeakerVolumeSpecified ? modemData.SpeakerVolume : Common.ModemDrv.SpeakerVolumeLevels.DeviceMediumLoudness);
+                    SpeakerVolume = (modemData.SpeakerVolumeSpecified ? modemData.SpeakerVolume : Common.ModemDrv.SpeakerVolumeLevels.Medium);
                     WaitSignalBeforeDial = (modemData.WaitSignalBeforeDialSpecified ? modemData.WaitSignalBeforeDial : false);
                     TimeCancelCallNotConnected = (ushort)((modemData.TimeCancelCallNotConnectedSpecified) ? modemData.TimeCancelCallNotConnected : 0);
                     TimeCancelCallIdle = (ushort)((modemData.TimeCancelCallIdleSpecified) ? modemData.TimeCancelCallIdle : 0);
@@ -528,7 +528,7 @@ namespace Priteren.Data.GuardusG.PROGuard1Data
                     UseErrorControlRequestToConnection = (modemData.UseErrorControlRequestToConnectionSpecified ? modemData.UseErrorControlRequestToConnection : false);
                     UseErrorControlCompactData = (modemData.UseErrorControlCompactDataSpecified ? modemData.UseErrorControlCompactData : false);
                     UseErrorControlCellularProtocol = (modemData.UseErrorControlCellularProtocolSpecified ? modemData.UseErrorControlCellularProtocol : false);
-                    ModulationType = (modemData.ModulationTypeSpecified ? modemData.ModulationType : Common.ModemDrv.ModulationTypes.ModulationType_V34);
+                    ModulationType = (modemData.ModulationTypeSpecified ? modemData.ModulationType : Common.ModemDrv.ModulationTypes.Standard);
                     ExtraConfiguration = (modemData.ExtraConfigurationSpecified ? modemData.ExtraConfiguration : null);
                     success = true;
                 }

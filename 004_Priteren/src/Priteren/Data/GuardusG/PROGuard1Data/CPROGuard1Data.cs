@@ -1,5 +1,4 @@
 using ComponentAce.Compression.Libs.zlib;
-using Priteren.Data.GuardusG.Common;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -106,7 +105,7 @@ namespace Priteren.Data.GuardusG.PROGuard1Data
             // Advancing the output
             outputStream.Seek(8, SeekOrigin.Current);
             
-            ZOutputStream zos = new ZOutputStream(outputStream, ZLibConst.Z_DEFAULT_COMPRESSION);
+            ZOutputStream zos = new ZOutputStream(outputStream, zlibConst.Z_DEFAULT_COMPRESSION);
             try 
             {
                 CopyStream(inputStream, zos, (int)inputStream.Length);

@@ -3,7 +3,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 
 using Priteren.Common;
-using Priteren.Data.GuardusG.Common;
 
 namespace Priteren.Data.GuardusG.PROGuard1Data
 {

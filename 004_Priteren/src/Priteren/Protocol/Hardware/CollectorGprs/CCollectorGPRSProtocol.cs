@@ -7,8 +7,6 @@ using Priteren.Common;
 using Priteren.Common.IniFile;
 using Priteren.Common.Structs;
 using Priteren.Communication;
-using Priteren.Communication.DownloadHIDComm;
-using Priteren.Communication.M8000;
 using Priteren.Protocol.Hardware.GuardusGx;
 using Priteren.Common.Constants;
 using System.Net;
@@ -16,9 +14,14 @@ using System.Collections.Specialized;
 
 namespace Priteren.Protocol.Hardware.CollectorGprs
 {
+    using _GxAppCommand = CGxFwAppProtocol._Command;
+
     public class CCollectorGPRSProtocol : CGxFwAppProtocol, IGuardusAppProtocol
     {
         #region Enums e Structs
+
+        // Tamanho mínimo da resposta esperada por SendCommand
+        private const int SendOnly = 0, Response = 1, SendAndReceive = 2;
 
         #region _ControlChar
         public enum _ControlChar : byte
@@ -1615,7 +1618,7 @@ namespace Priteren.Protocol.Hardware.CollectorGprs
         #endregion        
         #region CPAP Commands
 
-        protected bool TPRead(byte cmdRead, UInt32 address, ref Byte[] dataBuffer, int dataOffset, UInt16 dataLen, int timeout, out int bytesReceived, ref _ProcessCommunicationInfo info)
+        protected override bool TPRead(byte cmdRead, UInt32 address, ref Byte[] dataBuffer, int dataOffset, UInt16 dataLen, int timeout, out int bytesReceived, ref _ProcessCommunicationInfo info)
         {
             // Nesta implementação para a leitura da memória do Coletor é utilizado o comando CG,
             // se esta interface for utilizada em outro protocolo que não seja do Coletor deve alterar
@@ -2013,7 +2016,8 @@ namespace Priteren.Protocol.Hardware.CollectorGprs
                 this.SendResponse(errorCode, connectionInfo.AuthenticMode, connectionInfo.ApnUserName,
                                              connectionInfo.ApnPassword, connectionInfo.AccessPointName,
                                              connectionInfo.PrimaryDNS, connectionInfo.SecundaryDNS,
-                                             connectionInfo.DownloadAddress, connectionInfo.DownloadPort);
+                                             connectionInfo.DownloadAddress, connectionInfo.DownloadPort,
+                                             connectionInfo.ClearGuardusData);
             }
             else
                 this.SendResponse(_GxErrorCode.InternalError);
@@ -2182,7 +2186,7 @@ namespace Priteren.Protocol.Hardware.CollectorGprs
                 if (dataBlock.DataBlockAddress == 0 && (dataBlock.DataBuffer == null || dataBlock.DataBuffer.Length == 0))
                 {
                     _OnEndOfFileParam param;
-                    this.SendResponse(this.OnEndOfFile(out param), (Byte)param);
+                    this.SendResponse(this.OnEndOfFile(out param), new Object[] { (Byte)param });
                 }
                 else
                     this.OnWriteDataBlock(dataBlock);

@@ -6,6 +6,9 @@ using Priteren.Protocol.C0C1Protocol;
 
 namespace Priteren.Protocol.Hardware.Downloadi
 {
+    using Constants = Priteren.Common.Constants;
+    using Structs = Priteren.Common.Structs;
+
     /// <summary>
     /// Both sides of the download interface command set: the PC sends GetId, Engage, Reset and
     /// Timeout frames, and the device answers them through the On... handlers.
@@ -146,6 +149,8 @@ namespace Priteren.Protocol.Hardware.Downloadi
                     // Success needs the device to echo the same word back, not just answer; the
                     // clamped value is also the wait used for this send.
                     rv = InfraredBufferReceived.GetNextWord() == timeout;
+                    if (rv)
+                        m_localTimeout = timeout;
                 }
                 else
                 {
@@ -234,7 +239,7 @@ namespace Priteren.Protocol.Hardware.Downloadi
             // the sender's SetLocalTimeout returns false.
             if (timeout >= 200/*ms*/ && timeout <= 10000/*ms*/ && OnSetLocalTimeout != null)
             {
-                SendResponse((byte)OnSetLocalTimeout(timeout), (ushort)timeout);
+                SendResponse((byte)OnSetLocalTimeout(timeout), new object[] { (ushort)timeout });
             }
             else
             {

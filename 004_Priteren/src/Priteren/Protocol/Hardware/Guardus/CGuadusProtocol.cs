@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Threading;
 using Priteren.Protocol.Hardware.GuardusGx;
 using Priteren.Protocol;
-using DownloadHIDComm;
 using Priteren.Communication;
 using Priteren.Common;
 using Priteren.Common.Constants;
@@ -346,7 +345,7 @@ namespace Priteren.Protocol.Hardware.Guardus
 
             try
             {
-                while (this.Communication.ReceiveByte(ref m_AuxBuffer[retorno++]));
+                while (this.Communication.ReceiveByte(ref m_AuxBuffer[retorno])) retorno++;
 
                 this.m_dataBufferReceived.Reset();
                 this.m_dataBufferReceived.AddBlock(m_AuxBuffer, retorno);

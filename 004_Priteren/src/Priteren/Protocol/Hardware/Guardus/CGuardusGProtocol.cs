@@ -1,4 +1,5 @@
 namespace Priteren.Protocol.Hardware.Guardus {
+    using Constants = Priteren.Common.Constants;
     using Priteren.Common;
     using Priteren.Common.Structs;
     using Priteren.Data;
@@ -129,7 +130,8 @@ namespace Priteren.Protocol.Hardware.Guardus {
             DataBufferToSend.AddData(Priteren.Common.CUtil.ByteToBCD((byte)dateTime.Minute));
             DataBufferToSend.AddData(Priteren.Common.CUtil.ByteToBCD((byte)dateTime.Hour));
 
-            int dayOfWeek = 6;
+            // 6 + 7: mantém a soma positiva (domingo com descanso no domingo dá 7, não 0)
+            int dayOfWeek = 13;
             dayOfWeek -= (byte)(restDay);
             dayOfWeek += (int)dateTime.DayOfWeek;
             dayOfWeek %= 7;

@@ -11,6 +11,7 @@ using System.Net;
 
 namespace Priteren.Protocol.Hardware.GuardusGsm
 {
+    using _InterfaceCodes = Priteren.Common.Constants._InterfaceCode;
     public class GuardusGsmProtocolHandle : 
         GuardusGsmProtocol.IListener
     {

@@ -5,12 +5,9 @@ using System.Runtime.InteropServices;
 using Priteren.Common;
 using Priteren.Common.Constants;
 using Priteren.Common.CRC;
-using Priteren.Common.Enums;
 using Priteren.Common.Structs;
 using Priteren.Communication;
 using Priteren.Data.GuardusG;
-using Priteren.Log;
-using Priteren.Logger;
 #endregion
 
 namespace Priteren.Protocol.Hardware.GuardusGx
@@ -743,12 +740,13 @@ namespace Priteren.Protocol.Hardware.GuardusGx
          if (OnTPBattery != null)
          {
             CBatteryInfo batteryInfo = new CBatteryInfo();
+            // min, max, (reservado), valor: TPBattery lê quatro words
             SendResponse(OnTPBattery(ref batteryInfo), new Object[]
             {
-               50,
-               10,
-               5,
-               100
+               (UInt16)0,
+               (UInt16)100,
+               (UInt16)0,
+               batteryInfo.Value
             });
          }
          else SendResponse(_GxErrorCode.InternalError);
@@ -759,14 +757,18 @@ namespace Priteren.Protocol.Hardware.GuardusGx
          if (OnTPReadGuardusID != null)
          {
             _GuardusId guardusId = new _GuardusId();
-            SendResponse(OnTPReadGuardusID(ref guardusId), new Object[]
+            _GxErrorCode errorCode = OnTPReadGuardusID(ref guardusId);
+            // TPReadGuardusId inverte os bytes 1..6 do número serial ao receber
+            Byte[] serial = (Byte[])guardusId.SerialNumber;
+            Array.Reverse(serial, 1, serial.Length - 2);
+            SendResponse(errorCode, new Object[]
             {
                guardusId.HardwareVersion,
                ((Byte)guardusId.Model),
                ((UInt16)guardusId.MonitorFirmwareVersion),
                ((UInt16)guardusId.ApplicationFirmwareVersion),
                guardusId.RegionCode,
-               ((Byte[])guardusId.SerialNumber)
+               serial
             });
          }
          else SendResponse(_GxErrorCode.InternalError);

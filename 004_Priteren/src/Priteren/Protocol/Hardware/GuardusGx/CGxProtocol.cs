@@ -65,6 +65,8 @@ namespace Priteren.Protocol.Hardware.GuardusGx
         {
             Monitor,
             Application,
+            // Modo aplicativo, usado para a transferência de dados
+            DataTransfer = Application,
         }
         public enum _GxMemoryMap : uint
         {
@@ -281,7 +283,7 @@ namespace Priteren.Protocol.Hardware.GuardusGx
         /// end the loop, and any success resets the count. An exception sets bytesReceived to 0.
         /// The result is true only when exactly dataLen bytes were copied.
         /// </summary>
-        protected bool TPRead( byte cmdRead, uint address, ref byte[] dataBuffer, int dataOffset, ushort dataLen, int timeout, out int bytesReceived, ref _ProcessCommunicationInfo info )
+        protected virtual bool TPRead( byte cmdRead, uint address, ref byte[] dataBuffer, int dataOffset, ushort dataLen, int timeout, out int bytesReceived, ref _ProcessCommunicationInfo info )
         {
             bytesReceived = 0;
             int errors = 0;
@@ -570,7 +572,7 @@ namespace Priteren.Protocol.Hardware.GuardusGx
             base.SendResponse( (byte)retCode, dataLen );
         }
         //Enviar respuesta con retcode y extra args segun cauntos bytes se manden
-        protected void SendResponse( _GxErrorCode retCode, object[] args )
+        protected void SendResponse( _GxErrorCode retCode, params object[] args )
         {
             base.SendResponse( (byte)retCode, args );
         }

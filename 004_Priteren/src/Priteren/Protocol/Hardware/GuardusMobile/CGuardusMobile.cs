@@ -7,6 +7,7 @@ using Priteren.Protocol.Hardware.GuardusGx;
 
 namespace Priteren.Protocol.Hardware.GuardusMobile
 {
+    using Constants = Priteren.Common.Constants;
     public class CGuardusMobile: CGxFwAppProtocol, IGuardusAppProtocol
     {
         public static class CTableName

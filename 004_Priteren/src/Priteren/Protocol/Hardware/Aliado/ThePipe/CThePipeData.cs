@@ -5,6 +5,8 @@ using Priteren.Data;
 
 namespace Priteren.Protocol.Hardware.Aliado.ThePipe
 {
+    using Constants = Priteren.Common.Constants;
+    using Structs = Priteren.Common.Structs;
     /// <summary>
     /// One tag reading: a control byte, a timestamp and an 8-byte identifier, read and written in
     /// that order.

@@ -7,6 +7,8 @@ using Priteren.Data.GuardusG;
 
 namespace Priteren.Protocol.Hardware.Aliado.ThePipe
 {
+    using Constants = Priteren.Common.Constants;
+    using Structs = Priteren.Common.Structs;
     /// <summary>
     /// Speaks the device's text-style serial protocol of one letter plus carriage return at 57600
     /// baud; the interface members it can't support return false or throw.
