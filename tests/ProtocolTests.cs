@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using Priteren.Common.Constants;
 using Priteren.Common.Structs;
 using Priteren.Communication;
@@ -142,6 +145,49 @@ namespace Priteren.Tests
                 Assert.True(client.SendIsAlive());
                 answer = _GuardianProtocolStatus.ErrUnknown;
                 Assert.False(client.SendIsAlive());
+            }
+            finally { server.StopReceive(); }
+        }
+
+        /// <summary>Records the last call made on a listener interface and answers its default (OK).</summary>
+        class CRecordingListener : RealProxy
+        {
+            public string Method;
+            public object[] Args;
+            public CRecordingListener(Type listener) : base(listener) { }
+            public override IMessage Invoke(IMessage msg)
+            {
+                IMethodCallMessage call = (IMethodCallMessage)msg;
+                Method = call.MethodName;
+                Args = call.Args;
+                Type ret = ((MethodInfo)call.MethodBase).ReturnType;
+                return new ReturnMessage(ret == typeof(void) ? null : Activator.CreateInstance(ret), null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void CommCenter_DownloadCommandAndProgrammingConfirmation()
+        {
+            CPipe serverEnd;
+            CCommCenterCommunicationProtocol client = new CCommCenterCommunicationProtocol();
+            client.Communication = CPipe.Pair(out serverEnd);
+            CRecordingListener listener = new CRecordingListener(typeof(CCommCenterCommunicationProtocol.IEventListener));
+            CCommCenterCommunicationProtocol server = new CCommCenterCommunicationProtocol((CCommCenterCommunicationProtocol.IEventListener)listener.GetTransparentProxy());
+            server.Communication = serverEnd;
+            server.StartReceive();
+            try
+            {
+                Assert.True(client.SendDownloadCmd(0x12345678));
+                Assert.Equal("ProcessDownloadCmd", listener.Method);
+                Assert.Equal(0x12345678u, (uint)listener.Args[0]);
+
+                _ProgramSchedule schedule = new _ProgramSchedule();
+                schedule.EnterpriseCode = 7; schedule.ServerCode = 8; schedule.ReaderCode = 9;
+                schedule.DateTimeProgram = 1000; schedule.DateTimeSchedule = 2000; schedule.DataTimeProgrammed = 3000;
+                Assert.True(client.SendProgrammingConfirmation(schedule));
+                _ProgramSchedule got = (_ProgramSchedule)listener.Args[0];
+                Assert.Equal(9, got.ReaderCode);
+                Assert.Equal(3000u, got.DataTimeProgrammed);
             }
             finally { server.StopReceive(); }
         }

@@ -20,6 +20,10 @@ namespace CustomComponents
             : base(owner)
         {
             m_listView = owner;
+            // Mono's collection made here keeps a list of its own that the list view never draws;
+            // share the owner's list instead (.NET wraps the owner and has no such field).
+            System.Reflection.FieldInfo list = typeof(System.Windows.Forms.ListView.ListViewItemCollection).GetField("list", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            if (list != null) list.SetValue(this, list.GetValue(((System.Windows.Forms.ListView)owner).Items));
         }
 
         public override System.Windows.Forms.ListViewItem Add(System.Windows.Forms.ListViewItem value)

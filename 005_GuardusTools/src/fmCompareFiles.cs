@@ -100,7 +100,7 @@ namespace GuardusTools
             // Families[0] is the only family added by InitCustomFont. InitCustomFont must
             // therefore run first.
             System.Drawing.Font font = new System.Drawing.Font(
-                m_privateFontCollection.Families[0], 8, 
+                m_privateFontCollection.Families[0].Name, 8, 
                 System.Drawing.FontStyle.Regular);
             m_outputListView.Font = font;
         }

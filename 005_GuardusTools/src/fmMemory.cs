@@ -52,7 +52,7 @@ namespace GuardusTools
 
         private void SetCustomFont()
         {
-            Font font = new Font(m_privateFontCollection.Families[0], 8, FontStyle.Regular);
+            Font font = new Font(m_privateFontCollection.Families[0].Name, 8, FontStyle.Regular);
             m_logListView.Font = font;
         }
 

@@ -77,7 +77,7 @@ namespace GuardusTools
         {
             // Uses the first family in the collection, so the embedded font has to load, or this
             // line throws.
-            Font lucon = new Font(m_privateFontCollection.Families[0], 8, FontStyle.Regular);
+            Font lucon = new Font(m_privateFontCollection.Families[0].Name, 8, FontStyle.Regular);
             m_logListView.Font = lucon;
         }
 

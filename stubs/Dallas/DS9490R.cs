@@ -35,9 +35,10 @@ namespace MelriVan.Dallas
         private const short Error = -1;
 
         /// <summary>
-        /// ROM code of the identifier button on the bus: family 01, six serial bytes, CRC-8.
+        /// ROM code of the identifier button on the bus: the button of the simulated reader
+        /// (stubs/simulator): family 01, six serial bytes, CRC-8.
         /// </summary>
-        public static byte[] Button = WithCrc(new byte[] { 0x01, 0x5A, 0x3C, 0x12, 0x07, 0x00, 0x00, 0 });
+        public static byte[] Button { get { return Priteren.Simulator.CSimReader.Device.Button; } }
 
         private static readonly bool s_present = Environment.GetEnvironmentVariable("GUARDUS_SIMULATOR") != null;
         private static int s_session;
@@ -46,22 +47,6 @@ namespace MelriVan.Dallas
         /// The device the last search found: 0 = the button, -1 = none.
         /// </summary>
         private static int s_current = -1;
-
-        /// <summary>
-        /// Dallas 1-Wire CRC-8 of the first 7 bytes, stored in the 8th.
-        /// </summary>
-        private static byte[] WithCrc(byte[] rom)
-        {
-            byte crc = 0;
-            for (int i = 0; i < 7; i++)
-            {
-                crc ^= rom[i];
-                for (int b = 0; b < 8; b++)
-                    crc = (byte)((crc & 1) != 0 ? (crc >> 1) ^ 0x8C : crc >> 1);
-            }
-            rom[7] = crc;
-            return rom;
-        }
 
         private static bool Valid(int session)
         {

@@ -117,11 +117,7 @@ namespace Priteren.Simulator
                 gid.MonitorFirmwareVersion = MonitorVersion;
                 gid.ApplicationFirmwareVersion = AppVersion;
                 gid.RegionCode = Region;
-                // On the wire the six serial bytes go most significant first; the PC turns them
-                // back (CGxFwAppProtocol.TPReadGuardusId).
-                byte[] serial = Sub(Eeprom, 2, 8);
-                Array.Reverse(serial, 1, 6);
-                gid.SerialNumber = serial;
+                gid.SerialNumber = Sub(Eeprom, 2, 8);
                 return GxError.Ok;
             };
             m_gx.OnTPSetLearningMode = (process, mode) =>

@@ -75,6 +75,7 @@ namespace WebSocket
                     {
                         using (var writer = new StreamWriter(stream))
                         {
+                            writer.NewLine = "\r\n"; // HTTP needs CRLF; Mono on Linux writes "\n"
                             string line = null;
                             string secWebSocketKey = "";
                             // ReadLine returns null at end of stream, and StartsWith then throws,

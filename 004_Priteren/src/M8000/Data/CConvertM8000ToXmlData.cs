@@ -72,7 +72,7 @@ namespace M8000.data
                 Priteren.Common.CConvetToHexString hexStringConvert = new CConvetToHexString();
                 
                 attr = new InformationAttributesRec();
-                attr.SerialNumber = data.Id.SerialNumber.ToString("<SERIAL>");
+                attr.SerialNumber = data.Id.SerialNumber.ToString("X12");
                 attr.Model = string.Format(hexStringConvert, "{0:4}", (ushort)data.Id.Model);
             }
             catch (Exception ex)

@@ -400,7 +400,7 @@ namespace Priteren.Common
                   }
 
                   //// Verifica se o numero de serie bate
-                  if (!guardusId.SerialNumber.ToString("<SERIAL>").ToUpper().EndsWith(newProgramSchedule.SerialNumber.ToUpper()))
+                  if (!guardusId.SerialNumber.ToString("X12").ToUpper().EndsWith(newProgramSchedule.SerialNumber.ToUpper()))
                   {
                      continue;
                   }

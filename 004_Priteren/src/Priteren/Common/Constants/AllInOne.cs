@@ -648,6 +648,7 @@ namespace Priteren.Protocol.Application
     BatteryLevel = (byte)8,
     GuardusId = (byte)9,
     GuardusToolsTransactionInfo = (byte)10,
+    TIME = (byte)11,
     Unknown = (byte)255,
   }
 

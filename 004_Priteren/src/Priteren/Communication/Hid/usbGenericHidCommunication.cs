@@ -27,9 +27,10 @@ namespace Priteren.Communication.Hid
         /// is set, no real device is looked up; this gives the stream of the device with the
         /// vendor/product pair (null: none). The stream works as HidSharp's HidStream does: one
         /// report a Read or Write, report id byte first, then RX_BUFFER_SIZE / TX_BUFFER_SIZE
-        /// bytes; Read throws TimeoutException after ReadTimeout.
+        /// bytes; Read throws TimeoutException after ReadTimeout. By default the simulated cable
+        /// of stubs/simulator.
         /// </summary>
-        public static Func<ushort, ushort, Stream> SimulatedDevice;
+        public static Func<ushort, ushort, Stream> SimulatedDevice = Priteren.Simulator.CSimReader.Open;
 
         private static int s_handles;
         private readonly ushort m_vid;

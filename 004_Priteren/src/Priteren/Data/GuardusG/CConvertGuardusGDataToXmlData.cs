@@ -1094,7 +1094,7 @@ namespace Priteren.Data.GuardusG {
         if (guardusGData.DataFooter.BatteryInfo != null)
           itemInfo.Battery = string.Format(conv, "{0:4}", (int)guardusGData.DataFooter.BatteryInfo.Value);
         itemInfo.FirmwareVersion = guardusGData.DataFooter.GuardusId.ApplicationFirmwareVersion.ToString();
-        itemInfo.SerialNumber = guardusGData.GuardProg.SerialNumber.ToString("<SERIAL>");
+        itemInfo.SerialNumber = guardusGData.GuardProg.SerialNumber.ToString("X12");
         itemInfo.TotalDataMemory = string.Format(conv, "{0:4}", totalDataMemory);
         itemInfo.TotalProgramMemory = string.Format(conv, "{0:4}", totalProgramMemory);
         // A G3 with hardware above version 1 is reported as model 13.

@@ -115,7 +115,7 @@ namespace Priteren.Data.Mobile
                             if (readerRedord != null)
                             {
                                 result[cnt].ReaderModel = string.Format(convetToHexString, "{0:4}", readerRedord.Model);
-                                result[cnt].ReaderSerialNumber = readerRedord.ReaderCode.ToString("<SERIAL>");
+                                result[cnt].ReaderSerialNumber = readerRedord.ReaderCode.ToString("X12");
                             }
                         }
                         catch (Exception)
@@ -146,7 +146,7 @@ namespace Priteren.Data.Mobile
                     result.Battery = string.Format(convetToHexString, "{0:4}", (int)guardusData.DataFooter.BatteryInfo.Value);
                 }
                 result.FirmwareVersion = guardusData.DataFooter.GuardusId.ApplicationFirmwareVersion.ToString();
-                result.SerialNumber = guardusData.DataFooter.GuardusId.SerialNumber.ToString("<SERIAL>");
+                result.SerialNumber = guardusData.DataFooter.GuardusId.SerialNumber.ToString("X12");
                 result.Model = string.Format(convetToHexString, "{0:4}", (ushort)guardusData.DataFooter.GuardusId.Model);
             }
             catch (Exception ex)

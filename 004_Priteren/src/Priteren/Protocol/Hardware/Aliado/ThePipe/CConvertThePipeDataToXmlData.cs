@@ -72,7 +72,7 @@ namespace Priteren.Protocol.Hardware.Aliado.ThePipe
                 // through a format string.
                 informationAttributes.Description = guardusData.DataFooter.GuardusId.SerialNumber.ToString();
                 informationAttributes.FirmwareVersion = guardusData.DataFooter.GuardusId.ApplicationFirmwareVersion.ToString();
-                informationAttributes.SerialNumber = guardusData.DataFooter.GuardusId.SerialNumber.ToString("<SERIAL>");
+                informationAttributes.SerialNumber = guardusData.DataFooter.GuardusId.SerialNumber.ToString("X12");
                 // The model enum is cast to ushort so it prints as four hex digits.
                 informationAttributes.Model = string.Format(hexStr, "{0:4}", (ushort)guardusData.DataFooter.GuardusId.Model);
 
