@@ -1,6 +1,11 @@
 using System;
+using Priteren.Common.Constants;
+using Priteren.Common.CRC;
 using Priteren.Common.Structs;
+using Priteren.Communication;
+using Priteren.Data.GuardusG;
 using Priteren.Downloadi;
+using Priteren.Protocol.Hardware.Guardus;
 using Priteren.Protocol.Hardware.GuardusGx;
 using Priteren.Simulator;
 using Xunit;
@@ -50,6 +55,70 @@ namespace Priteren.Tests
                 Assert.True(protocol.TPWrite(address, data, 0, (ushort)data.Length, 1000));
                 Assert.True(protocol.TPRead(address, ref back, 0, (ushort)back.Length, 1000));
                 Assert.Equal(data, back);
+            }
+            finally
+            {
+                hid.Close();
+            }
+        }
+
+        /// <summary>Keeps the frame sent and answers with Reply.</summary>
+        class CG1Link : CBaseCommunication
+        {
+            public byte[] Sent, Reply;
+            public override bool Send(byte[] data, int offset, int dataLen) { Sent = new byte[dataLen]; Array.Copy(data, offset, Sent, 0, dataLen); return true; }
+            public override int Receive(byte[] data, int offset, int dataLen) { Reply.CopyTo(data, offset); return Reply.Length; }
+            public override bool SetConfig(CConfigCommunication config) { return true; }
+            public override CConfigCommunication GetConfig() { return null; }
+            public override void Purge() { }
+            public override bool Open() { return true; }
+            public override bool IsOpen() { return true; }
+            public override bool Close() { return true; }
+            public override bool Send(byte data) { return false; }
+            public override bool ReceiveByte(ref byte data) { return false; }
+            public override bool SetTimeout(int timeout) { return true; }
+            public override string GetCommPort() { return ""; }
+            public override void SetSpeed(int value) { }
+        }
+
+        [Fact]
+        public void GReadE2PFrameIsTheFirstCommitsRawFrameAndTheReplyCrcIsChecked()
+        {
+            byte[] reply = { 0x1A, 0x05, 0x01, 0x25, 0x00, 0, 0 };
+            ushort crc = (ushort)~CCRC16.Calc(0, reply, 5);
+            reply[5] = (byte)crc;
+            reply[6] = (byte)(crc >> 8);
+            CG1Link link = new CG1Link { Reply = reply };
+            byte[] data = new byte[4];
+            Assert.True(new CGuardusGProtocol(link).TPReadE2P(0x28, ref data, 0, 4, 100));
+            // fmProtocolTest's TPLegacy frame: read E2P, address 0x0028 low byte first, ~CRC-16.
+            Assert.Equal(new byte[] { 0x12, 0x28, 0x00, 0x41, 0xFA }, link.Sent);
+            Assert.Equal(new byte[] { 0x05, 0x01, 0x25, 0x00 }, data);
+            reply[6] ^= 1;
+            Assert.False(new CGuardusGProtocol(link).TPReadE2P(0x28, ref data, 0, 4, 100));
+        }
+
+        [Fact]
+        public void GReaderProgramAndVariablesSitAtTheMemoryMapOffsets()
+        {
+            CDownloadHID hid = new CDownloadHID();
+            try
+            {
+                Assert.True(hid.Open());
+                Assert.True(hid.TPHandshake(_HandshakeMode.ApplicationTouch, 650));
+                CGuardusGProtocol g = (CGuardusGProtocol)hid.GetGuardusAppProtocol();
+                _GUARDPROG prog = new _GUARDPROG();
+                _IdentifierCode serial = new _IdentifierCode();
+                Assert.True(g.TPReadGuardProg(ref prog, 1000));
+                Assert.True(g.TPReadSerialNumber(ref serial, 1000));
+                Assert.Equal(0x72, serial.Type);
+                Assert.Equal(serial, prog.SerialNumber);
+                // The reader reports its state from 0x66 (CurrentState).
+                Assert.True(g.TPSetLearningMode(_DownloaderProcess.PROGuard, _LearningMode.Add, 1000));
+                _GuardusIdStatus status = new _GuardusIdStatus();
+                Assert.True(g.TPReceiveStatusID(ref status, 1000));
+                Assert.Equal((byte)_GuardusState.Learning, status.State);
+                Assert.True(g.TPSetLearningMode(_DownloaderProcess.PROGuard, _LearningMode.Off, 1000));
             }
             finally
             {

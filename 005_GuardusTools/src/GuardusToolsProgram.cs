@@ -27,7 +27,10 @@ namespace GuardusTools
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(args.Length == 0 ? new fmBootloaderFirmwareUpdate(null) : OpenTool(args));
+            Form form = args.Length == 0 ? new fmBootloaderFirmwareUpdate(null) : OpenTool(args);
+            // A screen that closes itself in its constructor (interface not found) is not run.
+            if (!form.IsDisposed)
+                Application.Run(form);
             
             // Runs only after the update form closes, so the dump path set above is what gets
             // persisted.

@@ -32,11 +32,22 @@ namespace GuardusTools
 
             Started();
 
-            FileStream fs = new FileStream(Path.Combine(Properties.Settings.Default.PathToDumpFiles, "00001000.BIN"), FileMode.Open, FileAccess.Read);
+            byte[] data;
+            try
+            {
+                FileStream fs = new FileStream(Path.Combine(Properties.Settings.Default.PathToDumpFiles, "00001000.BIN"), FileMode.Open, FileAccess.Read);
 
-            byte[] data = new byte[fs.Length];
-            fs.Read(data, 0, data.Length);
-            fs.Close();
+                data = new byte[fs.Length];
+                fs.Read(data, 0, data.Length);
+                fs.Close();
+            }
+            catch (Exception e)
+            {
+                // A missing firmware file ends the run instead of the worker thread.
+                LogWrite(e.Message);
+                Finished();
+                return;
+            }
 
             CGuardusMonProtocol protocol = new CGuardusMonProtocol(m_downloadi);
 

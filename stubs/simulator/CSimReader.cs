@@ -8,7 +8,8 @@
 // frames (GetId, Engage, Reset, Timeout) and the reader's Gx frames go through the library's own
 // device side (CDownloadiV2Protocol, CGxFwAppProtocol: ProcessCommand and the On* handlers); the
 // 5A commands, the reader's 1-Wire G commands and the bootloader's Intel HEX records are answered
-// here. A report that is none of these comes back as it was sent (loopback).
+// here. A report that is none of these comes back as it was sent (loopback). The reader answers
+// on 1-Wire and infrared; with GUARDUS_SIMULATOR=ir on infrared only.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,28 +41,29 @@ namespace Priteren.Simulator
 
         // The cable. Versions are decimal packed (1200 is 1.2.0); the low byte 0xA6 of the id
         // means "IR supported" to CDownloadHID and is the model the bootloader screen accepts.
-        public ushort CableId = 0xA6;
-        public byte CableHardware = 0;
-        public ushort CableMonitorVersion = 1100;
-        public ushort CableAppVersion = 1200;
-        public uint CableSerial = 0x00012345;
-        public string CableName = "USB Cable PnP";
-        public string CableBuildDate = "20130617";
+        private const ushort CableId = 0xA6;
+        private const byte CableHardware = 0;
+        private const ushort CableMonitorVersion = 1100;
+        private const ushort CableAppVersion = 1200;
+        private const string CableName = "USB Cable PnP";
+        private const string CableBuildDate = "20130617";
+        private uint m_cableSerial = 0x00012345;
 
         // The reader: data memory (G addresses 0.., Gx 0x01000000..), EEPROM (G E2P addresses,
-        // Gx 0x03000000..), clock, battery charge (80 weakest .. 152 strongest) and the button
-        // touching the cable (null: none).
-        public byte[] Memory = new byte[32768];
-        public byte[] Eeprom = new byte[0x200];
+        // Gx 0x03000000..), clock, battery charge (80 weakest .. 152 strongest), the button
+        // touching the cable (null: none) and the reader's id.
+        private readonly byte[] m_memory = new byte[32768];
+        private readonly byte[] m_eeprom = new byte[0x200];
         public byte[] Button = Rom(0x01, 0x07123C5A);
-        public byte Battery = 140;
-        public bool ReaderPresent = true;
-        public TimeSpan ClockOffset;
-        public _GuardusType Model = _GuardusType.GuardusG5;
-        public byte ReaderHardware = 1;
-        public ushort MonitorVersion = 1100;
-        public ushort AppVersion = 2500;
-        public ushort Region = 0;
+        private const byte Battery = 140;
+        // GUARDUS_SIMULATOR=ir: the reader answers on the infrared link only (a Gx reader).
+        private readonly bool m_oneWire = Environment.GetEnvironmentVariable("GUARDUS_SIMULATOR") != "ir";
+        private TimeSpan m_clockOffset;
+        private const _GuardusType Model = _GuardusType.GuardusG5;
+        private const byte ReaderHardware = 1;
+        private const ushort MonitorVersion = 1100;
+        private const ushort AppVersion = 2500;
+        private const ushort Region = 0;
 
         private readonly object m_lock = new object();
         private readonly Queue<byte[]> m_toHost = new Queue<byte[]>();
@@ -77,11 +79,11 @@ namespace Priteren.Simulator
             // Serial number ROM: in the EEPROM at 2 (Gx) and in the data memory at 4 (G), with the
             // application version byte at 0x0D and the old id block at E2P 0x28.
             byte[] rom = Rom(0x72, 0x0001E240);
-            Array.Copy(rom, 0, Eeprom, 2, 8);
-            Array.Copy(rom, 0, Memory, 4, 8);
-            Memory[0x0D] = (byte)(AppVersion / 1000 << 4 | AppVersion / 100 % 10);
+            Array.Copy(rom, 0, m_eeprom, 2, 8);
+            Array.Copy(rom, 0, m_memory, 4, 8);
+            m_memory[0x0D] = (byte)(AppVersion / 1000 << 4 | AppVersion / 100 % 10);
             _GUARDUSID_OLD id = new _GUARDUSID_OLD { Model = Model, HardwareVersion = ReaderHardware, FirmwareVersion = (byte)(MonitorVersion / 1000 << 4 | MonitorVersion / 100 % 10), Region = Region };
-            Array.Copy(new byte[] { (byte)id.Model, id.HardwareVersion, id.FirmwareVersion, (byte)Region, (byte)(Region >> 8), id.ProcessCRC() }, 0, Eeprom, 0x28, 6);
+            Array.Copy(new byte[] { (byte)id.Model, id.HardwareVersion, id.FirmwareVersion, (byte)Region, (byte)(Region >> 8), id.ProcessCRC() }, 0, m_eeprom, 0x28, 6);
 
             m_cable = new CSimCable(m_link);
             m_cable.OnGetInterfaceId = (ref _InterfaceId iid) =>
@@ -89,12 +91,13 @@ namespace Priteren.Simulator
                 iid.HardwareId = (_InterfaceCode)CableId;
                 iid.MonFwVersion = CableMonitorVersion;
                 iid.AppFwVersion = CableAppVersion;
-                iid.SerialNumber = CableSerial;
+                iid.SerialNumber = m_cableSerial;
                 iid.MaxBufferSize = 255;
                 iid.InterfaceName = CableName;
                 return CHardwareProtocol._ErrorCode.Ok;
             };
-            m_cable.OnTPHandshake = mode => ReaderPresent ? CHardwareProtocol._ErrorCode.Ok : CHardwareProtocol._ErrorCode.Timeout;
+            // Modes 0x10 and up engage the reader over infrared, the others over 1-Wire.
+            m_cable.OnTPHandshake = mode => (m_oneWire || ((int)mode & 0x10) != 0) ? CHardwareProtocol._ErrorCode.Ok : CHardwareProtocol._ErrorCode.Timeout;
             m_cable.OnSetLocalTimeout = t => CHardwareProtocol._ErrorCode.Ok;
             m_cable.OnResetInterface = e => { m_bootloader = false; return CHardwareProtocol._ErrorCode.Ok; };
 
@@ -117,18 +120,18 @@ namespace Priteren.Simulator
                 gid.MonitorFirmwareVersion = MonitorVersion;
                 gid.ApplicationFirmwareVersion = AppVersion;
                 gid.RegionCode = Region;
-                gid.SerialNumber = Sub(Eeprom, 2, 8);
+                gid.SerialNumber = Sub(m_eeprom, 2, 8);
                 return GxError.Ok;
             };
             m_gx.OnTPSetLearningMode = (process, mode) =>
             {
                 int at = Marshal.SizeOf(typeof(_GUARDPROG)) + 2;
                 _GUARDVARS vars = new _GUARDVARS();
-                vars.SetRawData(Memory, at);
+                vars.SetRawData(m_memory, at);
                 vars.CurrentState = mode == _LearningMode.Off ? _GuardusState.Ready : _GuardusState.Learning;
                 vars.CRC = vars.ProcessCRC8();
                 byte[] raw = vars.GetRawData();
-                Array.Copy(raw, 0, Memory, at, raw.Length);
+                Array.Copy(raw, 0, m_memory, at, raw.Length);
                 return GxError.Ok;
             };
             // A legacy frame carries a G command to the reader and its reply back.
@@ -143,10 +146,10 @@ namespace Priteren.Simulator
             };
         }
 
-        public DateTime Clock
+        internal DateTime Clock
         {
-            get { return DateTime.Now + ClockOffset; }
-            set { ClockOffset = value - DateTime.Now; }
+            get { return DateTime.Now + m_clockOffset; }
+            set { m_clockOffset = value - DateTime.Now; }
         }
 
         /// <summary>
@@ -238,7 +241,7 @@ namespace Priteren.Simulator
             {
                 if (c[1] >= 0xA0 && c[1] <= 0xA3)
                     ToHost(m_link.Exchange(c, m_cable.Process));
-                else if (ReaderPresent)
+                else
                     ToHost(m_link.Exchange(c, m_gx.Process));
                 return;
             }
@@ -265,20 +268,20 @@ namespace Priteren.Simulator
                     Le(id, CableId, 2);
                     Le(id, CableMonitorVersion, 2);
                     Le(id, CableAppVersion, 2);
-                    Le(id, CableSerial, 4);
+                    Le(id, m_cableSerial, 4);
                     Le(id, 255, 2);
                     id.AddRange(Encoding.ASCII.GetBytes(CableName));
                     id.Add(0);
                     ToHost(WithCrc(id.ToArray()));
                     break;
                 case 0xAC:
-                    CableSerial = BitConverter.ToUInt32(c, 2);
+                    m_cableSerial = BitConverter.ToUInt32(c, 2);
                     ToHost(WithCrc(new byte[] { ACK }));
                     break;
                 case 0x02: case 0x03: case 0x82: case 0x83:
                     // 5A mode nReply timeout(2) len frame crc: the frame goes to the reader and
                     // nReply bytes come back, 0xFF where the reader sent none.
-                    if (!ReaderPresent)
+                    if (!m_oneWire && (c[1] & 0x80) == 0)
                         break;
                     byte[] frame = Sub(c, 6, c[5]);
                     byte[] reply = (frame.Length > 0 && frame[0] == (byte)CInfraredBuffer._ControlByte.BOF) ? m_link.Exchange(frame, m_gx.Process) : ProbeG(frame);
@@ -313,7 +316,7 @@ namespace Priteren.Simulator
             }
             m_bootloader = true;
             List<byte> r = new List<byte> { ACK, (byte)CableId, CableHardware };
-            Le(r, CableSerial, 4);
+            Le(r, m_cableSerial, 4);
             Le(r, CableMonitorVersion, 2);
             Le(r, CableAppVersion, 2);
             Le(r, 0, 2);
@@ -325,32 +328,39 @@ namespace Priteren.Simulator
         }
 
         /// <summary>
-        /// The reader's answer to a 1-Wire G command: status (0x1A) and data, then the inverted
-        /// CRC-16 of both, low byte first; NAK alone for an unknown or failed command.
+        /// The reader's answer to a 1-Wire G command (a CG1Frame: words low byte first, inverted
+        /// CRC-16 at the end): status (0x1A) and data, then the inverted CRC-16 of both, low byte
+        /// first; NAK alone for a bad CRC or an unknown or failed command.
         /// </summary>
         internal byte[] ProbeG(byte[] c)
         {
-            List<byte> r = new List<byte> { ACK };
+            CG1Frame q = new CG1Frame();
+            CG1Frame r = new CG1Frame();
+            r.AddData(ACK);
             try
             {
-                switch ((_GuardusCommand)c[0])
+                q.DataBuffer = c;
+                if (!q.First())
+                    return new byte[] { NAK };
+                _GuardusCommand command = (_GuardusCommand)q.GetNextByte();
+                switch (command)
                 {
                     case _GuardusCommand.TPCMD_RESET:
                     case _GuardusCommand.TPCMD_BEEPLED:
-                        r.Add(ACK);
+                        r.AddData(ACK);
                         break;
                     case _GuardusCommand.TPCMD_READ:
-                        r.Add(c[1]);
-                        r.AddRange(Sub(Memory, m_address, c[1]));
+                        r.AddData(c[1]);
+                        r.AddData(m_memory, m_address, c[1]);
                         m_address += c[1];
                         break;
                     case _GuardusCommand.TPCMD_WRITE:
-                        Array.Copy(c, 2, Memory, m_address, c[1]);
+                        Array.Copy(c, 2, m_memory, m_address, c[1]);
                         m_address += c[1];
                         break;
                     case _GuardusCommand.TPCMD_SETADDR:
-                        uint address = Be(c, 1, 4);
-                        if (address >= Memory.Length)
+                        uint address = q.GetNextDWord();
+                        if (address >= m_memory.Length)
                             return new byte[] { NAK };
                         m_address = (int)address;
                         break;
@@ -361,59 +371,60 @@ namespace Priteren.Simulator
                         bool same = true;
                         for (int i = 0; i < n; i++)
                         {
-                            if (c[0] == (byte)_GuardusCommand.TPCMD_WRITESTR)
-                                Memory[m_address + i] = c[3 + i % c[2]];
+                            if (command == _GuardusCommand.TPCMD_WRITESTR)
+                                m_memory[m_address + i] = c[3 + i % c[2]];
                             else
-                                same &= Memory[m_address + i] == c[3 + i % c[2]];
+                                same &= m_memory[m_address + i] == c[3 + i % c[2]];
                         }
                         m_address += n;
-                        r.Add((byte)(!same ? _GuardusResponse.TPCOM_FALSE : c[0] == (byte)_GuardusCommand.TPCMD_WRITESTR ? _GuardusResponse.TPCOM_ACK : _GuardusResponse.TPCOM_TRUE));
+                        r.AddData((byte)(command == _GuardusCommand.TPCMD_WRITESTR ? _GuardusResponse.TPCOM_ACK : same ? _GuardusResponse.TPCOM_TRUE : _GuardusResponse.TPCOM_FALSE));
                         break;
                     case _GuardusCommand.TPCMD_SETCLOCK:
                     case _GuardusCommand.TPCMD_SETCLOCKADV:
                         // second, minute, hour, [day of week,] day, month, year - 1900, in BCD.
-                        int d = c[0] == (byte)_GuardusCommand.TPCMD_SETCLOCK ? 4 : 5;
+                        int d = command == _GuardusCommand.TPCMD_SETCLOCK ? 4 : 5;
                         Clock = new DateTime(1900 + Bcd(c[d + 2]), Bcd(c[d + 1]), Bcd(c[d]), Bcd(c[3]), Bcd(c[2]), Bcd(c[1]));
                         break;
                     case _GuardusCommand.TPCMD_GETCLOCK:
-                        Be(r, CDateTime.DateTimeToUnixTime(Clock), 4);
+                        r.AddData(CDateTime.DateTimeToUnixTime(Clock));
                         break;
                     case _GuardusCommand.TPCMD_READCLOCKADV:
                         DateTime t = Clock;
-                        r.Add(7);
+                        r.AddData((byte)7);
                         foreach (int v in new int[] { t.Second, t.Minute, t.Hour, (int)t.DayOfWeek + 1, t.Day, t.Month, t.Year - 1900 })
-                            r.Add(CUtil.ByteToBCD((byte)v));
-                        Be(r, CDateTime.DateTimeToUnixTime(t), 4);
+                            r.AddData(CUtil.ByteToBCD((byte)v));
+                        r.AddData(CDateTime.DateTimeToUnixTime(t));
                         break;
                     case _GuardusCommand.TPCMD_QUERY:
                     case _GuardusCommand.TPCMD_PWORD:
                         break;
                     case _GuardusCommand.TPCMD_GETID:
-                        // count, probe type and code, controls, state, status, power-ups, programmed at.
-                        r.Add(19);
-                        r.AddRange(Sub(Memory, 4, 7));
-                        r.AddRange(new byte[] { 0, 0, 0, Memory[0x66], 0, 0 });
-                        Be(r, Le(Memory, 0x74, 2), 2);
-                        Be(r, Le(Memory, 0x18, 4), 4);
+                        // count, probe type and code, controls, state, status, power-ups and
+                        // programming time (GuardVars / GuardProg in the data memory).
+                        r.AddData((byte)19);
+                        r.AddData(m_memory, 4, 7);
+                        r.AddData(new byte[] { 0, 0, 0, m_memory[0x66], 0, 0 });
+                        r.AddData((ushort)BitConverter.ToUInt16(m_memory, 0x74));
+                        r.AddData(BitConverter.ToUInt32(m_memory, 0x18));
                         break;
                     case _GuardusCommand.TPCMD_STATUSREC:
                         // the 7-byte record that GuardVars.LastResultRec points at.
-                        r.Add(7);
-                        uint last = Le(Memory, 0x87, 4);
-                        r.AddRange(last + 7 <= Memory.Length ? Sub(Memory, (int)last, 7) : new byte[7]);
+                        uint last = BitConverter.ToUInt32(m_memory, 0x87);
+                        r.AddData((byte)7);
+                        r.AddData(last + 7 <= m_memory.Length ? Sub(m_memory, (int)last, 7) : new byte[7]);
                         break;
                     case _GuardusCommand.TPCMD_BATTERY_NEW:
-                        r.Add(Battery);
+                        r.AddData(Battery);
                         break;
                     case _GuardusCommand.TPCMD_READ_E2P:
-                        r.AddRange(Sub(Eeprom, (int)Be(c, 1, 2), 4));
+                        r.AddData(m_eeprom, q.GetNextWord(), 4);
                         break;
                     case _GuardusCommand.TPCMD_IMPACT_COUNT:
                         // 1 partial, 3 total (read), 2 clear partial.
                         if (c[1] == 2)
-                            Eeprom[0xFE] = Eeprom[0xFF] = 0;
+                            m_eeprom[0xFE] = m_eeprom[0xFF] = 0;
                         else
-                            Be(r, Le(Eeprom, c[1] == 3 ? 0x100 : 0xFE, 2), 2);
+                            r.AddData(BitConverter.ToUInt16(m_eeprom, c[1] == 3 ? 0x100 : 0xFE));
                         break;
                     default:
                         return new byte[] { NAK };
@@ -423,10 +434,8 @@ namespace Priteren.Simulator
             {
                 return new byte[] { NAK };
             }
-            ushort crc = (ushort)~CCRC16.Calc(CCRC16.ResetValue, r.ToArray(), r.Count);
-            r.Add((byte)crc);
-            r.Add((byte)(crc >> 8));
-            return r.ToArray();
+            r.Close();
+            return r.DataBuffer;
         }
 
         /// <summary>
@@ -435,7 +444,7 @@ namespace Priteren.Simulator
         /// </summary>
         private GxError GxAccess(uint address, byte[] data, ushort len, ref ushort done, bool write)
         {
-            byte[] area = (address >> 24) == 1 ? Memory : (address >> 24) == 3 ? Eeprom : null;
+            byte[] area = (address >> 24) == 1 ? m_memory : (address >> 24) == 3 ? m_eeprom : null;
             int offset = (int)(address & 0xFFFFFF);
             if (area == null || offset >= area.Length)
                 return GxError.BadParmeter;
@@ -490,28 +499,6 @@ namespace Priteren.Simulator
         private static int Bcd(byte b)
         {
             return (b >> 4) * 10 + (b & 0x0F);
-        }
-
-        private static uint Be(byte[] data, int offset, int len)
-        {
-            uint v = 0;
-            for (int i = 0; i < len; i++)
-                v = v << 8 | data[offset + i];
-            return v;
-        }
-
-        private static void Be(List<byte> r, uint v, int len)
-        {
-            for (int i = len - 1; i >= 0; i--)
-                r.Add((byte)(v >> 8 * i));
-        }
-
-        private static uint Le(byte[] data, int offset, int len)
-        {
-            uint v = 0;
-            for (int i = len - 1; i >= 0; i--)
-                v = v << 8 | data[offset + i];
-            return v;
         }
 
         private static void Le(List<byte> r, uint v, int len)

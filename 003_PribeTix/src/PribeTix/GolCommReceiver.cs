@@ -81,7 +81,6 @@ namespace PribeTix
             if (rlen <= 0)
             {
                 // The server closed its end: the bridge ends the way a Dli stop frame ends it.
-                m_running = false;
                 golRAsyncObj.Frame.Param = 0x04;
                 if (OnDliCommand != null)
                     OnDliCommand(this, golRAsyncObj);

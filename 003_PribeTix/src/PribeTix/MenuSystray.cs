@@ -27,6 +27,7 @@ namespace PribeTix
                 global::PribeTix.Properties.Settings.Default.RunOnSystemStartup = tmp.RunOnSystemStartup;
                 global::PribeTix.Properties.Settings.Default.tcpPort = (int)tmp.ServerTcpPort;
                 global::PribeTix.Properties.Settings.Default.Save();
+                OnExitClicked(this, EventArgs.Empty); // free the port and the clients for the new instance
                 Application.Restart();
             }
         }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 [assembly: AssemblyTitle("PribeTix")]
@@ -9,3 +10,4 @@ using System.Runtime.InteropServices;
 [assembly: ComVisible(false)]
 [assembly: AssemblyVersion("3.5.0.0")]
 [assembly: AssemblyFileVersion("3.5.0.0")]
+[assembly: InternalsVisibleTo("Priteren.Tests")]

@@ -7,11 +7,11 @@ namespace Priteren.Common
     using Priteren.Common.Structs;
 
     /// <summary>
-    /// Byte buffer of the Guardus protocols and data files, over a stream: big-endian words,
-    /// every byte written through AddData(byte) so a framing subclass (CInfraredBuffer) can
-    /// escape it and add it to its CRC. The G1 (1-Wire) frame has no framing: Close adds nothing
-    /// and Decode keeps the bytes as they are. DataLen bytes from the start of the stream are the
-    /// data; reads go on from the stream position up to DataLen.
+    /// Byte buffer of the Guardus protocols and data files, over a stream: big-endian words
+    /// (low byte first where LowByteFirst, the G 1-Wire frame CG1Frame), every byte written
+    /// through AddData(byte) so a framing subclass (CInfraredBuffer) can escape it and add it to
+    /// its CRC. Here Close adds nothing and Decode keeps the bytes as they are. DataLen bytes from
+    /// the start of the stream are the data; reads go on from the stream position up to DataLen.
     /// </summary>
     public class CG1Buffer : IDataBuffer
     {
@@ -77,6 +77,8 @@ namespace Priteren.Common
         }
 
         #region framing
+        protected virtual bool LowByteFirst { get { return false; } }
+
         protected virtual bool AddToBuffer(byte data)
         {
             try
@@ -143,20 +145,23 @@ namespace Priteren.Common
 
         public void AddData(ushort data)
         {
-            AddData((byte)(data >> 8));
-            AddData((byte)data);
+            AddValue(data, 2);
         }
 
         public void AddData(uint data)
         {
-            AddData((ushort)(data >> 16));
-            AddData((ushort)data);
+            AddValue(data, 4);
         }
 
         public void AddData(ulong data)
         {
-            AddData((uint)(data >> 32));
-            AddData((uint)data);
+            AddValue(data, 8);
+        }
+
+        private void AddValue(ulong data, int size)
+        {
+            for (int i = 0; i < size; i++)
+                AddData((byte)(data >> 8 * (LowByteFirst ? i : size - 1 - i)));
         }
 
         /// <summary>
@@ -256,17 +261,25 @@ namespace Priteren.Common
 
         public ushort GetNextWord()
         {
-            return (ushort)((GetNextByte() << 8) | GetNextByte());
+            return (ushort)GetNextValue(2);
         }
 
         public uint GetNextDWord()
         {
-            return ((uint)GetNextWord() << 16) | GetNextWord();
+            return (uint)GetNextValue(4);
         }
 
         public ulong GetNextULong()
         {
-            return ((ulong)GetNextDWord() << 32) | GetNextDWord();
+            return GetNextValue(8);
+        }
+
+        private ulong GetNextValue(int size)
+        {
+            ulong data = 0;
+            for (int i = 0; i < size; i++)
+                data |= (ulong)GetNextByte() << 8 * (LowByteFirst ? i : size - 1 - i);
+            return data;
         }
 
         public byte[] GetNextBlock(int blockLength)

@@ -98,9 +98,9 @@ namespace Priteren.Downloadi
                 }            
                 
                 base.Close();
-                
-                m_processCommunication = new CProcessComunication(this);               
             }
+            // Also without a device, so the tools can fill its handshake parameters.
+            m_processCommunication = new CProcessComunication(this);
         }
 
         private void HIDServer2_OnDeviceAttached(object sender, EventArgs e)
@@ -285,12 +285,6 @@ namespace Priteren.Downloadi
                     // for this value to decide whether to query the device again.
                     m_interfaceId.HardwareId = (Constants._InterfaceCode)0xff;
                 }
-                // Created here when no device was present at construction.
-                if (m_processCommunication == null)
-                {
-                    m_processCommunication = new CProcessComunication(this);
-                    m_processCommunication.OnNotify = m_onNotify;
-                }
                 if (!ProcessCommunication.IsRunning())
                     ProcessCommunication.Start();
             }            
@@ -471,13 +465,8 @@ namespace Priteren.Downloadi
         
         public System.EventHandler OnNotify
         {
-            get { return m_processCommunication != null ? m_processCommunication.OnNotify : m_onNotify; }
-            set
-            {
-                m_onNotify = value;
-                if (m_processCommunication != null)
-                    m_processCommunication.OnNotify = value;
-            }
+            get { return m_onNotify; }
+            set { m_onNotify = value; m_processCommunication.OnNotify = value; }
         }
 
         public bool IrSupport

@@ -77,8 +77,11 @@ namespace Priteren.Communication.TCPIP
             DateTime end = DateTime.Now.AddMilliseconds(m_configuration.WriteTimeout);
             try
             {
-                while ((sent < dataLen) && m_Socket.Poll(Remaining(end), SelectMode.SelectWrite))
+                // Poll can end early under Mono, so only the deadline ends the wait.
+                while ((sent < dataLen) && Remaining(end) > 0)
                 {
+                    if (!m_Socket.Poll(Remaining(end), SelectMode.SelectWrite))
+                        continue;
                     sent += m_Socket.Send(data, offset + sent, dataLen - sent, SocketFlags.None);
                 }
             }
@@ -103,8 +106,11 @@ namespace Priteren.Communication.TCPIP
             DateTime end = DateTime.Now.AddMilliseconds(m_configuration.ReadTimeout);
             try
             {
-                while ((count < dataLen) && m_Socket.Poll(Remaining(end), SelectMode.SelectRead))
+                // Poll can end early under Mono, so only the deadline ends the wait.
+                while ((count < dataLen) && Remaining(end) > 0)
                 {
+                    if (!m_Socket.Poll(Remaining(end), SelectMode.SelectRead))
+                        continue;
                     int n = m_Socket.Receive(data, offset + count, dataLen - count, SocketFlags.None);
                     // Readable with nothing to read: the peer has closed.
                     if (n == 0)

@@ -53,16 +53,17 @@ namespace Priteren.Data.GuardusG
     }
 
     /// <summary>
-    /// Program header of the reader memory (at offset 2). The flag bits of dwFlags follow the order
-    /// of the params screen; ReportStart, ReportEnd and Reserved4 take two bits each.
+    /// Program header of the reader memory, 0x02-0x4F (CGuadusProtocol._GuardusMemoryMap): the
+    /// reader keeps a word at 0, _GUARDVARS follows at 0x50. Flags: ProgramParam1 (0x1C, word)
+    /// and ProgramParam2 (0x1E) in the order of the params screen, one bit each; the later flags
+    /// in the byte after the one-byte ChkpEntries (0x3E).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct _GUARDPROG
     {
         public ushort Reserved;
-        public ushort Connect1;
         public byte ProbeType;
-        public byte ProbeCode5, ProbeCode4, ProbeCode3, ProbeCode2, ProbeCode1, ProbeCode0;
+        public byte ProbeCode0, ProbeCode1, ProbeCode2, ProbeCode3, ProbeCode4, ProbeCode5;
         public byte ProbeCRC;
         public byte RAMSize;
         public byte FWVersion;
@@ -71,7 +72,8 @@ namespace Priteren.Data.GuardusG
         public uint HldayTblStart;
         public byte HldayEntries;
         public uint TimeStamp;
-        private uint dwFlags;
+        private ushort wProgramParam1;
+        private byte bProgramParam2;
         public ushort AlarmInterval;
         public ushort Password;
         public uint SerNumTblStart;
@@ -83,49 +85,65 @@ namespace Priteren.Data.GuardusG
         public uint DataEnd;
         public ushort AppReserved;
         public uint ChkpTblStart;
-        public ushort ChkpEntries;
+        private byte nChkpEntries;
+        private byte bProgramParam3;
         public uint EventStart;
         public uint EventEnd;
         public byte SchedLength;
         public byte TMEXFile0, TMEXFile1, TMEXFile2, TMEXFile3, TMEXFile4;
         public byte LowBattThreshold;
-        public byte DescEntries;
         public byte BadStatusTolerance;
         public byte CRC;
 
-        private bool Flag(int bit) { return CRawStruct.Bits(dwFlags, bit, 1) != 0; }
-        private void Flag(int bit, bool value) { CRawStruct.SetBits(ref dwFlags, bit, 1, value ? 1u : 0u); }
+        private uint Flags
+        {
+            get { return wProgramParam1 | (uint)bProgramParam2 << 16 | (uint)bProgramParam3 << 24; }
+            set { wProgramParam1 = (ushort)value; bProgramParam2 = (byte)(value >> 16); bProgramParam3 = (byte)(value >> 24); }
+        }
+        private bool Flag(int bit) { return CRawStruct.Bits(Flags, bit, 1) != 0; }
+        private void Flag(int bit, bool value) { uint flags = Flags; CRawStruct.SetBits(ref flags, bit, 1, value ? 1u : 0u); Flags = flags; }
+
+        /// <summary>
+        /// The map gives the word at 0x02 both names.
+        /// </summary>
+        public ushort Connect1 { get { return Reserved; } set { Reserved = value; } }
+        public ushort ChkpEntries { get { return nChkpEntries; } set { nChkpEntries = (byte)value; } }
+        /// <summary>
+        /// Not in the reader's program block (memory map 0x02-0x4F): reads 0, a value set is not kept.
+        /// </summary>
+        public byte DescEntries { get { return 0; } set { } }
 
         public bool ReportRemain { get { return Flag(0); } set { Flag(0, value); } }
         public bool NoMusic { get { return Flag(1); } set { Flag(1, value); } }
-        public byte ReportStart { get { return (byte)CRawStruct.Bits(dwFlags, 2, 2); } set { CRawStruct.SetBits(ref dwFlags, 2, 2, value); } }
-        public bool SoundBeginPatrol { get { return Flag(4); } set { Flag(4, value); } }
-        public bool LightBeginPatrol { get { return Flag(5); } set { Flag(5, value); } }
-        public bool RequireOfficer { get { return Flag(6); } set { Flag(6, value); } }
-        public byte ReportEnd { get { return (byte)CRawStruct.Bits(dwFlags, 7, 2); } set { CRawStruct.SetBits(ref dwFlags, 7, 2, value); } }
-        public bool SoundEndPatrol { get { return Flag(9); } set { Flag(9, value); } }
-        public bool LightEndPatrol { get { return Flag(10); } set { Flag(10, value); } }
-        public bool WrapAround { get { return Flag(11); } set { Flag(11, value); } }
-        public bool Premium { get { return Flag(12); } set { Flag(12, value); } }
-        public bool ReadTMEX { get { return Flag(13); } set { Flag(13, value); } }
-        public bool RouteProg { get { return Flag(14); } set { Flag(14, value); } }
-        public bool Prog { get { return Flag(15); } set { Flag(15, value); } }
-        public bool System { get { return Flag(16); } set { Flag(16, value); } }
-        public bool OfficerReport { get { return Flag(17); } set { Flag(17, value); } }
-        public bool bPassword { get { return Flag(18); } set { Flag(18, value); } }
-        public bool AcceptOutOfSched { get { return Flag(19); } set { Flag(19, value); } }
-        public byte Reserved4 { get { return (byte)CRawStruct.Bits(dwFlags, 20, 2); } set { CRawStruct.SetBits(ref dwFlags, 20, 2, value); } }
-        public bool Disable30s { get { return Flag(22); } set { Flag(22, value); } }
-        public bool WetButton { get { return Flag(23); } set { Flag(23, value); } }
-        public bool CanRevisitCP { get { return Flag(24); } set { Flag(24, value); } }
-        public bool ModeSilence { get { return Flag(25); } set { Flag(25, value); } }
-        public bool AcceptUnknown { get { return Flag(26); } set { Flag(26, value); } }
-        public bool UseEventArea { get { return Flag(27); } set { Flag(27, value); } }
-        public bool fForgetResetClear { get { return Flag(28); } set { Flag(28, value); } }
-        public bool NoLearn { get { return Flag(29); } set { Flag(29, value); } }
+        public byte ReportStart { get { return (byte)(Flag(2) ? 1 : 0); } set { Flag(2, value != 0); } }
+        public bool SoundBeginPatrol { get { return Flag(3); } set { Flag(3, value); } }
+        public bool LightBeginPatrol { get { return Flag(4); } set { Flag(4, value); } }
+        public bool RequireOfficer { get { return Flag(5); } set { Flag(5, value); } }
+        public byte ReportEnd { get { return (byte)(Flag(6) ? 1 : 0); } set { Flag(6, value != 0); } }
+        public bool SoundEndPatrol { get { return Flag(7); } set { Flag(7, value); } }
+        public bool LightEndPatrol { get { return Flag(8); } set { Flag(8, value); } }
+        public bool WrapAround { get { return Flag(9); } set { Flag(9, value); } }
+        public bool Premium { get { return Flag(10); } set { Flag(10, value); } }
+        public bool ReadTMEX { get { return Flag(11); } set { Flag(11, value); } }
+        public bool RouteProg { get { return Flag(12); } set { Flag(12, value); } }
+        public bool Prog { get { return Flag(13); } set { Flag(13, value); } }
+        public bool System { get { return Flag(14); } set { Flag(14, value); } }
+        public bool OfficerReport { get { return Flag(15); } set { Flag(15, value); } }
+        public bool bPassword { get { return Flag(16); } set { Flag(16, value); } }
+        public bool AcceptOutOfSched { get { return Flag(17); } set { Flag(17, value); } }
+        public byte Reserved4 { get { return (byte)(Flag(18) ? 1 : 0); } set { Flag(18, value != 0); } }
+        public bool Disable30s { get { return Flag(19); } set { Flag(19, value); } }
+        public bool WetButton { get { return Flag(20); } set { Flag(20, value); } }
+        public bool CanRevisitCP { get { return Flag(21); } set { Flag(21, value); } }
+        public bool ModeSilence { get { return Flag(22); } set { Flag(22, value); } }
+        public bool AcceptUnknown { get { return Flag(23); } set { Flag(23, value); } }
+        public bool UseEventArea { get { return Flag(24); } set { Flag(24, value); } }
+        public bool fForgetResetClear { get { return Flag(25); } set { Flag(25, value); } }
+        public bool NoLearn { get { return Flag(26); } set { Flag(26, value); } }
 
         /// <summary>
-        /// The reader's serial number: ProbeType, ProbeCode5..0 (most significant first), ProbeCRC.
+        /// The reader's serial number: ProbeType, ProbeCode0..5 (least significant first), ProbeCRC,
+        /// the ROM code TPReadSerialNumber reads at 0x04.
         /// </summary>
         public _IdentifierCode SerialNumber
         {
@@ -174,7 +192,9 @@ namespace Priteren.Data.GuardusG
     }
 
     /// <summary>
-    /// Working variables of the reader, right after _GUARDPROG.
+    /// Working variables of the reader, 0x50-0x8F, right after _GUARDPROG. VarsParam2 (0x67, two
+    /// bytes): the error flags, then Reserved2 and Status (two bits each), Added, Learned,
+    /// SpanWeek, SpanDay.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct _GUARDVARS
@@ -189,8 +209,6 @@ namespace Priteren.Data.GuardusG
         private byte bPoints;
         public _GuardusState CurrentState;
         private byte bErrors;
-        public byte Reserved2;
-        public byte Status;
         private byte bSpan;
         public byte Today;
         public byte TodayControl;
@@ -225,10 +243,12 @@ namespace Priteren.Data.GuardusG
         public bool RouteType { get { return Get(bErrors, 5); } set { Set(ref bErrors, 5, value); } }
         public bool EvWrappedAround { get { return Get(bErrors, 6); } set { Set(ref bErrors, 6, value); } }
         public bool MasterAccess { get { return Get(bErrors, 7); } set { Set(ref bErrors, 7, value); } }
-        public bool Added { get { return Get(bSpan, 0); } set { Set(ref bSpan, 0, value); } }
-        public bool Learned { get { return Get(bSpan, 1); } set { Set(ref bSpan, 1, value); } }
-        public bool SpanWeek { get { return Get(bSpan, 2); } set { Set(ref bSpan, 2, value); } }
-        public bool SpanDay { get { return Get(bSpan, 3); } set { Set(ref bSpan, 3, value); } }
+        public byte Reserved2 { get { return (byte)(bSpan & 3); } set { bSpan = (byte)((bSpan & ~3) | (value & 3)); } }
+        public byte Status { get { return (byte)(bSpan >> 2 & 3); } set { bSpan = (byte)((bSpan & ~12) | (value & 3) << 2); } }
+        public bool Added { get { return Get(bSpan, 4); } set { Set(ref bSpan, 4, value); } }
+        public bool Learned { get { return Get(bSpan, 5); } set { Set(ref bSpan, 5, value); } }
+        public bool SpanWeek { get { return Get(bSpan, 6); } set { Set(ref bSpan, 6, value); } }
+        public bool SpanDay { get { return Get(bSpan, 7); } set { Set(ref bSpan, 7, value); } }
 
         public void Empty() { this = new _GUARDVARS(); }
         public byte ProcessCRC8() { return CRawStruct.CRC8(this); }

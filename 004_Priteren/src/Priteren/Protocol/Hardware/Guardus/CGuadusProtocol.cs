@@ -162,8 +162,8 @@ namespace Priteren.Protocol.Hardware.Guardus
         /// </summary>
         public CGuadusProtocol(IDownloadiCommunication communication)
         {
-            m_dataBufferToSend = new CG1Buffer();
-            m_dataBufferReceived = new CG1Buffer();
+            m_dataBufferToSend = new CG1Frame();
+            m_dataBufferReceived = new CG1Frame();
 			m_communication = communication;
             m_AuxBuffer = new byte[0x100];
         }
@@ -234,8 +234,9 @@ namespace Priteren.Protocol.Hardware.Guardus
 
         /// <summary>
         /// Sends commandLen bytes from the start of command without closing the buffer. It copies
-        /// responseLen bytes from the start of the reply, status byte included. response must have
-        /// room for respOffset + responseLen, or Array.Copy throws out of this method.
+        /// responseLen bytes from the start of the reply as received, status byte and CRC included.
+        /// response must have room for respOffset + responseLen, or Array.Copy throws out of this
+        /// method.
         /// </summary>
         public bool TPLegacy(byte[] command, int cmdOffset, int commandLen, ref byte[] response, int respOffset, int responseLen, int timeout)
         {
@@ -247,7 +248,7 @@ namespace Priteren.Protocol.Hardware.Guardus
 
             if (SendCommand(responseLen, timeout))
             {
-                System.Array.Copy(DataBufferReceived.DataBuffer, 0, response, respOffset, responseLen);
+                System.Array.Copy(m_AuxBuffer, 0, response, respOffset, responseLen);
             }
             else
                 retorno = false;
@@ -428,9 +429,9 @@ namespace Priteren.Protocol.Hardware.Guardus
 
         /// <summary>
         /// Reads dataLen bytes from the device's current address. The request is the command and a
-        /// length byte. The reply is ACK, the echoed length, then the data: dataLen + 4 bytes in
-        /// all. The caller takes its block right after the two checked bytes. Lengths above
-        /// MaxDataLenToReceive throw rather than return false.
+        /// length byte. The reply is ACK, the echoed length, the data, then the CRC: dataLen + 4
+        /// bytes in all. The caller takes its block right after the two checked bytes. Lengths
+        /// above MaxDataLenToReceive throw rather than return false.
         /// </summary>
         bool TPReceiveData(int dataLen, int timeout)
         {
@@ -725,8 +726,8 @@ namespace Priteren.Protocol.Hardware.Guardus
         }
 
         /// <summary>
-        /// The request is the command byte followed by the 32-bit address as CG1Buffer encodes it.
-        /// The reply is one ACK byte.
+        /// The request is the command byte followed by the 32-bit address, low byte first
+        /// (CG1Frame). The reply is one ACK byte.
         /// </summary>
         bool PrvTPSetAddress(UInt32 address, int timeout)
         {

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using GuardusTools;
+using IntelHex;
+using Priteren.Data.GuardusG;
+using Priteren.Downloadi;
+using Xunit;
+
+namespace Priteren.Tests
+{
+    public class GuardusToolsTests
+    {
+        // The forms are reached by reflection: the test project has no WinForms reference.
+        static object Call(object o, string name, params object[] args)
+        {
+            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
+        }
+
+        static string[] Log(object form)
+        {
+            object list = typeof(fmWorker).GetField("m_logListView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            var items = (System.Collections.IEnumerable)list.GetType().BaseType.GetProperty("Items").GetValue(list);
+            return items.Cast<object>().Select(i => (string)i.GetType().GetProperty("Text").GetValue(i)).ToArray();
+        }
+
+        /// <summary>
+        /// Cable in bootloader mode: answers identify as model 0xA6, hardware 0, and every record
+        /// with 0x1A; keeps each record sent.
+        /// </summary>
+        class BootCable : RealProxy
+        {
+            public List<string> Sent = new List<string>();
+            public BootCable() : base(typeof(IDownloadi)) { }
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Type type = ((MethodInfo)call.MethodBase).ReturnType;
+                object ret = type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+                object[] args = (object[])call.Args.Clone();
+                if (call.MethodName == "Send")
+                {
+                    Sent.Add(":" + BitConverter.ToString((byte[])args[0], (int)args[1], (int)args[2]).Replace("-", ""));
+                    ret = true;
+                }
+                else if (call.MethodName == "Receive")
+                {
+                    byte[] rec = (byte[])args[0];
+                    rec[0] = 0x1A; rec[1] = 0xA6; rec[13] = unchecked((byte)~0xA6);
+                    ret = rec.Length;
+                }
+                else if (call.MethodName == "ReceiveByte")
+                {
+                    args[0] = (byte)0x1A;
+                    ret = true;
+                }
+                return new ReturnMessage(ret, args, args.Length, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void BootloaderSendsTheImageRecordsOfSegments00AndF0()
+        {
+            Assert.Throws<FormatException>(() => IntelHexLine.Parse(":020000000102FC"));
+            var cable = new BootCable();
+            object form = Activator.CreateInstance(typeof(fmBootloaderFirmwareUpdate), cable.GetTransparentProxy());
+            Call(form, "get_Handle");
+            Call(form, "Run");
+            ((IDisposable)form).Dispose();
+            // The identify record, then the image without its data record of segment 0x0030.
+            Assert.Equal(new[] { ":000000FF01", ":020000040000FA", ":04000000EF00F0120B", ":0200000400F00A",
+                ":020000000102FB", ":020000040030CA", ":00000001FF" }, cable.Sent);
+        }
+
+        [Fact]
+        public void CompareToursReportsTheLinesThatDiffer()
+        {
+            string f1 = Path.GetTempFileName(), f2 = Path.GetTempFileName();
+            string line = "0x0101000a|TOUR INICIO             |000073  | Date Time => 27/07/11 {0} |Station ID => 0100000A | Guardus ID =>000073";
+            File.WriteAllLines(f1, new[] { string.Format(line, "06:00:13"), string.Format(line, "06:29:14") });
+            File.WriteAllLines(f2, new[] { string.Format(line, "06:00:40"), string.Format(line, "06:31:14") });
+            object form = Activator.CreateInstance(typeof(fmCompareTours), f1, f2);
+            Call(form, "get_Handle");
+            Call(form, "Run");
+            string[] log = Log(form);
+            ((IDisposable)form).Dispose();
+            Assert.Equal(string.Format(line, "06:00:13") + " - OK.", log[1]);
+            Assert.Equal("Hora diferente", log[2]);
+            Assert.Equal("Fim do arquivo " + f1, log.Last());
+        }
+
+        [Fact]
+        public void ParamsWriteRequireOfficerUnderItsOwnRow()
+        {
+            object form = Activator.CreateInstance(typeof(fmParams), new object[] { null });
+            Call(form, "SetGuardProg", new _GUARDPROG { RequireOfficer = true, ReportRemain = false });
+            var prog = (_GUARDPROG)Call(form, "GetGuardProg");
+            ((IDisposable)form).Dispose();
+            Assert.True(prog.RequireOfficer);
+            Assert.False(prog.ReportRemain);
+        }
+
+        [Fact]
+        public void XmlConverterExtractsEachImage()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "a.xml"), "<r><p Image=\"89504E47\"/><p Image=\"0102\"/></r>");
+            object form = Activator.CreateInstance(typeof(fmXmlImageTxtConverter));
+            typeof(fmXmlImageTxtConverter).GetField("m_srcFile", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Path.Combine(dir, "a.xml"));
+            Call(form, "Convert");
+            ((IDisposable)form).Dispose();
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(Path.Combine(dir, "a.00.png")));
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(dir, "a.01.png")));
+        }
+    }
+}

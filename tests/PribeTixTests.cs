@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using PribeTix;
+using Xunit;
+
+namespace Priteren.Tests
+{
+    /// <summary>
+    /// PribeTix's jobs: the WebSocket server with a client on loopback, and the TCP server bridge.
+    /// </summary>
+    public class PribeTixTests
+    {
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        // Starts PribeTix on a free port, sends one frame and gives the first `count` replies.
+        private static List<string> Exchange(string frame, int count)
+        {
+            int port = FreePort();
+            // PribeTix is a WinForms ApplicationContext: built and stopped through reflection, as the
+            // test project has no System.Windows.Forms reference.
+            Type type = typeof(GolCommReceiver).Assembly.GetType("PribeTix.PribeTix");
+            object app = Activator.CreateInstance(type, System.Drawing.SystemIcons.Application, IPAddress.Loopback, (decimal)port);
+            var ws = new ClientWebSocket();
+            var replies = new List<string>();
+            try
+            {
+                Assert.True(ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000));
+                Thread.Sleep(500); // the JSON receiver is hooked up after the handshake
+                ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                var buffer = new byte[4096];
+                while (replies.Count < count)
+                {
+                    var r = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    if (!r.Wait(5000))
+                        break;
+                    replies.Add(Encoding.UTF8.GetString(buffer, 0, r.Result.Count));
+                }
+            }
+            finally
+            {
+                ws.Abort();
+                type.GetMethod("Stop").Invoke(app, null);
+            }
+            Assert.Equal(count, replies.Count);
+            return replies;
+        }
+
+        [Fact]
+        public void VersionCommandAnswersTheFileVersion()
+        {
+            string version = typeof(GolCommReceiver).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
+            string reply = Exchange("{\"cmd\":7}", 1)[0];
+            Assert.Contains("\"cmd\":7,", reply);
+            Assert.Contains("\"version\":\"" + version + "\"", reply);
+        }
+
+        [Fact]
+        public void UnknownCommandAnswersStMinusOne()
+        {
+            string reply = Exchange("{\"cmd\":99}", 1)[0];
+            Assert.Contains("\"cmd\":99,", reply);
+            Assert.Contains("\"st\":-1,", reply);
+        }
+
+        [Fact]
+        public void SetInterfaceOnAnAbsentSerialPortAnswersSt2()
+        {
+            string reply = Exchange("{\"cmd\":1,\"iface\":{\"type\":4,\"port\":250}}", 2)[1];
+            Assert.Contains("\"cmd\":6,", reply);
+            Assert.Contains("\"st\":2,", reply);
+        }
+
+        [Fact]
+        public void StopInterfaceAnswersSt4()
+        {
+            string reply = Exchange("{\"cmd\":5}", 2)[1];
+            Assert.Contains("\"cmd\":6,", reply);
+            Assert.Contains("\"st\":4,", reply);
+        }
+
+        // A GolCommReceiver on one end of a loopback socket pair; `server` is the other end.
+        private static GolCommReceiver Bridge(out Socket server, Action<byte> onDli, Action onRead)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            server = listener.AcceptSocket();
+            listener.Stop();
+            var receiver = new GolCommReceiver(client.Client, null);
+            receiver.OnDliCommand += (s, e) => { receiver.Stop(); onDli(((GolCommReceiverAsyncObject)e).Frame.Param); };
+            receiver.OnReceivingDataServer += (s, e) => onRead();
+            receiver.Start();
+            return receiver;
+        }
+
+        [Fact]
+        public void DliFrameFromTheServerReachesTheDliPath()
+        {
+            Socket server;
+            int param = -1;
+            var done = new ManualResetEvent(false);
+            Bridge(out server, p => { param = p; done.Set(); }, () => { });
+            server.Send(new byte[] { 0x5A, 0x03, 0x00 });
+            Assert.True(done.WaitOne(2000));
+            Assert.Equal(3, param);
+            server.Close();
+        }
+
+        [Fact]
+        public void ServerCloseEndsTheBridgeWithoutFlooding()
+        {
+            Socket server;
+            int param = -1, reads = 0;
+            var done = new ManualResetEvent(false);
+            Bridge(out server, p => { param = p; done.Set(); }, () => Interlocked.Increment(ref reads));
+            server.Close();
+            Assert.True(done.WaitOne(2000));
+            Thread.Sleep(300);
+            Assert.Equal(4, param);
+            Assert.Equal(1, reads);
+        }
+    }
+}
