@@ -53,9 +53,12 @@ namespace GuardusTools
             {
                 return (Form)Activator.CreateInstance(type);
             }
-            IDownloadi downloadi = OpenInterface(args.Length > 1 ? args[1] : Properties.Settings.Default.InterfaceSelected);
+            string name = args.Length > 1 ? args[1] : Properties.Settings.Default.InterfaceSelected;
+            // With no interface named the screen gets none, as from its parameterless constructor.
+            IDownloadi downloadi = String.IsNullOrEmpty(name) ? null : OpenInterface(name);
             Form form = (Form)Activator.CreateInstance(type, downloadi);
-            form.FormClosed += delegate { downloadi.Close(); };
+            if (downloadi != null)
+                form.FormClosed += delegate { downloadi.Close(); };
             return form;
         }
 
