@@ -41,14 +41,22 @@ namespace WebSocket
         public WebSocketComm(Socket socket, bool pooling)
         {
             this.m_socket = socket;
-            // Receiving starts in the constructor, so a frame can arrive before the caller has
-            // subscribed to OnReceived; such data is decoded and dropped.
-            m_socket.BeginReceive(m_rcvBuffer, 0, m_rcvBuffer.Length, SocketFlags.None, Recv, m_socket);
             if (pooling)
             {
                 // The polling thread is the only source of OnDisconnected; without it a dropped
                 // client is never reported.
                 m_pooling = new Thread(Pooling);
+            }
+        }
+        /// <summary>
+        /// Starts receiving and polling; called once OnReceived and OnDisconnected have their
+        /// subscribers, so no frame or disconnect is raised before anyone listens.
+        /// </summary>
+        public void Start()
+        {
+            m_socket.BeginReceive(m_rcvBuffer, 0, m_rcvBuffer.Length, SocketFlags.None, Recv, m_socket);
+            if (m_pooling != null)
+            {
                 m_pooling.Start();
             }
         }
@@ -258,9 +266,9 @@ namespace WebSocket
                     }
                 }
 
-                // A close frame stops the receive loop by closing the socket, and the polling
-                // thread then reports the disconnect.
-                if (controlByte.OpCode == Json.Opcode.ConnectionClose)
+                // A close frame or a closed peer (0 bytes) stops the receive loop by closing the
+                // socket, and the polling thread then reports the disconnect.
+                if (received == 0 || controlByte.OpCode == Json.Opcode.ConnectionClose)
                 {
                     m_socket.Close();
                 }

@@ -142,6 +142,9 @@ namespace WebSocket
                 {
                     OnClientConnected(this, new OnClientConnectedArgs(webSocketComm));
                 }
+                // Receiving and polling start only now that this server and the OnClientConnected
+                // handlers have subscribed to the client.
+                webSocketComm.Start();
                 // Holds this thread-pool callback until the polling thread removes the client
                 // through OnDisconnected.
                 while (m_webSockets.Count >= MaxClients)
