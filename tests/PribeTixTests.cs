@@ -25,8 +25,9 @@ namespace Priteren.Tests
             return port;
         }
 
-        // Starts PribeTix on a free port, sends one frame and gives the first `count` replies.
-        private static List<string> Exchange(string frame, int count)
+        // Starts PribeTix on a free port; `dropped` clients leave right after their upgrade request, then
+        // one sends a frame and gives the first `count` replies.
+        private static List<string> Exchange(string frame, int count, int dropped = 0)
         {
             int port = FreePort();
             // PribeTix is a WinForms ApplicationContext: built and stopped through reflection, as the
@@ -35,10 +36,14 @@ namespace Priteren.Tests
             object app = Activator.CreateInstance(type, System.Drawing.SystemIcons.Application, IPAddress.Loopback, (decimal)port);
             var ws = new ClientWebSocket();
             var replies = new List<string>();
+            byte[] upgrade = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
             try
             {
+                for (int i = 0; i < dropped; i++)
+                    using (var early = new TcpClient("127.0.0.1", port))
+                        early.GetStream().Write(upgrade, 0, upgrade.Length);
                 Assert.True(ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000));
-                Thread.Sleep(500); // the JSON receiver is hooked up after the handshake
                 ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
                 var buffer = new byte[4096];
                 while (replies.Count < count)
@@ -65,6 +70,12 @@ namespace Priteren.Tests
             string reply = Exchange("{\"cmd\":7}", 1)[0];
             Assert.Contains("\"cmd\":7,", reply);
             Assert.Contains("\"version\":\"" + version + "\"", reply);
+        }
+
+        [Fact]
+        public void ClientsLeavingRightAfterTheUpgradeDoNotLockTheServer()
+        {
+            Assert.Contains("\"cmd\":7,", Exchange("{\"cmd\":7}", 1, 2)[0]);
         }
 
         [Fact]
