@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -7,9 +8,14 @@ using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using DataModule;
 using GuardusTools;
 using PribeTix;
+using Priteren.Common;
+using Priteren.Common.Constants;
 using Priteren.Common.Structs;
+using Priteren.Data.Xml;
+using Priteren.Downloadi;
 using Priteren.Simulator;
 using Xunit;
 
@@ -164,6 +170,39 @@ namespace Priteren.Tests
             Assert.Equal(6, sent); // the records of segments 0x00 and 0xF0, each acknowledged
             Assert.DoesNotContain(log, l => l.EndsWith(" : *") || l.StartsWith("Cancelado"));
             Assert.Contains("Atualização finalizada", log);
+        }
+
+        [Fact]
+        public void M8000DownloadSavesTheProbeRecordsToAConvertibleFile()
+        {
+            var transactions = new List<_DownloadTransaction>();
+            var download = new CDownloadM8000();
+            Assert.True(download.Open((s, e) =>
+            {
+                object info = ((CNotifyArgs)e).Args[0];
+                if (info is _DownloadTransaction)
+                    lock (transactions) transactions.Add((_DownloadTransaction)info);
+            }));
+            Func<_DownloadTransaction[]> notified = () => { lock (transactions) return transactions.ToArray(); };
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (DateTime.Now < end && !notified().Any(t => t.Status == _TransactionStatus.Completed))
+                Thread.Sleep(100);
+            download.Close();
+            _DownloadTransaction[] seen = notified();
+            Assert.True(seen.Length >= 2, "no transaction");
+            string serial = (string)M8000.Handler.s_M8000Mod.Serial;
+            Assert.Equal(_TransactionStatus.Started, seen[0].Status);
+            Assert.Equal(serial, seen[0].ReaderCode.ToString());
+            Assert.Equal(_TransactionStatus.Completed, seen[1].Status);
+            Assert.Equal(serial, seen[1].ReaderCode.ToString());
+            // The data file, encrypted in the download folder, converts to one FullReport a record.
+            string file = Path.Combine(CDataModuleControl.GetApplicationConfig().CommCenter.PathDownload, seen[1].FileName);
+            Assert.True(CUtil.DecryptFile(file));
+            var xml = new MemoryStream();
+            using (FileStream src = File.OpenRead(file))
+                new M8000.data.CConvertM8000ToXmlData().ConvertToXml(src, xml);
+            File.Delete(file);
+            Assert.Equal(3, CGuardusXmlData.LoadFrom(new MemoryStream(xml.ToArray())).Reader.FullReport.Length);
         }
     }
 }
