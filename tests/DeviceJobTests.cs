@@ -46,7 +46,6 @@ namespace Priteren.Tests
                 probe.Stop();
                 m_app = Activator.CreateInstance(typeof(GolCommReceiver).Assembly.GetType("PribeTix.PribeTix"), System.Drawing.SystemIcons.Application, IPAddress.Loopback, (decimal)port);
                 Assert.True(m_ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000));
-                Thread.Sleep(500); // the JSON receiver is hooked up after the handshake
             }
 
             /// <summary>Sends a frame; gives the replies up to the first one holding `until`.</summary>
