@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Priteren.Communication.TCPIP;
+using Priteren.Protocol.Hardware.CollectorGprs;
 using Xunit;
 
 namespace Priteren.Tests
@@ -38,6 +39,29 @@ namespace Priteren.Tests
             finally
             {
                 server.Deactive();
+            }
+        }
+
+        [Fact]
+        public void CollectorGetsTheEndOfTransmissionSentAtTimeoutZero()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var device = new TcpClient();
+                device.Connect((IPEndPoint)listener.LocalEndpoint);
+                var protocol = new CCollectorGPRSProtocol(new CTCPClient(listener.AcceptSocket()));
+                Assert.True(protocol.SendEndOfTransmition());
+                device.ReceiveTimeout = 2000;
+                byte[] frame = new byte[16];
+                int n = device.GetStream().Read(frame, 0, frame.Length);
+                Assert.Equal(new byte[] { 0xC0, (byte)CCollectorGPRSProtocol._GPRSAppCommand.EndOfTransmition }, new[] { frame[0], frame[1] });
+                Assert.Equal(0xC1, frame[n - 1]);
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

@@ -77,13 +77,14 @@ namespace Priteren.Communication.TCPIP
             DateTime end = DateTime.Now.AddMilliseconds(m_configuration.WriteTimeout);
             try
             {
-                // Poll can end early under Mono, so only the deadline ends the wait.
-                while ((sent < dataLen) && Remaining(end) > 0)
+                // Poll can end early under Mono, so only the deadline ends the wait; one attempt is
+                // made even when it has already passed (timeout 0).
+                do
                 {
                     if (!m_Socket.Poll(Remaining(end), SelectMode.SelectWrite))
                         continue;
                     sent += m_Socket.Send(data, offset + sent, dataLen - sent, SocketFlags.None);
-                }
+                } while ((sent < dataLen) && Remaining(end) > 0);
             }
             catch (Exception)
             {
@@ -106,8 +107,9 @@ namespace Priteren.Communication.TCPIP
             DateTime end = DateTime.Now.AddMilliseconds(m_configuration.ReadTimeout);
             try
             {
-                // Poll can end early under Mono, so only the deadline ends the wait.
-                while ((count < dataLen) && Remaining(end) > 0)
+                // Poll can end early under Mono, so only the deadline ends the wait; one attempt is
+                // made even when it has already passed (timeout 0).
+                do
                 {
                     if (!m_Socket.Poll(Remaining(end), SelectMode.SelectRead))
                         continue;
@@ -116,7 +118,7 @@ namespace Priteren.Communication.TCPIP
                     if (n == 0)
                         break;
                     count += n;
-                }
+                } while ((count < dataLen) && Remaining(end) > 0);
             }
             catch (Exception)
             {
