@@ -143,8 +143,6 @@ namespace Priteren.Downloadi
 		{
 			try
 			{
-                this.m_interfaceInfo.DownloadInterfaceCode = _InterfaceCode.Delta1Std;
-				this.m_interfaceInfo.InterfaceName = ((ushort)_InterfaceCode.Delta1Std).ToString();
 				this.m_interfaceInfo.Port = port.ToString();
 				this.Status = _CommStatus.Starting;
 				// The handler is stored after the Starting status is sent, so a handler passed
