@@ -166,11 +166,12 @@ namespace Priteren.Downloadi.ProcessCommunication
             try
             {
                 // The block count is zero only for the first block of a file, because ProcessEOF
-                // clears the blocks. A file after the first one therefore gets a new transaction
-                // code. The first file keeps the code set in Execute.
-                if ((m_download.DataBlocks.Count == 0) && (m_filesCount > 0))
+                // clears the blocks, so every file starts its transaction here. A file after the
+                // first one gets a new transaction code; the first keeps the code set in Execute.
+                if (m_download.DataBlocks.Count == 0)
                 {
-                    m_processCommunicationInfo.TransactionCode = CProcessComunication.NewTransactionCode;
+                    if (m_filesCount > 0)
+                        m_processCommunicationInfo.TransactionCode = CProcessComunication.NewTransactionCode;
                     TransactionStarted();
                 }
 
