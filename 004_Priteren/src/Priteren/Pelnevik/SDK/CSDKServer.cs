@@ -53,7 +53,7 @@ namespace Priteren.Pelnevik.SDK
             // Install path from HKLM\Software\Priteren\Common Files\SAF32\Setup, value InstallDir; a
             // missing key gives a null reference and an exception.
             string str1 = (string)(Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Priteren").OpenSubKey("Common Files").OpenSubKey("SAF32").OpenSubKey("Setup").GetValue("InstallDir"));
-            string str2 = "Firmware\\";
+            string str2 = "Firmware" + Path.DirectorySeparatorChar;
             return Path.Combine(str1, str2);
 
         }
