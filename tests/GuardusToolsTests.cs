@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using GuardusTools;
 using IntelHex;
 using Priteren.Data.GuardusG;
@@ -91,6 +93,32 @@ namespace Priteren.Tests
             Assert.Equal(string.Format(line, "06:00:13") + " - OK.", log[1]);
             Assert.Equal("Hora diferente", log[2]);
             Assert.Equal("Fim do arquivo " + f1, log.Last());
+        }
+
+        [Fact]
+        public void DateTimeWritesTheTypedTimeUnderTheInvariantCulture()
+        {
+            Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; // as under C.UTF-8
+            // As Main opens "fmDateTime hid".
+            object form = typeof(fmWorker).Assembly.GetType("GuardusTools.GuardusToolsProgram")
+                .GetMethod("OpenTool", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new[] { "fmDateTime", "hid" } });
+            try
+            {
+                Call(form, "get_Handle");
+                object box = typeof(fmDateTime).GetField("m_dateTimeTextBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                box.GetType().GetProperty("Text").SetValue(box, "25/03/2027 10:20:30");
+                Assert.True((bool)Call(form, "SetClock"));
+                Assert.True((bool)Call(form, "ReadClock"));
+                Assert.Contains(Log(form), l => l.StartsWith("Guardus: 25/03/2027 10:20:3"));
+            }
+            finally
+            {
+                Call(form, "Close");
+                ((IDisposable)form).Dispose();
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -171,7 +171,7 @@ namespace GuardusTools
             {
                 if (m_dateTimeCheckBox.Checked)
                 {
-                    return System.DateTime.Parse(m_dateTimeTextBox.Text);
+                    return System.DateTime.ParseExact(m_dateTimeTextBox.Text, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 }
                 else if (m_dateTimeUnixCheckBox.Checked)
                 {
@@ -417,7 +417,7 @@ namespace GuardusTools
         {
             try
             {
-                DateTime dateTime = System.DateTime.Parse(m_dateTimeTextBox.Text);
+                DateTime dateTime = System.DateTime.ParseExact(m_dateTimeTextBox.Text, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 // The timestamp is written as 8 hex digits and shown with a 0x prefix, which the
                 // reverse conversion strips again.
                 string hexString = String.Format(new CConvetToHexString(), "{0:8}", CDateTime.DateTimeToUnixTime(dateTime));
