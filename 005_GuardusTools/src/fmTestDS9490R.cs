@@ -281,6 +281,7 @@ namespace GuardusTools
 
     public void ProcessOnIdentifierRead(Priteren.Common.Structs._IdentifierCode identifier)
     {
+      LogWrite(identifier.ToString('F'));
     }
 
     /// <summary>
