@@ -152,9 +152,10 @@ namespace Priteren.Simulator
     }
 
     /// <summary>
-    /// The reader's side of CGxFwAppProtocol, answering one frame per Process. DebugSetClock,
-    /// which the library has no device side for, sets the reader's clock (seconds since 1970,
-    /// low byte first, as TPDebugSetClock sends them).
+    /// The reader's side of CGxFwAppProtocol, answering one frame per Process. The monitor's
+    /// commands (_GxMonCommand: query, reset, write, read, signaling) go to CGxProtocol's device
+    /// side and the same handlers. DebugSetClock, which the library has no device side for, sets
+    /// the reader's clock (seconds since 1970, low byte first, as TPDebugSetClock sends them).
     /// </summary>
     internal class CSimGx : CGxFwAppProtocol
     {
@@ -172,6 +173,14 @@ namespace Priteren.Simulator
 
         protected override void ProcessCommand()
         {
+            switch ((_GxMonCommand)Command)
+            {
+                case _GxMonCommand.Query: ProcessTPQuery(); return;
+                case _GxMonCommand.Reset: SendResponse(OnTPReset(0)); return;
+                case _GxMonCommand.Write: ProcessTPWrite(); return;
+                case _GxMonCommand.Read: ProcessTPRead(); return;
+                case _GxMonCommand.Signaling: ProcessTPSignaling(); return;
+            }
             if (Command != _Command.DebugSetClock)
             {
                 base.ProcessCommand();

@@ -3,10 +3,11 @@
 // set, usbGenericHidCommunication opens this device (Open) instead of a HidSharp one, so
 // CDownloadHID, CDownloadHIDComm and CFTDI talk to it. The model: the cable's id, versions,
 // serial number and build date; the reader's 32 KB data memory, its EEPROM (serial number and id
-// block), a clock, a battery charge and one identifier button ROM (also the DS9490R stand-in's
-// button). Every reply is built from that model and from what was written to it. The cable's C0
-// frames (GetId, Engage, Reset, Timeout) and the reader's Gx frames go through the library's own
-// device side (CDownloadiV2Protocol, CGxFwAppProtocol: ProcessCommand and the On* handlers); the
+// block), its flash (the application firmware from 0x00001000), a clock, a battery charge and one
+// identifier button ROM (also the DS9490R stand-in's button). Every reply is built from that model
+// and from what was written to it. The cable's C0 frames (GetId, Engage, Reset, Timeout) and the
+// reader's Gx frames, application and monitor commands, go through the library's own device side
+// (CDownloadiV2Protocol, CGxFwAppProtocol and CGxProtocol: ProcessCommand and the On* handlers); the
 // 5A commands, the reader's 1-Wire G commands and the bootloader's Intel HEX records are answered
 // here. A report that is none of these comes back as it was sent (loopback). The reader answers
 // on 1-Wire and infrared; with GUARDUS_SIMULATOR=ir on infrared only.
@@ -54,6 +55,9 @@ namespace Priteren.Simulator
         // touching the cable (null: none) and the reader's id.
         private readonly byte[] m_memory = new byte[32768];
         private readonly byte[] m_eeprom = new byte[0x200];
+        // 64 KB flash (Gx 0x00000000..): the monitor below 0x1000, the application firmware that
+        // the monitor writes from 0x1000 (_GxMemoryMap.FlashMemory) on.
+        private readonly byte[] m_flash = new byte[0x10000];
         public byte[] Button = Rom(0x01, 0x07123C5A);
         private const byte Battery = 140;
         // GUARDUS_SIMULATOR=ir: the reader answers on the infrared link only (a Gx reader).
@@ -439,12 +443,12 @@ namespace Priteren.Simulator
         }
 
         /// <summary>
-        /// Gx read or write: 0x01000000.. is the data memory, 0x03000000.. the EEPROM; a block
-        /// running past the end is cut there.
+        /// Gx read or write: 0x00000000.. is the flash, 0x01000000.. the data memory,
+        /// 0x03000000.. the EEPROM; a block running past the end is cut there.
         /// </summary>
         private GxError GxAccess(uint address, byte[] data, ushort len, ref ushort done, bool write)
         {
-            byte[] area = (address >> 24) == 1 ? m_memory : (address >> 24) == 3 ? m_eeprom : null;
+            byte[] area = (address >> 24) == 0 ? m_flash : (address >> 24) == 1 ? m_memory : (address >> 24) == 3 ? m_eeprom : null;
             int offset = (int)(address & 0xFFFFFF);
             if (area == null || offset >= area.Length)
                 return GxError.BadParmeter;
