@@ -1,16 +1,19 @@
 using System;
 using System.Windows.Forms;
 using Priteren.Downloadi;
+using Priteren.Protocol.Hardware.GuardusGx;
 
 namespace GuardusTools
 {
   public partial class fmFixGuardusGxID : System.Windows.Forms.Form
   {
     /// <summary>
-    /// Opened in the constructor and closed only in FormClosed; if Open fails the exception is
-    /// shown and the form may still be displayed with this cable closed.
+    /// The USB-IR cable opened in the parameterless constructor, or the interface the launcher
+    /// opened; closed in FormClosed. If the cable's Open fails the exception is shown and the
+    /// form may still be displayed with this cable closed.
     /// </summary>
-    CUSBCable m_downloadi;
+    IDownloadi m_downloadi;
+    CGxFwMonProtocol m_monitor;
 
     public fmFixGuardusGxID()
     {
@@ -18,6 +21,7 @@ namespace GuardusTools
       try
       {
         m_downloadi = new CUSBCable();
+        m_monitor = ((CUSBCable)m_downloadi).GuardusGxMonProtocol;
 
 
         if (!m_downloadi.Open())
@@ -34,6 +38,16 @@ namespace GuardusTools
       }
     }
 
+    /// <summary>
+    /// Works through the interface that the launcher opened (none when it names none).
+    /// </summary>
+    public fmFixGuardusGxID(IDownloadi download)
+    {
+      InitializeComponent();
+      m_downloadi = download;
+      m_monitor = new CGxFwMonProtocol(download);
+    }
+
     private void button1_Click(object sender, EventArgs e)
     {
       UInt32 cMonitorTimeout = 1000;
@@ -42,14 +56,14 @@ namespace GuardusTools
 
 
 
-        // The handshake must succeed before GuardusGxMonProtocol is used; both monitor modes are
+        // The handshake must succeed before the monitor protocol is used; both monitor modes are
         // requested in one call.
         if (!m_downloadi.TPHandshake((_HandshakeMode)(_HandshakeMode.MODE_GUARDUS_MON | _HandshakeMode.MODE_GUARDUS_GX), (Int32)cMonitorTimeout))
         {
           throw new Exception("Erro comunicando com o Guardus");
         }
 
-        var p = m_downloadi.GuardusGxMonProtocol;
+        var p = m_monitor;
 
         if (!p.TPQuery((int)cMonitorTimeout))
         {
@@ -99,7 +113,8 @@ namespace GuardusTools
 
     private void fmFixGuardusGxID_FormClosed(object sender, FormClosedEventArgs e)
     {
-      m_downloadi.Close();
+      if (m_downloadi != null)
+        m_downloadi.Close();
     }
 
 
