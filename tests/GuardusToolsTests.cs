@@ -23,6 +23,13 @@ namespace Priteren.Tests
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
         }
 
+        // As Main opens a screen named on the command line.
+        static object OpenTool(params string[] args)
+        {
+            return typeof(fmWorker).Assembly.GetType("GuardusTools.GuardusToolsProgram")
+                .GetMethod("OpenTool", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
+        }
+
         static string[] Log(object form)
         {
             object list = typeof(fmWorker).GetField("m_logListView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
@@ -101,9 +108,7 @@ namespace Priteren.Tests
             Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; // as under C.UTF-8
-            // As Main opens "fmDateTime hid".
-            object form = typeof(fmWorker).Assembly.GetType("GuardusTools.GuardusToolsProgram")
-                .GetMethod("OpenTool", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new[] { "fmDateTime", "hid" } });
+            object form = OpenTool("fmDateTime", "hid");
             try
             {
                 Call(form, "get_Handle");
@@ -118,6 +123,36 @@ namespace Priteren.Tests
                 Call(form, "Close");
                 ((IDisposable)form).Dispose();
                 Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void G3ClassicUpdateWritesTheImageIntoTheFlashAndEnds()
+        {
+            Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
+            byte[] image = Enumerable.Range(0, 4096).Select(i => (byte)(i * 7)).ToArray();
+            // As Main does, the dump folder (where the image is read from) is the program's folder.
+            object settings = typeof(fmWorker).Assembly.GetType("GuardusTools.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings.GetType().GetProperty("PathToDumpFiles").SetValue(settings, AppDomain.CurrentDomain.BaseDirectory);
+            File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "00001000.BIN"), image);
+            object form = OpenTool("fmG3ClassicFirmwareUpdate", "hid");
+            // Cancels a run that would otherwise retry for ever.
+            var cancel = new Timer(_ => typeof(fmWorker).GetField("m_canceled", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true), null, 20000, -1);
+            try
+            {
+                Call(form, "get_Handle");
+                Call(form, "Run");
+                string[] log = Log(form);
+                Assert.Equal("Finalizado", log.Last());
+                Assert.Single(log, "Finalizado");
+                byte[] flash = (byte[])typeof(Priteren.Simulator.CSimReader).GetField("m_flash", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Priteren.Simulator.CSimReader.Device);
+                Assert.Equal(image, flash.Skip(0x1000).Take(image.Length));
+            }
+            finally
+            {
+                cancel.Dispose();
+                Call(form, "Close");
+                ((IDisposable)form).Dispose();
             }
         }
 

@@ -52,7 +52,7 @@ namespace GuardusTools
             CGuardusMonProtocol protocol = new CGuardusMonProtocol(m_downloadi);
 
             int counter = 0;
-            // The loop ends only on cancel. Every error is logged and retried after one second.
+            // The loop ends on success or cancel. Every error is logged and retried after one second.
             while (!m_canceled)
             {
                 try
@@ -81,6 +81,7 @@ namespace GuardusTools
                         throw new Exception("Erro desativando firmware");
 
                     LogWrite("Finalizado");
+                    break;
 
                 }
                 catch (Exception e)
