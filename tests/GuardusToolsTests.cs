@@ -157,6 +157,42 @@ namespace Priteren.Tests
         }
 
         [Fact]
+        public void FixGxIdRewritesTheWrongIdBytesOnce()
+        {
+            Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
+            byte[] eeprom = (byte[])typeof(Priteren.Simulator.CSimReader).GetField("m_eeprom", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Priteren.Simulator.CSimReader.Device);
+            eeprom[0x2B] = 0x17;
+            eeprom[0x2C] = 0xC0;
+            object form = OpenTool("fmFixGuardusGxID", "hid");
+            var shown = new List<string>();
+            // Closes each message box the screen shows, keeping its text.
+            var closer = new Timer(_ =>
+            {
+                Type application = form.GetType().BaseType.Assembly.GetType("System.Windows.Forms.Application");
+                foreach (object box in ((System.Collections.IEnumerable)application.GetProperty("OpenForms").GetValue(null)).Cast<object>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                    box.GetType().GetMethod("BeginInvoke", new[] { typeof(Delegate) }).Invoke(box, new object[] { (Action)(() =>
+                    {
+                        lock (shown) shown.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                        Call(box, "Close");
+                    }) });
+            }, null, 500, 500);
+            try
+            {
+                Call(form, "get_Handle");
+                Call(form, "button1_Click", null, EventArgs.Empty);
+                Call(form, "button1_Click", null, EventArgs.Empty);
+                Assert.Equal(new byte[] { 0x05, 0x01, 0x11, 0x00, 0x00 }, eeprom.Skip(0x28).Take(5));
+                Assert.Equal(new[] { "Identificador corrigido com sucesso", "O identificador do Guardus já foi corrigido" }, shown);
+            }
+            finally
+            {
+                closer.Dispose();
+                Call(form, "Close");
+                ((IDisposable)form).Dispose();
+            }
+        }
+
+        [Fact]
         public void ParamsWriteRequireOfficerUnderItsOwnRow()
         {
             object form = Activator.CreateInstance(typeof(fmParams), new object[] { null });
