@@ -193,6 +193,33 @@ namespace Priteren.Tests
         }
 
         [Fact]
+        public void DS9490RTestLogsTheButtonTheAdapterReads()
+        {
+            Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
+            object form = OpenTool("fmTestDS9490R", "ds9490r");
+            MethodInfo doEvents = typeof(fmWorker).BaseType.Assembly.GetType("System.Windows.Forms.Application").GetMethod("DoEvents");
+            FieldInfo canceled = typeof(fmWorker).GetField("m_canceled", BindingFlags.Instance | BindingFlags.NonPublic);
+            Call(form, "get_Handle");
+            var run = new Thread(() => Call(form, "Run"));
+            run.Start();
+            try
+            {
+                // The reads are logged through the form's thread.
+                for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !Log(form).Contains("01-000007123C5A-3C"); Thread.Sleep(50))
+                    doEvents.Invoke(null, null);
+                Assert.Contains("01-000007123C5A-3C", Log(form));
+            }
+            finally
+            {
+                canceled.SetValue(form, true);
+                while (!run.Join(50))
+                    doEvents.Invoke(null, null);
+                Call(form, "Close");
+                ((IDisposable)form).Dispose();
+            }
+        }
+
+        [Fact]
         public void ParamsWriteRequireOfficerUnderItsOwnRow()
         {
             object form = Activator.CreateInstance(typeof(fmParams), new object[] { null });
