@@ -30,6 +30,12 @@ namespace Priteren.Tests
                 .GetMethod("OpenTool", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
         }
 
+        static void Close(object form)
+        {
+            Call(form, "Close");
+            ((IDisposable)form).Dispose();
+        }
+
         static string[] Log(object form)
         {
             object list = typeof(fmWorker).GetField("m_logListView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
@@ -120,8 +126,7 @@ namespace Priteren.Tests
             }
             finally
             {
-                Call(form, "Close");
-                ((IDisposable)form).Dispose();
+                Close(form);
                 Thread.CurrentThread.CurrentCulture = culture;
             }
         }
@@ -151,8 +156,7 @@ namespace Priteren.Tests
             finally
             {
                 cancel.Dispose();
-                Call(form, "Close");
-                ((IDisposable)form).Dispose();
+                Close(form);
             }
         }
 
@@ -187,8 +191,7 @@ namespace Priteren.Tests
             finally
             {
                 closer.Dispose();
-                Call(form, "Close");
-                ((IDisposable)form).Dispose();
+                Close(form);
             }
         }
 
@@ -214,8 +217,7 @@ namespace Priteren.Tests
                 canceled.SetValue(form, true);
                 while (!run.Join(50))
                     doEvents.Invoke(null, null);
-                Call(form, "Close");
-                ((IDisposable)form).Dispose();
+                Close(form);
             }
         }
 
