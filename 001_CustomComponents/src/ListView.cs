@@ -101,7 +101,7 @@ namespace CustomComponents
         {
             // 0x100 and 0x104 are WM_KEYDOWN and WM_SYSKEYDOWN. Handled keys are still passed on
             // to the base class.
-            if (msg.Msg == 0x100 || msg.Msg == 0x104)
+            if ((msg.Msg == 0x100 || msg.Msg == 0x104) && this.Focused)
             {
                 switch (keyData)
                 {
@@ -156,7 +156,12 @@ namespace CustomComponents
                 }
 
                 // The client width can be 0 or less, for example when the control is minimized.
-                if (viewWidth <= 0) return; // ListView will not be happy to recalculate columns
+                if (viewWidth <= 0) // ListView will not be happy to recalculate columns
+                {
+                    lw.SizeChanged += ColumnsResize;
+                    lw.ColumnWidthChanged += ProcessOnColumnWidthChanged;
+                    return;
+                }
 
                 // View width, sum all column widths
                 for (int i = 0; i < lw.Columns.Count; i++)
