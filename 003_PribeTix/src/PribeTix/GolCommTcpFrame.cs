@@ -43,7 +43,8 @@ namespace PribeTix
                     ret[index++] = frame.DataLen;
                     // Data must hold at least DataLen bytes; otherwise the copy throws and the
                     // coder returns null.
-                    Array.Copy(frame.Data, 0, ret, index, frame.DataLen);
+                    if (frame.DataLen > 0)
+                        Array.Copy(frame.Data, 0, ret, index, frame.DataLen);
                     index += frame.DataLen;
                 }
                 // The stored Crc is written as-is; ProcessCrc computes it over every byte before
