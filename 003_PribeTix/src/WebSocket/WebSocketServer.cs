@@ -131,9 +131,12 @@ namespace WebSocket
                 // Limits blocking reads during the handshake to 1.5 s, so a client that stalls
                 // there cannot hold up the accept thread.
                 tcpClient.ReceiveTimeout = 1500;
-                // The handshake result is not checked; a client is registered even if the
-                // handshake failed.
-                ShakeHands(tcpClient.Client);
+                // A failed handshake goes to the catch, which closes the client and re-arms the
+                // accept.
+                if (!ShakeHands(tcpClient.Client))
+                {
+                    throw new Exception("Handshake failed");
+                }
                 WebSocketComm webSocketComm = new WebSocketComm(tcpClient.Client, true);
                 webSocketComm.OnDisconnected += WebSocketComm_OnDisconnected;
                 m_webSockets.Add(webSocketComm);
