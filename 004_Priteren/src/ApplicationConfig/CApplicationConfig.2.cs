@@ -442,6 +442,8 @@ namespace ApplicationConfig
                 catch (Exception ex)
                 {
                     CApplicationLog.Write(ex, false);
+                    if (SR != null)
+                        SR.Close();
                     // CheckLoad is not set on this path. It keeps whatever value this object
                     // already had.
                     ApplicationConfig = this.LoadDefault();                    
