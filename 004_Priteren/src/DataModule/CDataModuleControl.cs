@@ -1,4 +1,5 @@
 using Resource;
+using System.Collections.Generic;
 using System.Data.Odbc;
 using ErrorControl;
 
@@ -11,10 +12,13 @@ namespace DataModule
     public static class CDataModuleControl
     {
         private static CDataModuleMain DataModuleMain;
+        private static readonly List<CDataModule> DataModules = new List<CDataModule>();
 
         public static void Start()
         {
             DataModuleMain = new CDataModuleMain();
+            lock (DataModules)
+                DataModules.Clear();
         }
 
         public static void LoadConfig()
@@ -51,13 +55,21 @@ namespace DataModule
         {
             DataModule.Connection = DataModuleMain.Connection;
             DataModule.OnSetError += new OnSetErrorHandler(OnSetError);
+            lock (DataModules)
+                if (!DataModules.Contains(DataModule))
+                    DataModules.Add(DataModule);
         }
 
         public static void OnSetError(object source, int ErrorCode, int NativeError, string NativeMessage)
         {
-            // Native error 2006 triggers a full reconnect through OpenDatabase.
+            // Native error 2006 reopens the database; every module moves to the new connection.
             if (NativeError == 2006)
+            {
                 OpenDatabase();
+                lock (DataModules)
+                    foreach (CDataModule DataModule in DataModules)
+                        DataModule.Connection = DataModuleMain.Connection;
+            }
         }
 
         public static ApplicationConfig.CApplicationConfig GetApplicationConfig()
