@@ -103,6 +103,7 @@ namespace DataModule
                     OdbcDataAdapter DataAdapter = new OdbcDataAdapter(Sql, Connection);
                     DataSet = new DataSet("Query");
                     DataAdapter.Fill(DataSet, "Query");
+                    CErrorList.RetryCount = 0;
                 }
             }
             catch (OdbcException e)
@@ -124,7 +125,7 @@ namespace DataModule
             catch
             {
                 CheckConnectionError();
-                if (CErrorList.Count() == 0)
+                if ((CErrorList.RetryCount++ < _MAX_RETRY_) && (CErrorList.Count() == 0))
                 {
                     DataSet = QueryOpen(Sql);
                 }
@@ -193,9 +194,12 @@ namespace DataModule
             OdbcCommand Command = new OdbcCommand(Sql, Connection);
             try
             {
-                OdbcDataReader DataReader = Command.ExecuteReader();
-                if (DataReader.Read())
-                    Value = Convert.ToInt32(DataReader.GetValue(0).ToString()) + 1;
+                using (Command)
+                using (OdbcDataReader DataReader = Command.ExecuteReader())
+                {
+                    if (DataReader.Read())
+                        Value = Convert.ToInt32(DataReader.GetValue(0).ToString()) + 1;
+                }
                 CErrorList.RetryCount = 0;
             }
             catch (OdbcException e)
@@ -233,10 +237,12 @@ namespace DataModule
             try
             {
                 OdbcCommand Command = new OdbcCommand(Sql, Connection);
-                OdbcDataReader DataReader = Command.ExecuteReader();
-                if (DataReader.Read())
+                using (OdbcDataReader DataReader = Command.ExecuteReader())
                 {
-                    Value = Convert.ToInt32("0" + DataReader.GetValue(0).ToString()) + 1;
+                    if (DataReader.Read())
+                    {
+                        Value = Convert.ToInt32("0" + DataReader.GetValue(0).ToString()) + 1;
+                    }
                 }
 
                 CErrorList.RetryCount = 0;
@@ -276,6 +282,7 @@ namespace DataModule
             {
                 OdbcCommand Command = new OdbcCommand(Sql, Connection);
                 OdbcDataReader DataReader = Command.ExecuteReader();
+                DataReader.Close();
                 CErrorList.RetryCount = 0;
             }
             catch (OdbcException e)
@@ -313,6 +320,7 @@ namespace DataModule
             {
                 OdbcCommand Command = new OdbcCommand(Sql, Connection);
                 OdbcDataReader DataReader = Command.ExecuteReader();
+                DataReader.Close();
                 CErrorList.RetryCount = 0;
             }
             catch (OdbcException e)
@@ -361,8 +369,7 @@ namespace DataModule
         }
 
         /// <summary>
-        /// RecordsAffected is only set on success; retries go through the single-argument overload,
-        /// so the caller's count stays unchanged.
+        /// RecordsAffected is only set on success; a successful retry reports its count.
         /// </summary>
         protected int QueryUpdate(string Sql, ref int RecordsAffected)
         {
@@ -373,6 +380,8 @@ namespace DataModule
                 OdbcCommand Command = new OdbcCommand(Sql, Connection);
                 DataReader = Command.ExecuteReader();
                 RecordsAffected = DataReader.RecordsAffected;
+                DataReader.Close();
+                CErrorList.RetryCount = 0;
             }
             catch (OdbcException e)
             {
@@ -391,14 +400,14 @@ namespace DataModule
                     DoError(CError.CannotConnectToDataBase, e.Errors[0].NativeError, e.Message);
                     // No retry counter here; repeats while CErrorList stays empty.
                     if (CErrorList.Count() == 0)
-                        Result = QueryUpdate(Sql);
+                        Result = QueryUpdate(Sql, ref RecordsAffected);
                 }
             }
             catch
             {
                 CheckConnectionError();
-                if (CErrorList.Count() == 0)
-                    Result = QueryUpdate(Sql);
+                if ((CErrorList.RetryCount++ < _MAX_RETRY_) && (CErrorList.Count() == 0))
+                    Result = QueryUpdate(Sql, ref RecordsAffected);
             }
             return Result;
         }
