@@ -118,6 +118,7 @@ namespace DataModule
         public GuardusTimezone getGuardusTimezone(_GuardusType type, ulong serialNumber)
         {
             GuardusTimezone gtz = null;
+            OdbcDataReader dr = null;
 
             try
             {
@@ -126,7 +127,7 @@ namespace DataModule
                 // Substring keeps wider values to 12 characters.
                 sql = String.Format(sql, ((byte)type).ToString(), serialNumber.ToString("X12").Substring(0,12));
 
-                OdbcDataReader dr = ExecuteSql(sql);
+                dr = ExecuteSql(sql);
                 // RecordsAffected on a SELECT is driver-dependent; when it is not positive the
                 // simpler fallback query runs instead.
                 if (dr != null && dr.RecordsAffected > 0)
@@ -171,6 +172,8 @@ namespace DataModule
                     sql = "SELECT TimeZone.Time FROM Reader RIGHT JOIN Enterprise ON Enterprise.Code = Reader.EnterpriseCode RIGHT JOIN TimeZone ON TimeZone.Code = Enterprise.TimeZoneCode WHERE Reader.TypeCode = '{0}' AND Reader.SerialNumber = '{1}'";
                     sql = String.Format(sql, ((byte)type).ToString(), serialNumber.ToString("X12").Substring(0,12));
 
+                    if (dr != null)
+                        dr.Close();
                     dr = ExecuteSql(sql);
                     if (dr != null && dr.RecordsAffected > 0 && dr.Read())
                     {
@@ -193,6 +196,11 @@ namespace DataModule
                 CAppLog.LogMessage(this, e.Message);
 
                 gtz = null;
+            }
+            finally
+            {
+                if (dr != null)
+                    dr.Close();
             }
 
             return gtz;
