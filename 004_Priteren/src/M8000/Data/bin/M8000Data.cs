@@ -159,10 +159,9 @@ namespace M8000.Data.bin
             bool res = true;
             try
             {
-                FileStream fileStream = new FileStream(pathFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                // Seeks to the end, so saving to an existing file appends after its contents
-                // instead of replacing them. LoadFrom reads from the start of the file.
-                fileStream.Seek(0, SeekOrigin.End);
+                FileStream fileStream = new FileStream(pathFileName, FileMode.Create, FileAccess.ReadWrite);
+                // The file is truncated on open, so saving to an existing file replaces its
+                // contents. LoadFrom reads from the start of the file.
                 res = this.SaveTo(fileStream);
                 fileStream.Close();
             }
