@@ -144,14 +144,14 @@ namespace M8000
             return 1;
         }
 
-        /// <summary>Clears the records; M8000.Handler.ClearData takes only a value above 1 as done.</summary>
+        /// <summary>Clears the records; 1 when done, as the other calls.</summary>
         public int M8000_BorrarRegistros()
         {
             if (NumPuerto == 0)
                 return 0;
             m_records.Clear();
             CantRegistros = "0";
-            return 2;
+            return 1;
         }
     }
 }

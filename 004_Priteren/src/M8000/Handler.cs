@@ -351,7 +351,7 @@ namespace M8000
             {
                 lock (s_M8000Mod)
                 {
-                    return System.Convert.ToInt32(s_M8000Mod.M8000_BorrarRegistros()) > 1;
+                    return System.Convert.ToInt32(s_M8000Mod.M8000_BorrarRegistros()) > 0;
                 }
             }
             catch
