@@ -469,6 +469,7 @@ namespace Priteren
 			
 			if(!this.m_listener.Actived)
 			{
+				this.m_listener.OnConnect -= this.OnCommunicationConnectReceive;
 				this.m_listener.OnConnect += this.OnCommunicationConnectReceive;
 				res = this.m_listener.Active(this.ServerProcessPort);
 			}
@@ -592,7 +593,14 @@ namespace Priteren
 					this.m_logEventManager = new CDataModuleLogEvent();
 					CDataModuleControl.SetConnectionTo(this.m_logEventManager);
 					
-					this.m_sendLogEvent.Start();
+					if(!this.m_sendLogEvent.IsAlive)
+					{
+						if((this.m_sendLogEvent.ThreadState & ThreadState.Unstarted) == 0)
+						{
+							this.m_sendLogEvent = new Thread(this.SendLogEventList);
+						}
+						this.m_sendLogEvent.Start();
+					}
 				}
 				
 				return true;
@@ -765,6 +773,10 @@ namespace Priteren
 
 		private bool StartWatchDog()
 		{
+			if((this.m_watchDogThread.ThreadState & ThreadState.Unstarted) == 0)
+			{
+				this.m_watchDogThread = new Thread(this.WatchDog);
+			}
 			this.m_watchDogThread.Start();
 			return this.m_watchDogThread.IsAlive;
 		}
