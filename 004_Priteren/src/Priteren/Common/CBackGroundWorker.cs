@@ -79,6 +79,7 @@ namespace Priteren.Common
         {
             m_eventWaitHandle.Reset();
             m_workThread = new System.Threading.Thread(Process);
+            m_workThread.IsBackground = true;
             m_workThread.Start();
         }
 
