@@ -45,7 +45,7 @@ namespace Priteren.Common
                 }
                 else if(t == typeof( TimeSpan))
                 {
-                    pd = ((TimeSpan)argToBeFormatted).TotalSeconds;
+                    pd = (long)((TimeSpan)argToBeFormatted).TotalSeconds;
                 }
                 else if (t == typeof(string))
                 {
