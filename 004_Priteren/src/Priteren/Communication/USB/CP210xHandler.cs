@@ -196,10 +196,15 @@ ref UInt16 Pid);
         {
             try
             {
-                // m_handle is not reset to zero after closing, so a later Open sees the old handle
-                // and returns true without reopening.
+                // m_handle is reset to zero after a successful close, so a later Open opens the
+                // device again.
                 if (m_handle != IntPtr.Zero)
-                    return close(m_handle) == CP210xResult.SUCCESS;
+                {
+                    if (close(m_handle) != CP210xResult.SUCCESS)
+                        return false;
+                    m_handle = IntPtr.Zero;
+                    return true;
+                }
                 else
                     return true;
             }
