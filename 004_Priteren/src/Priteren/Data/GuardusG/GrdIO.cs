@@ -55,10 +55,10 @@ namespace Priteren.Data.GuardusG
             if (obj is _ProgramSchedule)
             {
                 String strProgramSchedule = ((_ProgramSchedule)obj).ToString("INI");
-                DataStream.Write(System.Text.Encoding.Default.GetBytes(strProgramSchedule), 0, strProgramSchedule.Length);
-                // Uses the character count as a byte count, so the offset matches what was written
-                // only when each character encodes to one byte.
-                m_offset = (UInt32)strProgramSchedule.Length;
+                byte[] bProgramSchedule = System.Text.Encoding.Default.GetBytes(strProgramSchedule);
+                DataStream.Write(bProgramSchedule, 0, bProgramSchedule.Length);
+                // The offset is the number of encoded bytes actually written.
+                m_offset = (UInt32)bProgramSchedule.Length;
                 return true;
             }
             if (obj is _GUARDPROG)
@@ -71,7 +71,7 @@ namespace Priteren.Data.GuardusG
             {
                 CPROGuard1Data PROGuard1Data = (CPROGuard1Data)obj;
                 // Write position is one past m_EventEnd, plus 4, plus the INI prefix. For example,
-                // with EventEnd 1000 and a 200-character prefix the block starts at 1205.
+                // with EventEnd 1000 and a 200-byte prefix the block starts at 1205.
                 m_dataStream.Position = m_EventEnd + 1 + 4 + m_offset;
                 bool bReturn = PROGuard1Data.Serialize(m_dataStream, false);
                 WritePROGuard1Data(PROGuard1Data);
