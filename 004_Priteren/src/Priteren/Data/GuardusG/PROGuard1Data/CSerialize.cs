@@ -129,8 +129,8 @@ namespace Priteren.Data.GuardusG.PROGuard1Data
                 {
                     if (value != null)
                     {
-                        // The cast keeps only the low 16 bits of the character count.
-                        size = (ushort) value.Length;
+                        // The cast keeps only the low 16 bits of the encoded byte count.
+                        size = (ushort) Encoding.Default.GetByteCount(value);
                     }
                 }
 
