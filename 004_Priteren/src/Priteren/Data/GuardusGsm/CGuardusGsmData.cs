@@ -100,9 +100,9 @@ namespace Priteren.Data.GuardusGsm
 
             try
             {
-                // OpenOrCreate does not truncate, so saving a shorter recording over a longer file
-                // leaves the old bytes after the new ones.
-                dataStream = new FileStream(pathFilename, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                // Create truncates an existing file, so saving a shorter recording over a longer
+                // file leaves no old bytes after the new ones.
+                dataStream = new FileStream(pathFilename, FileMode.Create, FileAccess.ReadWrite);
 
                 returnValue = SaveTo(dataStream);
             }
