@@ -66,12 +66,15 @@ namespace Priteren.Downloadi
                 // GuardusGsmProtocolHandle.
                 local.Timeout = 1000;
 
-                // The finish handler removes the handle from the list; the list has no lock, and
+                // The finish handler removes the handle from the list; the list is locked, since
                 // Close iterates it.
                 local.OnFinish += new EventHandler(handle_OnFinish);
                 local.OnNotify += OnNotify;
                 
-                m_protocolList.Add(local);
+                lock (m_protocolList)
+                {
+                    m_protocolList.Add(local);
+                }
             }
             catch (Exception)
             {
@@ -82,7 +85,10 @@ namespace Priteren.Downloadi
         {
             try
             {
-                m_protocolList.Remove((GuardusGsmProtocolHandle)sender);
+                lock (m_protocolList)
+                {
+                    m_protocolList.Remove((GuardusGsmProtocolHandle)sender);
+                }
             }
             catch (Exception)
             {
@@ -107,11 +113,16 @@ namespace Priteren.Downloadi
         public override bool Close()
         {
             // Each open handle is cancelled before the listener itself is closed.
-            foreach (GuardusGsmProtocolHandle protocol in m_protocolList)
+            GuardusGsmProtocolHandle[] protocols;
+            lock (m_protocolList)
+            {
+                protocols = m_protocolList.ToArray();
+                m_protocolList.Clear();
+            }
+            foreach (GuardusGsmProtocolHandle protocol in protocols)
 			{
 				protocol.Cancel();
 			}
-            m_protocolList.Clear();
             
             return base.Close();
         }
