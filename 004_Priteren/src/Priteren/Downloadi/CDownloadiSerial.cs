@@ -605,6 +605,7 @@ namespace Priteren.Downloadi
       bool ret = false;
       for (int tryCount = 0; tryCount < 5 && !ret; tryCount++)
       {
+        bool b_echo = Echo;
         try
         {
           SetBuadRate(57600);
@@ -626,7 +627,6 @@ namespace Priteren.Downloadi
           System.Threading.Thread.Sleep(15);
           // Echo is turned off before the last 0x50 so the received byte is the device's answer,
           // not the echo.
-          bool b_echo = Echo;
           Echo = false;
           if (!Send((0x50)))
           {
@@ -646,6 +646,7 @@ namespace Priteren.Downloadi
         }
         catch (Exception)
         {
+          Echo = b_echo;
           System.Threading.Thread.Sleep(500);
           ret = false;
           continue;
