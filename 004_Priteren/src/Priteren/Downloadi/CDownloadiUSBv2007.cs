@@ -219,9 +219,9 @@ namespace Priteren.Downloadi
 				this.m_USBSendBuffer[2] = 250;					//(2) blt - 250 
 				Common.CUtil.EncodeWordLSB(this.m_USBSendBuffer, timeout, 3);		//(3,4) Timeout.
 				this.m_USBSendBuffer[5] = (byte)dataLen;                            //(5) Len data
-				// Data is copied from index 0, so offset is ignored; frame length is dataLen plus
+				// Data is copied from offset; frame length is dataLen plus
 				// 6 header bytes plus 1 CRC byte.
-				System.Array.Copy( databuffer, 0, m_USBSendBuffer, 6, dataLen);
+				System.Array.Copy( databuffer, offset, m_USBSendBuffer, 6, dataLen);
 				// CRC covers the header and data, e.g. 32 data bytes give a CRC over 38 bytes at
 				// index 38.
 				this.m_USBSendBuffer[dataLen+6] = (byte)~Priteren.Common.CRC.CCRC8.Calc( (byte)0, m_USBSendBuffer, (uint)dataLen + 6);
