@@ -378,7 +378,7 @@ namespace Priteren.Downloadi
             try
             {
                 if (((object)m_guardusAppProtocol == (object)m_guardusGx)||
-                    (databuffer[0]==0xC0))
+                    (databuffer[offset]==0xC0))
                
                 {
                     ack = base.Send(databuffer,offset, dataLen);
