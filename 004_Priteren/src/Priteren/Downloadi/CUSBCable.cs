@@ -67,6 +67,7 @@ namespace Priteren.Downloadi
         {
 
             m_collectorGprs = new CCollectorGPRSProtocol(this);
+            m_gxFwMonProtocol = new CGxFwMonProtocol(this);
             CP210xHandler cp210xHandler = new CP210xHandler();
             if (cp210xHandler.Open())
             {
@@ -122,8 +123,6 @@ namespace Priteren.Downloadi
                     m_irEcho = (txData[0] == rxBuffer[0]) && (txData[1] == rxBuffer[1]);
                 else
                     m_irEcho = false;
-
-                m_irEcho = true;
 
             }
             return ack;
