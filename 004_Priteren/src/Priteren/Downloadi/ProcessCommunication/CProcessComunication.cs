@@ -744,7 +744,7 @@ namespace Priteren.Downloadi.ProcessCommunication
 			bool ret;
 			try
 			{
-				if (IsRunning())
+				if ((m_mainThread != null) && (m_mainThread.IsAlive == true))
 				{
 					// A running poller is stopped first, so at most one polling thread is ever
 					// started by this method.
