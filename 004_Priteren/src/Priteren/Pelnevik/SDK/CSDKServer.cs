@@ -194,7 +194,6 @@ namespace Priteren.Pelnevik.SDK
             }
             catch (System.Exception)
             {
-                throw new CSDKServerException("Erro identificando Priteren.Protocol.Hardware.Guardus", CCommCenterCommunicationProtocol._Status.ErrUnknown);
             }
             finally
             {
@@ -227,10 +226,9 @@ namespace Priteren.Pelnevik.SDK
             }
             catch (System.Exception)
             {
-                throw new CSDKServerException("Erro excecutando teste de ferramentas", CCommCenterCommunicationProtocol._Status.ErrUnknown);
             }
-            // The lock is released only after the try block; when the catch throws, this line is
-            // not reached.
+            // The lock is released after the try block; the catch does not throw, so this line is
+            // always reached.
             Unlock(lockCode);
         }
 
@@ -331,10 +329,10 @@ namespace Priteren.Pelnevik.SDK
                 m_dowloadi.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.Application1Wire, 650));
                 if (Downloadi.IrSupport)
                     Downloadi.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.ApplicationIr, 650));
+                m_dowloadi.ProcessCommunication.OnIdentifierRead -= new OnIdentifierReadDelegate(OnIdentifierRead);
+                m_dowloadi.ProcessCommunication.OnHandshake -= new EventHandler(ProcessDevice);
                 m_dowloadi.ProcessCommunication.OnIdentifierRead += new OnIdentifierReadDelegate(OnIdentifierRead);
                 m_dowloadi.ProcessCommunication.OnHandshake += new EventHandler(ProcessDevice);
-                // The handlers are added without removing earlier ones, so each call on the same
-                // interface adds another subscription.
                 m_dowloadi.ProcessCommunication.StopAfterComplete = true;                
                 status = CCommCenterCommunicationProtocol._Status.OK;
             }
@@ -370,6 +368,8 @@ namespace Priteren.Pelnevik.SDK
                 if (Downloadi == null)
                     throw new CSDKServerException("Download-i não encontrada.", CCommCenterCommunicationProtocol._Status.ErrInterfaceNotFound);
 
+                Downloadi.ProcessCommunication.OnIdentifierRead -= new OnIdentifierReadDelegate(OnIdentifierRead);
+                Downloadi.ProcessCommunication.OnHandshake -= new EventHandler(ProcessDevice);
                 Downloadi.ProcessCommunication.OnIdentifierRead += new OnIdentifierReadDelegate(OnIdentifierRead);
                 Downloadi.ProcessCommunication.OnHandshake += new EventHandler(ProcessDevice);
                 Downloadi.ProcessCommunication.StopAfterComplete = true;                
@@ -543,9 +543,10 @@ namespace Priteren.Pelnevik.SDK
         public CCommCenterCommunicationProtocol._Status ProcessDumpCmd()
         {
             CCommCenterCommunicationProtocol._Status status = CCommCenterCommunicationProtocol._Status.ErrUnknown;
+            Int64 lockCode = -1;
             try
             {
-                Int64 lockCode = Lock(CCommCenterCommunicationProtocol._Command.Dump);
+                lockCode = Lock(CCommCenterCommunicationProtocol._Command.Dump);
 
                 if (Downloadi.ProcessCommunication.IsRunning())
                     Downloadi.ProcessCommunication.Stop();
@@ -556,9 +557,11 @@ namespace Priteren.Pelnevik.SDK
             catch (CSDKServerException e)
             {
                 status = e.ProtocolStatus;
+                Unlock(lockCode);
             }
             catch (System.Exception)
             {
+                Unlock(lockCode);
             }
             return status;
         }
@@ -594,9 +597,10 @@ namespace Priteren.Pelnevik.SDK
         public CCommCenterCommunicationProtocol._Status ProcessReadButtonCmd()
         {
             CCommCenterCommunicationProtocol._Status status = CCommCenterCommunicationProtocol._Status.ErrUnknown;
+            Int64 lockCode = -1;
             try
             {
-                Int64 lockCode = Lock(CCommCenterCommunicationProtocol._Command.StartReadButton);
+                lockCode = Lock(CCommCenterCommunicationProtocol._Command.StartReadButton);
 
                 Downloadi.ProcessCommunication.TryToReadButton = true;
                 Downloadi.ProcessCommunication.TryToReadGuardus = false;
@@ -610,10 +614,12 @@ namespace Priteren.Pelnevik.SDK
             catch (CSDKServerException e)
             {
                 status = e.ProtocolStatus;
+                Unlock(lockCode);
             }
             catch (System.Exception)
             {
                 status = CCommCenterCommunicationProtocol._Status.ErrUnknown;
+                Unlock(lockCode);
             }
             return status;
         }
@@ -875,10 +881,12 @@ namespace Priteren.Pelnevik.SDK
             catch (CSDKServerException e)
             {
                 status = e.ProtocolStatus;
+                Unlock(lockCode);
             }
             catch (System.Exception)
             {
                 status = CCommCenterCommunicationProtocol._Status.ErrUnknown;
+                Unlock(lockCode);
             }
             return status;
         }
