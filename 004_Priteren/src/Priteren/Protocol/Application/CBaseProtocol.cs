@@ -136,6 +136,7 @@ namespace Priteren.Protocol.Application
             {
                 if (EventListener != null && Communication != null && Communication.IsOpen() == false && !m_disconnectedByUser)
                     EventListener.ConnectionLosted(this);
+                return false;
             }
 
             return ProtocolStatus == _BaseProtocolStatus.OK;
