@@ -1001,7 +1001,10 @@ namespace Priteren.Protocol.Application
                         {
                             m_sendEvents = m_communication.IsOpen();
                             if (retries++ > 3)
+                            {
                                 itemToSend = null;
+                                retries = 0;
+                            }
                         }
 
                         // Short pause between sends so consecutive requests are not pushed back to
