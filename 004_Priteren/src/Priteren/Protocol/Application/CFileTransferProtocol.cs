@@ -283,7 +283,7 @@ namespace Priteren.Protocol.Application
                 // Each step runs only if all earlier steps succeeded; a missing file returns false
                 // without opening anything.
                 if (result) if (!File.Exists(pathFileName)) result = false;
-                if (result) { fileStream = File.Open(pathFileName, FileMode.Open); }
+                if (result) { fileStream = File.Open(pathFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); }
                 // The length is cast to UInt32 and int, so files over 2 GB will not be reported
                 // correctly.
                 if (result) result = SendCreateFile(Path.GetFileName(pathFileName), (UInt32)fileStream.Length);
