@@ -681,8 +681,11 @@ namespace Priteren.Protocol.Hardware.Aliado.ThePipe
                 if (!m_communication.Send(sendCommand, 0, sendCommand.Length))
                     throw new Exception("Erro enviando comando beep");
 
-                // No reply is received; this compares a local copy of the expected echo with the
-                // command, so it is true whenever the send succeeds.
+                if (m_communication.Receive(receivedData, 0, receivedData.Length) != receivedData.Length)
+                    throw new Exception("Erro recebendo resposta do comando beep");
+
+                // The device echoes the command letter and carriage return; the beep counts as
+                // done only when both match.
                 ok = receivedData[0] == sendCommand[0] && receivedData[1] == sendCommand[4];
             }
             catch (Exception)
