@@ -1250,9 +1250,9 @@ namespace Priteren.Protocol.Hardware.Downloadi
                     throw new Exception("Comando inesperado");
                 }
 
-                // A successful frame always reports NoError here, so any return code the device
-                // sent in the aux byte is overwritten and callers never see it.
-                response.RetCode = _RetCode.NoError;
+                // A valid frame keeps the return code the device sent in the aux byte, so a
+                // device error code is reported to callers as a failure.
+                response.RetCode = (_RetCode)retCode;
             }
             catch (Exception)
             {
