@@ -545,7 +545,9 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
                     if (datagram == null)
                     {
                         if (wrongCommandCount++ > 10)
-                        {                            
+                        {
+                            this.m_exit = true;
+                            this.m_mainThread = null;
                             if (m_listener != null)
                             {
                                 m_listener.OnDisconnect(this);
