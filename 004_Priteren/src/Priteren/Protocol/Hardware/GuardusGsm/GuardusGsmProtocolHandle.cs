@@ -94,7 +94,8 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
             }
             catch (Exception)
             {
-                
+                m_dwlTransaction.Status = _TransactionStatus.Incomplete;
+                Notify(m_dwlTransaction, m_dwlTransaction.TransactionCode);
             }
         }     
 
@@ -105,7 +106,7 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
             try
             {
                 Timeout = 3000;
-                fstream = new FileStream(fileName, FileMode.Open);
+                fstream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 fstream.Position = programSchedule.ProgrammingOffset;
                 GuardusGsmDatagram datagram = new GuardusGsmDatagram();               
                 while (!sended)
@@ -140,6 +141,7 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
