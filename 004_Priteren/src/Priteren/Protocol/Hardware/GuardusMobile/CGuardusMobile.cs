@@ -254,10 +254,9 @@ namespace Priteren.Protocol.Hardware.GuardusMobile
         {
             try
             {
-                // New mode clears the table first. Its result is ignored, so a failed clear still
-                // goes on to write, and the new records are appended to the old ones.
-                if (mode == _WriteTableMode.New)
-                    TPClearTable(tableName, timeout);
+                // New mode clears the table first, and a failed clear stops the write.
+                if (mode == _WriteTableMode.New && !TPClearTable(tableName, timeout))
+                    return false;
 
                 InfraredBufferToSend.Reset();
                 InfraredBufferToSend.AddData((byte)_Command.WriteTable);
