@@ -34,8 +34,8 @@ namespace ServerSocket
 
             IPHost = Dns.GetHostEntry(Dns.GetHostName());
             this.Port = Port;
-            // When the host has no addresses nothing is opened, and the method still returns 0, as
-            // it does when the try block fails.
+            // When the host has no addresses nothing is opened, and the method still returns 0;
+            // when the try block fails it returns -1.
             if (IPHost.AddressList.GetLength(0) > 0)
                 try
                 {
@@ -60,7 +60,7 @@ namespace ServerSocket
                 }
                 catch
                 {
-
+                    return -1;
                 }
             return 0;
         }
