@@ -35,10 +35,9 @@ namespace SharpGis.SharpGps.NMEA
                 }
                 try
                 {
-                    // Takes hh, mm, and everything from the fifth character as seconds. For
-                    // example, "181444" gives 18:14:44. Any fractional part makes int.Parse throw,
-                    // and TimeOfSolution becomes null.
-                    _timeOfSolution = new TimeSpan(int.Parse(s[5].Substring(0, 2)), int.Parse(s[5].Substring(2, 2)), int.Parse(s[5].Substring(4)));
+                    // Takes hh, mm, and the two characters from the fifth as seconds. For
+                    // example, "181444" gives 18:14:44. Any fractional part is ignored.
+                    _timeOfSolution = new TimeSpan(int.Parse(s[5].Substring(0, 2)), int.Parse(s[5].Substring(2, 2)), int.Parse(s[5].Substring(4, 2)));
                 }
                 catch
                 {
@@ -173,9 +172,12 @@ namespace SharpGis.SharpGps.NMEA
                     s.PRN = parts[(i * 4) + 4];
                     s.Elevation = System.Convert.ToByte(parts[(i * 4) + 5]);
                     s.Azimuth = System.Convert.ToInt16(parts[(i * 4) + 6]);
-                    // Convert throws on an empty or non-numeric field. The catch below then drops
-                    // the rest of this sentence but keeps the satellites already added.
-                    s.SNR = System.Convert.ToByte(parts[(i * 4) + 7]);
+                    // An empty SNR field (untracked satellite) reads as 0; the checksum "*hh" that
+                    // follows the last field is cut off first. Convert throws on a non-numeric
+                    // field. The catch below then drops the rest of this sentence but keeps the
+                    // satellites already added.
+                    string snr = parts[(i * 4) + 7].Split('*')[0];
+                    s.SNR = snr.Length == 0 ? (byte)0 : System.Convert.ToByte(snr);
                     _satellites.Add(s);
                 }
             }
