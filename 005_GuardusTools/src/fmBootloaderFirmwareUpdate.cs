@@ -252,13 +252,16 @@ namespace GuardusTools
 
         identify(out bootModel, out boothHwVersion, out bootLoaderVersion, out bootAppVersion, out serialNumber);
 
-        // A file chosen by the user skips the model check that FileLoadFromResouces does, and its
-        // load result is not checked.
+        // A file chosen by the user skips the model check that FileLoadFromResouces does.
         if (m_firmwareFileName != null)
         {
           var fs = new StreamReader(m_firmwareFileName);
-          FileLoad(fs, out fileLines);
+          bool loaded = FileLoad(fs, out fileLines);
           fs.Close();
+          if (!loaded)
+          {
+            throw new Exception("Firwmare inválido");
+          }
         }
         else
         {
