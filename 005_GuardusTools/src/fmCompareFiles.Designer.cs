@@ -18,6 +18,11 @@ namespace GuardusTools
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing && m_fontDataHandle.IsAllocated)
+            {
+                m_privateFontCollection.Dispose();
+                m_fontDataHandle.Free();
+            }
         }
 
         #region Windows Form Designer generated code

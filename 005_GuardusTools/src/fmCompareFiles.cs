@@ -12,6 +12,10 @@ namespace GuardusTools
         /// </summary>
         private System.Drawing.Text.PrivateFontCollection m_privateFontCollection = new 
             System.Drawing.Text.PrivateFontCollection();
+        /// <summary>
+        /// Keeps the font data pinned for as long as the form uses the memory font.
+        /// </summary>
+        private System.Runtime.InteropServices.GCHandle m_fontDataHandle;
 
         public fmCompareFiles()
         {
@@ -86,12 +90,13 @@ namespace GuardusTools
             System.IO.Stream fontStream = new MemoryStream(GuardusTools.Properties.Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];
             fontStream.Read(fontdata, 0, (int)fontStream.Length);
-            // The byte array is pinned only for the AddMemoryFont call, so the GC cannot move it
-            // while the pointer is in use.
-            fixed (byte* pFontData = fontdata)
+            // The byte array stays pinned for the form's lifetime, so the GC cannot move it
+            // while the font uses it.
+            m_fontDataHandle = System.Runtime.InteropServices.GCHandle.Alloc(
+                fontdata, System.Runtime.InteropServices.GCHandleType.Pinned);
             {
                 m_privateFontCollection.AddMemoryFont(
-                    (System.IntPtr)pFontData, (int)fontStream.Length);
+                    m_fontDataHandle.AddrOfPinnedObject(), (int)fontStream.Length);
             }
             fontStream.Close();
         }
