@@ -333,8 +333,8 @@ namespace GuardusTools
             }
             catch (Exception exc)
             {
-                // If the exception came before both clocks were read, one or both are still
-                // DateTime.MinValue, so the gap is huge and the failure is reported.
+                // If the exception came before both clocks were read, the PC clock is still
+                // DateTime.MinValue, so the failure is reported whatever the gap.
                 TimeSpan diff;
                 if (clockGuardus > clockPC)
                     diff = clockGuardus - clockPC;
@@ -344,7 +344,7 @@ namespace GuardusTools
                 // apart, so a read that straddles a second boundary (e.g. 10:00:59.9 vs
                 // 10:01:00.1, which differs in minute and second) still passes; only a larger gap
                 // logs the error and fails.
-                if (diff.TotalSeconds > 1)
+                if ((clockPC == DateTime.MinValue) || (diff.TotalSeconds > 1))
                 {
                     rv = false;
                     LogWrite(exc.Message);
