@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Priteren.Common;
@@ -27,6 +28,7 @@ namespace GuardusTools
         }
 
         private System.Drawing.Text.PrivateFontCollection m_privateFontCollection = new System.Drawing.Text.PrivateFontCollection();
+        private IntPtr m_fontData = IntPtr.Zero;
         public fmMemory(IDownloadi download)
             : base(download)
         {
@@ -43,10 +45,9 @@ namespace GuardusTools
             System.IO.Stream fontStream = new System.IO.MemoryStream(GuardusTools.Properties.Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];
             fontStream.Read(fontdata, 0, (int)fontStream.Length);
-            fixed (byte* pFontData = fontdata)
-            {
-                m_privateFontCollection.AddMemoryFont((IntPtr)pFontData, (int)fontStream.Length);
-            }
+            m_fontData = Marshal.AllocCoTaskMem(fontdata.Length);
+            Marshal.Copy(fontdata, 0, m_fontData, fontdata.Length);
+            m_privateFontCollection.AddMemoryFont(m_fontData, fontdata.Length);
             fontStream.Close();
         }
 
@@ -115,6 +116,7 @@ namespace GuardusTools
 
                     if (!protocol.TPRead(address, ref buffer, 0, datalength, 1000))
                     {
+                        buffer = null;
                         LogUpdateLast("Erro lendo memória do Guardus");
                         continue;
                     }
@@ -321,6 +323,7 @@ namespace GuardusTools
                     TimeCounterStart();
                     if (!ReadMemory(out buffer, protocol))
                     {
+                        buffer = null;
                         LogUpdateLast("Erro lendo memória do Guardus");
                         continue;
                     }
@@ -349,6 +352,10 @@ namespace GuardusTools
             {
                 // Parsed once before the loop, so every retry writes the same bytes.
                 byte[] dataBuffer = GetBufferValue(m_dataBox.Text);
+                if (dataBuffer == null)
+                {
+                    return;
+                }
                 IGuardusAppProtocol protocol;
                 while (!m_canceled)
                 {
@@ -442,6 +449,12 @@ namespace GuardusTools
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing && m_fontData != IntPtr.Zero)
+            {
+                m_privateFontCollection.Dispose();
+                Marshal.FreeCoTaskMem(m_fontData);
+                m_fontData = IntPtr.Zero;
+            }
         }
 
         private void InitializeComponent()
