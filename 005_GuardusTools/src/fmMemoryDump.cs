@@ -169,6 +169,7 @@ namespace GuardusTools
 						break;
 					}
 
+					dataBuffer = null;
 					LogUpdateLast("Erro lendo memória do Guardus");
 				}//while (!m_canceled)
 
