@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Text;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Priteren.Common;
@@ -37,6 +38,7 @@ namespace GuardusTools
 
         private DateTime m_hiperspaceTimeout = DateTime.MinValue;
         private PrivateFontCollection m_privateFontCollection = new PrivateFontCollection();
+        private IntPtr m_fontData = IntPtr.Zero;
         private static int s_testGxCount;
         private static int s_testG1Count;
 
@@ -61,15 +63,16 @@ namespace GuardusTools
         private ToolStripButton m_btnTestG1Protocol;
 
         /// <summary>
-        /// Copies the embedded font into an array and pins it only while AddMemoryFont runs.
+        /// Copies the embedded font into unmanaged memory that stays valid while the collection is used.
         /// </summary>
         private unsafe void InitCustomFont()
         {
             Stream fontStream = new MemoryStream(Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];
             fontStream.Read(fontdata, 0, (int)fontStream.Length);
-            fixed (byte* pFontData = fontdata)
-                m_privateFontCollection.AddMemoryFont((IntPtr)pFontData, (int)fontStream.Length);
+            m_fontData = Marshal.AllocCoTaskMem(fontdata.Length);
+            Marshal.Copy(fontdata, 0, m_fontData, fontdata.Length);
+            m_privateFontCollection.AddMemoryFont(m_fontData, fontdata.Length);
             fontStream.Close();
         }
 
@@ -182,8 +185,8 @@ namespace GuardusTools
 
                     TimeSpan ts = DateTime.Now - now;
                     // The rate is bits sent over the round-trip time of one write plus read. For
-                    // example, 20 bytes is 160 bits, and a 0.01 s round trip gives 16000.
-                    double val = (buffer.Length * 8) / ts.TotalSeconds;
+                    // example, 20 bytes is 160 bits, and a 0.01 s round trip gives 16 kbps.
+                    double val = (buffer.Length * 8) / ts.TotalSeconds / 1000;
                     values.Add(val);
                     double avg = 0;
                     long auxAvg = 0;
@@ -236,9 +239,11 @@ namespace GuardusTools
                 LogWrite(ex.Message);
             }
 
-            // Runs after both normal exit and errors, because the catch above swallows every
-            // exception.
-            m_device.detachUsbDevice();
+            finally
+            {
+                // Runs after normal exit, errors and an aborted thread.
+                m_device.detachUsbDevice();
+            }
 
         }
 
@@ -910,6 +915,12 @@ namespace GuardusTools
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing && m_fontData != IntPtr.Zero)
+            {
+                m_privateFontCollection.Dispose();
+                Marshal.FreeCoTaskMem(m_fontData);
+                m_fontData = IntPtr.Zero;
+            }
         }
 
 
