@@ -54,7 +54,10 @@ namespace GuardusTools
             try
             {
                 OpenFileDialog dlg = new OpenFileDialog();
-                dlg.InitialDirectory = Path.GetDirectoryName(oldPath);
+                if (!string.IsNullOrEmpty(oldPath))
+                {
+                    dlg.InitialDirectory = Path.GetDirectoryName(oldPath);
+                }
                 dlg.Filter = filter;
 
                 if (dlg.ShowDialog() != DialogResult.OK)
