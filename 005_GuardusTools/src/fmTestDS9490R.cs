@@ -90,25 +90,38 @@ namespace GuardusTools
 
       // Get the first file in root directory and put it in buffer
       DS9490R.FileEntry fe;
+      List<DS9490R.FileEntry> subdirs = new List<DS9490R.FileEntry>();
       short ret = DS9490R.TMFirstFile(session_handle, state_buffer, out fe);
       while (ret > 0)
       {
-        // An extension of 0x7F marks a subdirectory entry. Its 4-byte name is appended to the path
-        // and the walk recurses into it. Entries has no bounds check, so very deep nesting would
-        // overrun it.
+        // An extension of 0x7F marks a subdirectory entry. It is kept and walked after this level
+        // has been listed.
         if (fe.extension == 0x7F)
         {
-          Array.Copy(fe.name, (short)0, directoryPath.Entries[directoryPath.NumEntries], 0, 4);
-          directoryPath.NumEntries++;
-          // The recursive call changes the current directory on the device. TMNextFile below then
-          // continues from that state, not from this level.
-          lfe.AddRange(GetFILEList(session_handle, directoryPath));
+          subdirs.Add(fe);
         }
         else
         {
           lfe.Add(fe);
         }
         ret = DS9490R.TMNextFile(session_handle, state_buffer, out fe);
+      }
+
+      // Each subdirectory's 4-byte name is appended to this level's path and the walk recurses
+      // into it. Entries has no bounds check, so very deep nesting would overrun it.
+      foreach (DS9490R.FileEntry sub in subdirs)
+      {
+        Array.Copy(sub.name, (short)0, directoryPath.Entries[directoryPath.NumEntries], 0, 4);
+        directoryPath.NumEntries++;
+        lfe.AddRange(GetFILEList(session_handle, directoryPath));
+        directoryPath.NumEntries--;
+      }
+
+      // The walk into a subdirectory left the device there; this level's directory is set again.
+      if ((subdirs.Count > 0) &&
+          (DS9490R.TMChangeDirectory(session_handle, state_buffer, DS9490R.Operation.arbitrary, ref directoryPath) < 0))
+      {
+        throw new Exception("Cant not change directory");
       }
 
       return lfe;
@@ -645,8 +658,8 @@ namespace GuardusTools
     }
 
     /// <summary>
-    /// Handshake is registered twice, by assignment and then +=, so one handshake runs TestDump
-    /// twice. The loop stops on cancel or when the download closes.
+    /// Handshake is assigned to a single handler, so one handshake runs TestDump once. The loop
+    /// stops on cancel or when the download closes.
     /// </summary>
     protected void TestV2()
     {
@@ -660,7 +673,6 @@ namespace GuardusTools
       download.ProcessCommunication.TryToReadButton = true;
 
       download.ProcessCommunication.HandshakeParams.Add(new _handshakeParm(_HandshakeMode.IDENTIFIER, 1000));
-      download.ProcessCommunication.OnHandshake += new EventHandler(ProcessOnHandshake);
 
       while (!m_canceled && download.IsOpen())
         System.Threading.Thread.Sleep(1000);
@@ -780,9 +792,8 @@ namespace GuardusTools
                         short cont = DS9490R.TMReadFile(new_session_handle, ref state_buffer[0], file_handle, ref file_buffer[0], len);
                         DS9490R.TMCloseFile(new_session_handle, ref state_buffer[0], file_handle);
 
-                        // Substring throws if cont is negative, which is the case when the read
-                        // fails.
-                        buffer = "    " + Encoding.ASCII.GetString(file_buffer).Substring(0, cont);
+                        // A negative cont means the read failed, so nothing is shown.
+                        buffer = "    " + Encoding.ASCII.GetString(file_buffer).Substring(0, cont < 0 ? 0 : cont);
                         LogWrite(buffer);
 
                     }
@@ -792,8 +803,10 @@ namespace GuardusTools
                 {
                   float etemp = 0.0F;
 
-                  ReadTemperature(new_session_handle, ref etemp);
-                  buffer = "  Temp: " + etemp.ToString("f");
+                  if (ReadTemperature(new_session_handle, ref etemp) == 1)
+                    buffer = "  Temp: " + etemp.ToString("f");
+                  else
+                    buffer = "  Temp: Erro";
                   LogWrite(buffer);
                 }
               } // foreach rom
