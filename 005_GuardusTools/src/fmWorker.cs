@@ -420,13 +420,19 @@ namespace GuardusTools
         {
             // Termina a execução do Run
             m_canceled = true;
-            if (m_mainThread != null)
+            Thread mainThread = m_mainThread;
+            if (mainThread != null)
             {
                 // Gives Run up to 5 seconds to finish after the cancel flag before interrupting
-                // it.
-                if (!m_mainThread.Join(5000))
+                // it. Messages are pumped meanwhile so its Invoke calls can complete.
+                DateTime limit = DateTime.Now.AddMilliseconds(5000);
+                while (!mainThread.Join(50) && DateTime.Now < limit)
                 {
-                    m_mainThread.Interrupt();
+                    Application.DoEvents();
+                }
+                if (mainThread.IsAlive)
+                {
+                    mainThread.Interrupt();
                 }
             }
         }
