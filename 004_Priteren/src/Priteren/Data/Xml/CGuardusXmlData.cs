@@ -94,12 +94,13 @@ namespace Priteren.Data.Xml
             try
             {
                 CGuardusXmlData data = null;
-                TextReader readerGS = new StreamReader(pathFileName, Encoding.GetEncoding("ISO-8859-1"));
-                lock (s_serializing)
+                using (TextReader readerGS = new StreamReader(pathFileName, Encoding.GetEncoding("ISO-8859-1")))
                 {
-                    data = (CGuardusXmlData)s_serializerGS.Deserialize(XmlReader.Create(readerGS, CreateSafeReaderSettings()));
+                    lock (s_serializing)
+                    {
+                        data = (CGuardusXmlData)s_serializerGS.Deserialize(XmlReader.Create(readerGS, CreateSafeReaderSettings()));
+                    }
                 }
-                readerGS.Close();
                 return data;
             }
             catch (Exception ex)
