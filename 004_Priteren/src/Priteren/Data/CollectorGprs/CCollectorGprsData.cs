@@ -158,10 +158,9 @@ namespace Priteren.Data.CollectorGprs
             bool retVal = true;
             try
             {
-                // Saving appends to the end of an existing file instead of replacing it. A file
-                // can therefore hold several saved records in sequence.
-                FileStream file = new FileStream(pathFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                file.Seek(0, SeekOrigin.End);
+                // The file is truncated on open, so saving to an existing file replaces its
+                // contents. LoadFrom reads from the start of the file.
+                FileStream file = new FileStream(pathFileName, FileMode.Create, FileAccess.ReadWrite);
 
                 // Forward to the SaveTo(Stream) function
                 retVal = this.SaveTo(file);
