@@ -194,7 +194,7 @@ namespace PribeTix
                         m_golCommTcpFrame.DataLen = data;
                         m_golCommTcpFrame.Data = new byte[m_golCommTcpFrame.DataLen];
                         m_dataIndex = 0;
-                        m_step++;
+                        m_step = (m_golCommTcpFrame.DataLen > 0) ? 6 : 7;
                         break;
 
                     case 6:
