@@ -82,8 +82,7 @@ namespace Priteren.Downloadi
             }
         }
         /// <summary>
-        /// Unlike the GPRS variant, this only removes the worker from the list and does not dispose
-        /// of it.
+        /// Removes the worker from the list, then disposes of it, which ends its thread.
         /// </summary>
         protected void BackgroudWorkerFinished(object sender, EventArgs args)
         {
@@ -93,6 +92,7 @@ namespace Priteren.Downloadi
                 {
                     m_backgroudWorkers.Remove((CBackGroundWorker)sender);
                 }
+                ((CBackGroundWorker)sender).Dispose();
             }
             catch
             {
