@@ -109,9 +109,9 @@ namespace Priteren.Data.Collector
         {
             String saveBuffer = String.Format(format, args);
 
-            // The count passed to Write is the character count. It matches the byte count only
-            // while Encoding.Default gives one byte per character.
-            outputFile.Write(Encoding.Default.GetBytes(saveBuffer), 0, saveBuffer.Length);
+            // Writes every encoded byte of the text.
+            byte[] bSaveBuffer = Encoding.Default.GetBytes(saveBuffer);
+            outputFile.Write(bSaveBuffer, 0, bSaveBuffer.Length);
         }
 
         public override bool SaveToFile(String pathFileName)
