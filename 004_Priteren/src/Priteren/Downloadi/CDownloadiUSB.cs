@@ -142,8 +142,7 @@ namespace Priteren.Downloadi
 
     /// <summary>
     /// Frame: 0x5A, 0x02, response length, 16-bit LSB timeout, data length, data, inverted CRC8.
-    /// The timeout is (ReadTimeout - 20)/3, so 320 ms gives 100. offset is ignored; data is always
-    /// copied from index 0.
+    /// The timeout is (ReadTimeout - 20)/3, so 320 ms gives 100. Data is copied from offset.
     /// </summary>
     public bool SendTo1Wire(byte[] databuffer, int offset, int dataLen, int reponseLen)
     {
@@ -155,7 +154,7 @@ namespace Priteren.Downloadi
         m_USBSendBuffer[2] = (byte)reponseLen;
         CUtil.EncodeWordLSB(m_USBSendBuffer, (ushort)((Configuration.ReadTimeout - 20) / 3), 3);
         m_USBSendBuffer[5] = (byte)dataLen;
-        System.Array.Copy(databuffer, 0, m_USBSendBuffer, 6, dataLen);
+        System.Array.Copy(databuffer, offset, m_USBSendBuffer, 6, dataLen);
         m_USBSendBuffer[6 + dataLen] = (byte)~CCRC8.Calc(0, m_USBSendBuffer, (uint)(6 + dataLen));
 
         ret = base.Send(m_USBSendBuffer, 0, 7 + dataLen);
@@ -524,7 +523,7 @@ namespace Priteren.Downloadi
       bool ret;
       // Frames starting with 0xC0 go out raw. Everything else is wrapped for 1-Wire, and the
       // expected reply length comes from m_bytesToReceive.
-      if (databuffer[0] == 0xC0)
+      if (databuffer[offset] == 0xC0)
       {
         ret = base.Send(databuffer, offset, dataLen);
       }
