@@ -117,7 +117,7 @@ namespace GuardusTools
 			{
 				protocol.SetNotify(OnProgressNotify);
 
-				FileStream file = File.Open(pathFileName, FileMode.Open);
+				FileStream file = File.Open(pathFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				byte[] data = new byte[file.Length];
 				file.Read(data, 0, data.Length);
 				file.Close();
@@ -249,7 +249,7 @@ namespace GuardusTools
 					LogWrite("Comparando arquivos");
 					LogWrite("");
 
-					FileStream file = File.Open(fileName, FileMode.Open);
+					FileStream file = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 					byte[] data = new byte[file.Length];
 					file.Read(data, 0, data.Length);
 					file.Close();
