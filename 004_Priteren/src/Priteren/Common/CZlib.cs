@@ -132,7 +132,7 @@ namespace Priteren.Common
                 //--> Создание потока сжатия файла
                 Compressedstream = new ZOutputStream(outStream, zlibConst.Z_DEFAULT_COMPRESSION);
                 //--> Открытие сжимаемого файла
-                inStream = new FileStream(inFile,FileMode.Open) ;
+                inStream = new FileStream(inFile,FileMode.Open, FileAccess.Read, FileShare.ReadWrite) ;
                 // The result of CopyStream is returned as is; the finally block still closes every
                 // stream.
                 return CopyStream(inStream, Compressedstream);
@@ -176,7 +176,7 @@ namespace Priteren.Common
                 //--> Создание потока для распаковки файла
                 Compressedstream = new ZOutputStream(outStream);
                 //--> Открытие распаковываемого файла
-                inStream = new FileStream(inFile, FileMode.Open);
+                inStream = new FileStream(inFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 return CopyStream(inStream, Compressedstream);
             }
