@@ -88,6 +88,14 @@ namespace Priteren.Tests
             Assert.True(loaded.Serialize(stream, true));
             Assert.Equal("A", loaded.Params.GuardusDescription);
             Assert.True(loaded.EventRequiresReference(10));
+
+            // Text whose characters take more than one byte (Mono's default encoding is UTF-8).
+            data.Params.GuardusDescription = "Portão Sul";
+            stream = new MemoryStream();
+            Assert.True(data.Serialize(stream, false));
+            stream.Position = 0;
+            Assert.True(loaded.Serialize(stream, true));
+            Assert.Equal("Portão Sul", loaded.Params.GuardusDescription);
         }
 
         [Fact]

@@ -89,6 +89,18 @@ namespace Priteren.Tests
             // The identify record, then the image without its data record of segment 0x0030.
             Assert.Equal(new[] { ":000000FF01", ":020000040000FA", ":04000000EF00F0120B", ":0200000400F00A",
                 ":020000000102FB", ":020000040030CA", ":00000001FF" }, cable.Sent);
+
+            // A chosen file without its end record is refused before any of its records goes out.
+            string hex = Path.GetTempFileName();
+            File.WriteAllLines(hex, new[] { ":020000040000FA", ":04000000EF00F0120B" });
+            cable = new BootCable();
+            form = Activator.CreateInstance(typeof(fmBootloaderFirmwareUpdate), cable.GetTransparentProxy());
+            typeof(fmBootloaderFirmwareUpdate).GetField("m_firmwareFileName", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, hex);
+            Call(form, "get_Handle");
+            Call(form, "Run");
+            Assert.Contains("Firwmare inválido", Log(form));
+            ((IDisposable)form).Dispose();
+            Assert.Equal(new[] { ":000000FF01" }, cable.Sent);
         }
 
         [Fact]
@@ -129,6 +141,29 @@ namespace Priteren.Tests
                 Close(form);
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+            // A clock test whose reads fail is not passed.
+            form = Activator.CreateInstance(typeof(fmDateTime), new object[] { null });
+            Call(form, "get_Handle");
+            Assert.False((bool)Call(form, "TestClock"));
+            ((IDisposable)form).Dispose();
+        }
+
+        [Fact]
+        public void ClosingAScreenDuringARunEndsTheRunAtOnce()
+        {
+            Environment.SetEnvironmentVariable("GUARDUS_SIMULATOR", "1");
+            object form = OpenTool("fmDateTime", "hid");
+            MethodInfo doEvents = typeof(fmWorker).BaseType.Assembly.GetType("System.Windows.Forms.Application").GetMethod("DoEvents");
+            Call(form, "get_Handle");
+            Call(form, "OkBtn_Click", typeof(fmDateTime).GetField("m_buttonTest", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form), EventArgs.Empty);
+            Thread run = (Thread)typeof(fmWorker).GetField("m_mainThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            // The run logs through the form's thread, which the close waits on.
+            for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !Log(form).Any(l => l.EndsWith(" OK!")); Thread.Sleep(20))
+                doEvents.Invoke(null, null);
+            var closing = System.Diagnostics.Stopwatch.StartNew();
+            Close(form);
+            Assert.True(run.Join(2000));
+            Assert.True(closing.ElapsedMilliseconds < 4000);
         }
 
         [Fact]

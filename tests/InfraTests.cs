@@ -104,6 +104,25 @@ namespace Priteren.Tests
         }
 
         [Fact]
+        public void LogEventsGoOnAfterAFailedQueryAndALostConnection()
+        {
+            OpenDatabase();
+            CDataModuleLogEvent log = new CDataModuleLogEvent(), other = new CDataModuleLogEvent();
+            CDataModuleControl.SetConnectionTo(log);
+            CDataModuleControl.SetConnectionTo(other);
+            int code = new Random().Next(1000, 1000000);
+            // A value the driver cannot convert fails the fill outside ODBC: the retries end.
+            System.Data.DataSet failed = log.QueryOpen("Select CAST(1e35 AS DECIMAL(40,0))");
+            Assert.True(failed == null || failed.Tables["Query"].Rows.Count == 0);
+
+            Assert.Equal(0, log.ApplicationStart(code, 0, "10.0.0.1", 5131, DateTime.Now, "Comm.EXE"));
+            CDataModuleControl.GetConnection().Close();
+            // The update reconnects and is retried, and its row count keeps the insert out.
+            Assert.Equal(0, log.ApplicationStart(code, 0, "10.0.0.2", 5131, DateTime.Now, "Comm.EXE"));
+            Assert.Equal(1, other.QueryOpen("Select * From LogApplicationConfig Where ApplicationCode = " + code).Tables["Query"].Rows.Count);
+        }
+
+        [Fact]
         public void TimeZoneOfAReaderComesFromItsEnterprise()
         {
             OpenDatabase();
@@ -148,6 +167,9 @@ namespace Priteren.Tests
             Assert.False(app.IsRunning);
             Assert.True(app.Exit.WaitOne(0));
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, app.Port));
+            app.Stop();
+            Assert.True(app.Start());
+            app.Stop();
         }
 
         [Fact]
@@ -177,6 +199,11 @@ namespace Priteren.Tests
             Assert.False(request.OpenNewInterface((_InterfaceCode)1, 7));
             client.Close();
             listener.Stop();
+
+            // Commands that fail with no interface held release their lock.
+            CSDKServer idle = new CSDKServer();
+            Assert.Equal(CCommCenterCommunicationProtocol._Status.ErrUnknown, idle.ProcessDumpCmd());
+            Assert.Equal(CCommCenterCommunicationProtocol._Status.ErrUnknown, idle.ProcessReadButtonCmd());
         }
     }
 }

@@ -25,9 +25,9 @@ namespace Priteren.Tests
             return port;
         }
 
-        // Starts PribeTix on a free port; `dropped` clients leave right after their upgrade request, then
-        // one sends a frame and gives the first `count` replies.
-        private static List<string> Exchange(string frame, int count, int dropped = 0)
+        // Starts PribeTix on a free port; `dropped` clients leave right after their upgrade request, a
+        // `stalled` one sends half of it and waits, then one sends a frame and gives the first `count` replies.
+        private static List<string> Exchange(string frame, int count, int dropped = 0, bool stalled = false)
         {
             int port = FreePort();
             // PribeTix is a WinForms ApplicationContext: built and stopped through reflection, as the
@@ -36,6 +36,7 @@ namespace Priteren.Tests
             object app = Activator.CreateInstance(type, System.Drawing.SystemIcons.Application, IPAddress.Loopback, (decimal)port);
             var ws = new ClientWebSocket();
             var replies = new List<string>();
+            var half = new TcpClient();
             byte[] upgrade = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
                 "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
             try
@@ -43,6 +44,11 @@ namespace Priteren.Tests
                 for (int i = 0; i < dropped; i++)
                     using (var early = new TcpClient("127.0.0.1", port))
                         early.GetStream().Write(upgrade, 0, upgrade.Length);
+                if (stalled)
+                {
+                    half.Connect("127.0.0.1", port);
+                    half.GetStream().Write(upgrade, 0, upgrade.Length / 2);
+                }
                 Assert.True(ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000));
                 ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
                 var buffer = new byte[4096];
@@ -56,6 +62,7 @@ namespace Priteren.Tests
             }
             finally
             {
+                half.Close();
                 ws.Abort();
                 type.GetMethod("Stop").Invoke(app, null);
             }
@@ -76,6 +83,12 @@ namespace Priteren.Tests
         public void ClientsLeavingRightAfterTheUpgradeDoNotLockTheServer()
         {
             Assert.Contains("\"cmd\":7,", Exchange("{\"cmd\":7}", 1, 2)[0]);
+        }
+
+        [Fact]
+        public void AClientStalledInTheHandshakeDoesNotKeepTheBrowserOut()
+        {
+            Assert.Contains("\"cmd\":7,", Exchange("{\"cmd\":7}", 1, 0, true)[0]);
         }
 
         [Fact]
@@ -128,6 +141,21 @@ namespace Priteren.Tests
             server.Send(new byte[] { 0x5A, 0x03, 0x00 });
             Assert.True(done.WaitOne(2000));
             Assert.Equal(3, param);
+            server.Close();
+        }
+
+        [Fact]
+        public void GuardusFrameWithoutDataFromTheServerReachesTheGuardusPath()
+        {
+            Socket server;
+            var done = new ManualResetEvent(false);
+            GolCommReceiver receiver = Bridge(out server, p => { }, () => { });
+            receiver.OnGuardusCommand += (s, e) => done.Set();
+            var frame = new GolCommTcpFrame() { CommandCode = 0x5A, Param = 2, ReplySize = 1, LocalTimeout = 100 };
+            frame.Crc = frame.ProcessCrc();
+            server.Send((byte[])frame);
+            Assert.True(done.WaitOne(2000));
+            receiver.Stop();
             server.Close();
         }
 
