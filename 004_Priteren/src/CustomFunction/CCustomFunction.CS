@@ -916,20 +916,20 @@ namespace CustomFunction
         {
             //<--- Chama a execução de um programa indicado pelo parâmetro PathAndApplication
             bool retorno = false;
-            string GroomVacuumName;
-            string GroomVacuumExtension;
-            string GroomVacuumInstallationPath;
+            string ApplicationName;
+            string ApplicationExtension;
+            string ApplicationInstallationPath;
 
             try
             {
-                GroomVacuumName = Path.GetFileNameWithoutExtension(PathAndApplication);
-                GroomVacuumExtension = Path.GetExtension(PathAndApplication);
-                GroomVacuumInstallationPath = Path.GetDirectoryName(PathAndApplication);
+                ApplicationName = Path.GetFileNameWithoutExtension(PathAndApplication);
+                ApplicationExtension = Path.GetExtension(PathAndApplication);
+                ApplicationInstallationPath = Path.GetDirectoryName(PathAndApplication);
 
                 Process process = new Process();
                 process.EnableRaisingEvents = false;
-                process.StartInfo.WorkingDirectory = GroomVacuumInstallationPath;
-                process.StartInfo.FileName = GroomVacuumName + GroomVacuumExtension;
+                process.StartInfo.WorkingDirectory = ApplicationInstallationPath;
+                process.StartInfo.FileName = ApplicationName + ApplicationExtension;
                 process.StartInfo.Arguments = Arguments;
                 process.Start();
 
