@@ -14,15 +14,15 @@ namespace Priteren.Tests
             byte[] check = Encoding.ASCII.GetBytes("123456789");
             // 1-Wire ROM (family 02, CRC A2): the CRC over all 8 bytes is 0 (CDownloadiSerial).
             byte[] rom = { 0x02, 0x1C, 0xB8, 0x01, 0x00, 0x00, 0x00, 0xA2 };
-            Assert.Equal(0xA2, Priteren.Common.CRC.CCRC8.Calc(0, rom, 7));
-            Assert.Equal(0, CRC.CCRC8.Calc(0, rom, (uint)rom.Length));
+            Assert.Equal(0xA2, Priteren.Common.CRC.CCRC8.Calc(Priteren.Common.CRC.CCRC8.ResetValue, rom, 7));
+            Assert.Equal(0, CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, rom, (uint)rom.Length));
             // Download-i request 5A 90 ~crc; a good reply leaves 0x35; the 4-argument form ends
             // before its end index (CDownloadHID TBFirst covers 0x90 only).
             byte[] frame = { 0x5A, 0x90, 0 };
             frame[2] = (byte)~CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, frame, 0, 2);
             Assert.Equal(0x7E, frame[2]);
-            Assert.Equal(0x35, CRC.CCRC8.Calc(0, frame, 0, 3));
-            Assert.Equal(0xEE, (byte)~CRC.CCRC8.Calc(0, frame, 1, 2));
+            Assert.Equal(0x35, CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, frame, 0, 3));
+            Assert.Equal(0xEE, (byte)~CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, frame, 1, 2));
 
             Assert.Equal(0xBB3D, Priteren.Common.CRC.CCRC16.Calc(Priteren.Common.CRC.CCRC16.ResetValue, check, check.Length));
             Assert.Equal(0x906E, (ushort)~Priteren.Common.CRC.CCITT.Calc(Priteren.Common.CRC.CCITT.ResetValue, check, check.Length));

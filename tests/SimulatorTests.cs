@@ -82,10 +82,10 @@ namespace Priteren.Tests
         }
 
         [Fact]
-        public void GReadE2PFrameIsTheFirstCommitsRawFrameAndTheReplyCrcIsChecked()
+        public void GReadE2PSendsTheLegacyFrameAndChecksTheReplyCrc()
         {
             byte[] reply = { 0x1A, 0x05, 0x01, 0x25, 0x00, 0, 0 };
-            ushort crc = (ushort)~CCRC16.Calc(0, reply, 5);
+            ushort crc = (ushort)~CCRC16.Calc(CCRC16.ResetValue, reply, 5);
             reply[5] = (byte)crc;
             reply[6] = (byte)(crc >> 8);
             CG1Link link = new CG1Link { Reply = reply };

@@ -256,7 +256,7 @@ namespace Priteren.Simulator
             }
             // The CRC covers the whole request; the HID identifier read covers the command byte only.
             int n = c.Length - 1;
-            if (c[n] != (byte)~CCRC8.Calc(0, c, 0, n) && !(n == 2 && c[n] == (byte)~CCRC8.Calc(0, c, 1, 2)))
+            if (c[n] != (byte)~CCRC8.Calc(CCRC8.ResetValue, c, 0, n) && !(n == 2 && c[n] == (byte)~CCRC8.Calc(CCRC8.ResetValue, c, 1, 2)))
                 return;
             switch (c[1])
             {
@@ -481,7 +481,7 @@ namespace Priteren.Simulator
         {
             byte[] rom = BitConverter.GetBytes(serial << 8);
             rom[0] = family;
-            rom[7] = CCRC8.Calc(0, rom, 7);
+            rom[7] = CCRC8.Calc(CCRC8.ResetValue, rom, 7);
             return rom;
         }
 
@@ -489,7 +489,7 @@ namespace Priteren.Simulator
         {
             byte[] r = new byte[data.Length + 1];
             data.CopyTo(r, 0);
-            r[data.Length] = (byte)~CCRC8.Calc(0, data, data.Length);
+            r[data.Length] = (byte)~CCRC8.Calc(CCRC8.ResetValue, data, data.Length);
             return r;
         }
 

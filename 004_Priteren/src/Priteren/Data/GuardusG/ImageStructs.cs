@@ -37,7 +37,7 @@ namespace Priteren.Data.GuardusG
         public static byte CRC8(object value)
         {
             byte[] data = GetRawData(value);
-            return CCRC8.Calc((byte)0, data, (uint)(data.Length - 1));
+            return CCRC8.Calc(CCRC8.ResetValue, data, (uint)(data.Length - 1));
         }
 
         public static uint Bits(uint word, int bit, int count)
