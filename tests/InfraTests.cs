@@ -19,7 +19,7 @@ namespace Priteren.Tests
     /// <summary>
     /// Service layer. The config is Config/Config.XML under the working folder (no registry on
     /// Mono); the DB tests reach MariaDB on 127.0.0.1 through it: database Gol (schema in
-    /// 004_Priteren/src/DataModule/schema.sql), user and password "priteren".
+    /// Priteren/src/DataModule/schema.sql), user and password "priteren".
     /// </summary>
     public class InfraTests
     {
