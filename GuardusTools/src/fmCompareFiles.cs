@@ -85,7 +85,7 @@ namespace GuardusTools
         {
             Close();
         }
-        private unsafe void InitCustomFont()
+        private void InitCustomFont()
         {
             System.IO.Stream fontStream = new MemoryStream(GuardusTools.Properties.Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];
@@ -94,10 +94,8 @@ namespace GuardusTools
             // while the font uses it.
             m_fontDataHandle = System.Runtime.InteropServices.GCHandle.Alloc(
                 fontdata, System.Runtime.InteropServices.GCHandleType.Pinned);
-            {
-                m_privateFontCollection.AddMemoryFont(
-                    m_fontDataHandle.AddrOfPinnedObject(), (int)fontStream.Length);
-            }
+            m_privateFontCollection.AddMemoryFont(
+                m_fontDataHandle.AddrOfPinnedObject(), (int)fontStream.Length);
             fontStream.Close();
         }
         private void SetCustomFont()

@@ -40,7 +40,7 @@ namespace GuardusTools
             SetCustomFont();
         }
 
-        private unsafe void InitCustomFont()
+        private void InitCustomFont()
         {
             System.IO.Stream fontStream = new System.IO.MemoryStream(GuardusTools.Properties.Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];

@@ -65,7 +65,7 @@ namespace GuardusTools
         /// <summary>
         /// Copies the embedded font into unmanaged memory that stays valid while the collection is used.
         /// </summary>
-        private unsafe void InitCustomFont()
+        private void InitCustomFont()
         {
             Stream fontStream = new MemoryStream(Resources.lucon);
             byte[] fontdata = new byte[fontStream.Length];
