@@ -139,10 +139,6 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
                     }
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (fstream != null)
