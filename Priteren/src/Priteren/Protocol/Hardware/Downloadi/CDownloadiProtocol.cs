@@ -1249,10 +1249,6 @@ namespace Priteren.Protocol.Hardware.Downloadi
                 {
                     throw new Exception("Comando inesperado");
                 }
-
-                // A valid frame keeps the return code the device sent in the aux byte, so a
-                // device error code is reported to callers as a failure.
-                response.RetCode = (_RetCode)retCode;
             }
             catch (Exception)
             {
