@@ -17,7 +17,7 @@ namespace Priteren.Tests
             Assert.Equal(0xA2, Priteren.Common.CRC.CCRC8.Calc(Priteren.Common.CRC.CCRC8.ResetValue, rom, 7));
             Assert.Equal(0, CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, rom, (uint)rom.Length));
             // Download-i request 5A 90 ~crc; a good reply leaves 0x35; the 4-argument form ends
-            // before its end index (CDownloadHID TBFirst covers 0x90 only).
+            // before its end index.
             byte[] frame = { 0x5A, 0x90, 0 };
             frame[2] = (byte)~CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, frame, 0, 2);
             Assert.Equal(0x7E, frame[2]);

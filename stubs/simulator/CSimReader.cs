@@ -254,9 +254,9 @@ namespace Priteren.Simulator
                 Record(c);
                 return;
             }
-            // The CRC covers the whole request; the HID identifier read covers the command byte only.
+            // The CRC covers the whole request.
             int n = c.Length - 1;
-            if (c[n] != (byte)~CCRC8.Calc(CCRC8.ResetValue, c, 0, n) && !(n == 2 && c[n] == (byte)~CCRC8.Calc(CCRC8.ResetValue, c, 1, 2)))
+            if (c[n] != (byte)~CCRC8.Calc(CCRC8.ResetValue, c, 0, n))
                 return;
             switch (c[1])
             {

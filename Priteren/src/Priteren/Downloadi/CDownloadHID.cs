@@ -207,9 +207,8 @@ namespace Priteren.Downloadi
             {
                 m_txBuffer[cnt++] = 0x5A;
                 m_txBuffer[cnt++] = 0x90;
-                // Unlike the other requests, this CRC starts at offset 1 and so covers only the
-                // 0x90 command byte, not the 0x5A header.
-                m_txBuffer[cnt++] = (byte) ~CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, m_txBuffer, 1, cnt - 1);
+                // As in the other requests, the CRC covers the 0x5A header and the 0x90 command byte.
+                m_txBuffer[cnt++] = (byte) ~CRC.CCRC8.Calc(CRC.CCRC8.ResetValue, m_txBuffer, 0, cnt - 1);
                 
                 Purge();
                 if (!base.writeToDevice(m_txBuffer, 0, (int) cnt))
