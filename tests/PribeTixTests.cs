@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -25,6 +26,9 @@ namespace Priteren.Tests
             return port;
         }
 
+        private static readonly byte[] Upgrade = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+            "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+
         // Starts PribeTix on a free port; `dropped` clients leave right after their upgrade request, a
         // `stalled` one sends half of it and waits, then one sends a frame and gives the first `count` replies.
         private static List<string> Exchange(string frame, int count, int dropped = 0, bool stalled = false)
@@ -37,8 +41,7 @@ namespace Priteren.Tests
             var ws = new ClientWebSocket();
             var replies = new List<string>();
             var half = new TcpClient();
-            byte[] upgrade = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
-                "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+            byte[] upgrade = Upgrade;
             try
             {
                 for (int i = 0; i < dropped; i++)
@@ -89,6 +92,60 @@ namespace Priteren.Tests
         public void AClientStalledInTheHandshakeDoesNotKeepTheBrowserOut()
         {
             Assert.Contains("\"cmd\":7,", Exchange("{\"cmd\":7}", 1, 0, true)[0]);
+        }
+
+        [Fact]
+        public void FramesJoinedInOneReadOrSplitOverTwoAreEachAnswered()
+        {
+            int port = FreePort();
+            Type type = typeof(GolCommReceiver).Assembly.GetType("PribeTix.PribeTix");
+            object app = Activator.CreateInstance(type, System.Drawing.SystemIcons.Application, IPAddress.Loopback, (decimal)port);
+            var replies = new List<string>();
+            try
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.ReadTimeout = 5000;
+                    stream.Write(Upgrade, 0, Upgrade.Length);
+                    string head = "";
+                    while (!head.EndsWith("\r\n\r\n"))
+                        head += (char)stream.ReadByte();
+                    // Masked client text frames (mask 01 02 03 04).
+                    Func<string, byte[]> masked = text =>
+                    {
+                        byte[] payload = Encoding.UTF8.GetBytes(text), f = new byte[6 + payload.Length];
+                        f[0] = 0x81; f[1] = (byte)(0x80 | payload.Length);
+                        for (int i = 0; i < 4; i++) f[2 + i] = (byte)(i + 1);
+                        for (int i = 0; i < payload.Length; i++) f[6 + i] = (byte)(payload[i] ^ (i % 4 + 1));
+                        return f;
+                    };
+                    byte[] seven = masked("{\"cmd\":7}"), unknown = masked("{\"cmd\":99}");
+                    byte[] joined = seven.Concat(unknown).ToArray();
+                    stream.Write(joined, 0, joined.Length);
+                    Thread.Sleep(300);
+                    stream.Write(unknown, 0, 5);
+                    Thread.Sleep(300);
+                    stream.Write(unknown, 5, unknown.Length - 5);
+                    stream.Write(seven, 0, seven.Length);
+                    for (int n = 0; n < 4; n++)
+                    {
+                        int b0 = stream.ReadByte(), len = stream.ReadByte();
+                        if (len == 126)
+                            len = (stream.ReadByte() << 8) | stream.ReadByte();
+                        byte[] text = new byte[len];
+                        for (int read = 0; read < len; )
+                            read += stream.Read(text, read, len - read);
+                        replies.Add(Encoding.UTF8.GetString(text));
+                    }
+                }
+            }
+            finally
+            {
+                type.GetMethod("Stop").Invoke(app, null);
+            }
+            Assert.Equal(2, replies.FindAll(r => r.Contains("\"cmd\":7,")).Count);
+            Assert.Equal(2, replies.FindAll(r => r.Contains("\"cmd\":99,")).Count);
         }
 
         [Fact]

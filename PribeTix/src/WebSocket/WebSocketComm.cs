@@ -164,8 +164,7 @@ namespace WebSocket
                 IEnumerable<byte> mask = bytes.Skip(start).Take(4);
                 int dataStart = start + 4;
 
-                // The payload size comes from the received byte count, not from the length field,
-                // so all bytes after the mask are treated as one payload.
+                // length is the whole frame's (see FrameLength), so the payload is what follows the mask.
                 payload = new byte[length - dataStart];
                 for (int i = dataStart, j = 0; i < length; ++i, ++j)
                 {
@@ -181,6 +180,29 @@ namespace WebSocket
                 payload = null;
             }
             return payload;
+        }
+        /// <summary>
+        /// Length of the masked client frame at the start of bytes, from its length field; 0 while
+        /// fewer than that many of the length bytes received are there.
+        /// </summary>
+        private static int FrameLength(byte[] bytes, int length)
+        {
+            if (length < 2)
+                return 0;
+            long payloadLength = bytes[1] & 127;
+            int start = 2;
+            if (payloadLength == 126)
+            {
+                start = 4;
+                payloadLength = (length < start) ? 0 : (bytes[2] << 8) | bytes[3];
+            }
+            else if (payloadLength == 127)
+            {
+                start = 10;
+                payloadLength = (length < start) ? 0 : (long)((uint)(bytes[6] << 24) | (uint)(bytes[7] << 16) | (uint)(bytes[8] << 8) | bytes[9]);
+            }
+            long frameLength = start + 4 + payloadLength;
+            return (length >= start && frameLength <= length) ? (int)frameLength : 0;
         }
         /// <summary>
         /// Builds a single final text frame (first byte 129 = FIN plus opcode 1) with no mask, as
@@ -241,29 +263,29 @@ namespace WebSocket
             {
                 Json.ControlByte controlByte = (WebSocket.Json.ControlByte)(byte)0;
                 int received = ((Socket)result.AsyncState).EndReceive(result);
-                if (received > 0)
+                int frameLength;
+                m_bytesReceived += received;
+                // Each whole frame at the start of the buffer is handled and the bytes after it move
+                // to the front; a frame not yet complete waits for the next receive.
+                while (received > 0 && (frameLength = FrameLength(m_rcvBuffer, m_bytesReceived)) > 0)
                 {
-                    // The header byte is read at the start of the bytes just appended; only in the
-                    // first receive of a message is that the real frame header.
-                    controlByte = (WebSocket.Json.ControlByte)m_rcvBuffer[m_bytesReceived];
-                    m_bytesReceived += received;
-                    if (controlByte.FIN && m_bytesReceived > 0)
+                    controlByte = (WebSocket.Json.ControlByte)m_rcvBuffer[0];
+                    if (controlByte.FIN)
                     {
-                        byte[] data = DecodeMessage(m_rcvBuffer, m_bytesReceived, out controlByte);
+                        byte[] data = DecodeMessage(m_rcvBuffer, frameLength, out controlByte);
                         // Trigger the event, handing the
                         // data to the application.
                         if (OnReceived != null && data != null)
                         {
                             OnReceived(this, new OnReceivedArgs(data));
                         }
-                        // The buffer offset resets only after a complete message has been decoded;
-                        // otherwise the next receive appends after the earlier bytes.
-                        m_bytesReceived = 0;
                     }
                     else
                     {
                         AppDebugNamespace.AppDebug.getInstance().Log(this, "* * * FRAGMENT * * *");
                     }
+                    m_bytesReceived -= frameLength;
+                    Array.Copy(m_rcvBuffer, frameLength, m_rcvBuffer, 0, m_bytesReceived);
                 }
 
                 // A close frame or a closed peer (0 bytes) stops the receive loop by closing the
