@@ -69,6 +69,34 @@ namespace Priteren.Tests
             Assert.Equal("0010", reader.Program.GroupsTable[0].Identifier);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GuardusGLearnModeLearnedKeepsStateWithValidCrc(bool fixedCircuit)
+        {
+            // LearnMode 2 learns a new route; a fixed circuit that uses points refuses it.
+            string cp = Id(1, 0xAB12).ToString();
+            string xml = "<Data><Download><Rec/></Download><Reader><Information><Rec SerialNumber=\"000000000001\"/></Information>"
+                + "<IdentifierTable><Rec Type=\"01\" Identifier=\"" + cp + "\"/></IdentifierTable><Program>"
+                + "<ParametersProgram><Rec LearnMode=\"02\"/></ParametersProgram><Schedule>" + (fixedCircuit ? "<Item><ParametersCircuit>"
+                + "<Rec Type=\"01\" BeginTime=\"3C\" EndTime=\"B4\" PatrolNumbers=\"02\" MaxDuration=\"0A\" AnyPointsCount=\"00\" SequenceExecution=\"01\" MinimalDifferentPatrol=\"00\"/>"
+                + "</ParametersCircuit><CircuitCheckPointTable><Rec CheckPoint=\"" + cp + "\"/></CircuitCheckPointTable></Item>" : "")
+                + "</Schedule></Program></Reader></Data>";
+            MemoryStream image = new MemoryStream();
+            new CConvertGuardusGDataToXmlData().ConvertToGuardusData(new MemoryStream(Encoding.ASCII.GetBytes(xml)), image);
+            image.Position = 0;
+            CGuardusGData loaded = new CGuardusGData();
+            Assert.True(loaded.LoadFrom(image));
+
+            _GUARDVARS vars = loaded.GuardVars;
+            Assert.Equal(vars.ProcessCRC8(), vars.CRC);
+            Assert.Equal(fixedCircuit ? _GuardusState.Idle : _GuardusState.Learning, vars.CurrentState);
+            Assert.Equal(!fixedCircuit, vars.Learned);
+            Assert.Equal(fixedCircuit ? 1 : 0, loaded.GuardProg.SerNumEntries);
+            if (!fixedCircuit)
+                Assert.Equal(loaded.GuardProg.RouteTblStart, vars.NextSerNumEntry);
+        }
+
         [Fact]
         public void PROGuard1DataSerializeRoundTrip()
         {

@@ -882,14 +882,13 @@ namespace Priteren.Data.GuardusG {
 
         // Learning state, with no route learned yet.
         bool NoData = ((guardusVars.CurrentState == _GuardusState.Learning));
-        // SetGuardVars sets NextSerNumEntry to DataStart. So this is true only when DataStart was
-        // 0.
-        bool NoRoute = (guardusVars.NextSerNumEntry == 0);
+        // LearnMode 2, which SetGuardVars stores as Learned: a new route is learned.
+        bool NoRoute = guardusVars.Learned;
         if (NoData) {
           guardusProg.RouteProg = false;
           // Without a route, learning drops the checkpoint part of the table and keeps only the
-          // non-checkpoint entries.
-          if (NoRoute)
+          // non-checkpoint entries, unless a fixed circuit uses points and learning is refused.
+          if (NoRoute && NoLearn)
             guardusProg.SerNumEntries = guardusProg.RouteStartIndex;
         }
         else
@@ -978,14 +977,10 @@ namespace Priteren.Data.GuardusG {
         if (NoData == false)
           guardusVars.CurrentState = _GuardusState.Idle;
         else {
-          // Learning without a route and with no fixed circuit that uses points: the reader is
-          // returned as Idle, and the variables CRC is not computed again.
+          // Learning without a route is refused when a fixed circuit uses points: the reader is
+          // stored as Idle.
           if ((NoRoute) && (!NoLearn)) {
             guardusVars.CurrentState = _GuardusState.Idle;
-            guardusGData.GuardProg = guardusProg;
-            guardusGData.GuardVars = guardusVars;
-            guardusGData.Proguard1Data = guardusProg1;
-            return;
           }
           else {
             guardusVars.CurrentState = _GuardusState.Learning;
@@ -999,11 +994,8 @@ namespace Priteren.Data.GuardusG {
             }
           }
         }
-        // The CRC is computed before CurrentState is set to Idle below, so the stored CRC covers
-        // the Learning state.
         guardusVars.Status = 0;
         guardusVars.CRC = guardusVars.ProcessCRC8();
-        guardusVars.CurrentState = _GuardusState.Idle;
         guardusGData.GuardProg = guardusProg;
         guardusGData.GuardVars = guardusVars;
         guardusGData.Proguard1Data = guardusProg1;
