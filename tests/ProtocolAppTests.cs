@@ -65,6 +65,36 @@ namespace Priteren.Tests
             finally { server.StopReceive(); client.Communication.Close(); serverEnd.Close(); File.Delete(path); }
         }
 
+#pragma warning disable 612
+        [Fact]
+        public void Config_SetConfigReachesTheServerAndFailsWhenItRejects()
+        {
+            IniHandler.IniStructure config = new IniHandler.IniStructure();
+            config.SetValue("Server", "Port", "2001");
+            config.SetValue("Server", "Host", "127.0.0.1");
+            CTCPClient serverEnd;
+            CConfigProtocol client = new CConfigProtocol();
+            client.Communication = Link(out serverEnd);
+            CConfigProtocol server = new CConfigProtocol();
+            server.Communication = serverEnd;
+            IniHandler.IniStructure received = null;
+            _ConfigProtocolStatus answer = _ConfigProtocolStatus.OK;
+            server.OnSetConfig = c => { received = c; return answer; };
+            server.StartReceive();
+            try
+            {
+                Assert.True(client.SetConfig(config));
+                Assert.Equal("127.0.0.1", received.GetValue("Server", "Host"));
+                answer = _ConfigProtocolStatus.errReceivingConfig;
+                Assert.False(client.SetConfig(config));
+                // Without a handler the server rejects the first entry.
+                server.OnSetConfig = null;
+                Assert.False(client.SetConfig(config));
+            }
+            finally { server.StopReceive(); client.Communication.Close(); serverEnd.Close(); }
+        }
+#pragma warning restore 612
+
         [Fact]
         public void Events_ServerNotifiesClientOfInterfaceUpdate()
         {

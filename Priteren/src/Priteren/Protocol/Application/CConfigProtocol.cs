@@ -166,14 +166,13 @@ namespace Priteren.Protocol.Application
                 {
                     Empty();
                     // The empty frame is the terminator; ReceiveConfig stops when DataLen is 1 or
-                    // less.
-                    SendRequest(_ConfigProtocolCommand.SetConfig);
+                    // less, and the server answers it with its handler's status.
+                    result = SendRequest(_ConfigProtocolCommand.SetConfig) && GetResponseStatus() == _ConfigProtocolStatus.OK;
                 }
             }
 
-            // Reports only transport status, so a value rejected without a transport error can
-            // still return true.
-            return ProtocolStatus == _BaseProtocolStatus.OK;
+            // A value the server rejected fails it as well as a transport error.
+            return result && ProtocolStatus == _BaseProtocolStatus.OK;
         }
         /// <summary>
         /// Reads entries one frame at a time until a frame with payload of one byte or less ends
