@@ -30,6 +30,14 @@ namespace Priteren.Tests
         }
 
         [Fact]
+        public void HexFormatterMasksNegativesToTheirWidthAndFormatsFloats()
+        {
+            CConvetToHexString hex = new CConvetToHexString();
+            Assert.Equal("FF", string.Format(hex, "{0:2}", (sbyte)-1));
+            Assert.Equal("000A", string.Format(hex, "{0:4}", 10f));
+        }
+
+        [Fact]
         public void InfraredFrameDecodesToItsPayloadAndRejectsABadCrc()
         {
             CInfraredBuffer send = new CInfraredBuffer();

@@ -53,8 +53,7 @@ namespace Priteren.Common
                 }
                 else if( t == typeof(float))
                 {
-                    // The cast to string throws for a float, so floats always format as zero.
-                    pd = float.Parse( (string) argToBeFormatted );
+                    pd = (long)(float)argToBeFormatted;
                 }
                 else
                 {
