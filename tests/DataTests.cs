@@ -6,6 +6,7 @@ using Priteren.Common.Constants;
 using Priteren.Common.Structs;
 using Priteren.Data;
 using Priteren.Data.Collector;
+using Priteren.Data.CollectorGprs;
 using Priteren.Data.GuardusG;
 using Priteren.Data.GuardusG.PROGuard1Data;
 using Priteren.Data.Mobile;
@@ -124,6 +125,10 @@ namespace Priteren.Tests
             stream.Position = 0;
             Assert.True(loaded.Serialize(stream, true));
             Assert.Equal("Portão Sul", loaded.Params.GuardusDescription);
+            // The CRCs as read cover the data: data that no longer matches them is not valid.
+            Assert.True(loaded.IsValid());
+            loaded.Params.GuardusDescription = "Portão Norte";
+            Assert.False(loaded.IsValid());
         }
 
         [Fact]
@@ -238,6 +243,40 @@ namespace Priteren.Tests
             Assert.Contains("[P10]\r\nDir=SN1", first);
             Assert.True(first.IndexOf("1577836800=") < first.IndexOf("1577923200="));
             Assert.Equal(first, second);
+        }
+
+        [Fact]
+        public void CollectorGprsFileReceivedIsSavedAsTheDataHolds()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gprs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+            var socket = listener.AcceptSocket();
+            listener.Stop();
+            try
+            {
+                // The receiving side of a collector's file transfer, as CDownloadCollectorGPRS makes it.
+                Type type = typeof(CCollectorGprsData).Assembly.GetType("Priteren.Downloadi.ProcessCommunication.CProcessCollectorGprs");
+                object process = Activator.CreateInstance(type, new Priteren.Communication.TCPIP.CTCPClient(socket));
+                type.GetProperty("PathDownload").SetValue(process, dir);
+                CCollectorGprsData expected = new CCollectorGprsData();
+                expected.GuardusId = new _GuardusId() { Model = _GuardusType.CollectorGPRS };
+                expected.DataBlocks.Add(new _CollectorGPRSDataBlock() { DataBlockAddress = 0x100, DataBuffer = new byte[] { 1, 2, 3 } });
+                type.GetMethod("ProcessWriteDataHeader").Invoke(process, new object[] { expected.GuardusId });
+                type.GetMethod("ProcessWriteDataBlock").Invoke(process, new object[] { expected.DataBlocks[0] });
+                type.GetMethod("ProcessEOF").Invoke(process, new object[1]);
+                MemoryStream saved = new MemoryStream();
+                expected.SaveTo(saved);
+                Assert.Equal(saved.ToArray(), File.ReadAllBytes(Directory.GetFiles(dir)[0]));
+            }
+            finally
+            {
+                socket.Close();
+                client.Close();
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

@@ -206,7 +206,7 @@ namespace Priteren.Downloadi.ProcessCommunication
                 // is how the start of the next file is detected.
                 m_download.DataBlocks.Clear();
                 memStream.Flush();
-                buffer = memStream.GetBuffer();
+                buffer = memStream.ToArray();
                 memStream.Close();
 
                 bool confirmed = false;

@@ -438,8 +438,7 @@ namespace Priteren.Data.GuardusG.PROGuard1Data
 
 		public override bool IsValid()
 		{
-			bool result = (m_headerCRC == CalculateHeaderCRC());
-			CalculateDataCRC();
+			bool result = (m_headerCRC == CalculateHeaderCRC()) && (m_dataCRC == CalculateDataCRC());
 			return result;
 		}
 		#endregion //methods
