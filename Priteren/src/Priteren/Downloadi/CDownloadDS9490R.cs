@@ -351,24 +351,24 @@ namespace Priteren.Downloadi
             int ret=0;
             try
             {
-                // The frame is the same 8-byte preamble as Send, and the payload area is filled
-                // with 0xFF so the probe can drive the bits during the read.
                 short length = (short)(dataLen + 8);
-                m_rxBuffer[0] = 0xff;
-                m_rxBuffer[1] = 0xff;
-                m_rxBuffer[2] = 0xff;
-                m_rxBuffer[3] = 0xff;
-                m_rxBuffer[4] = 0xff;
-                m_rxBuffer[5] = 0xff;
-                m_rxBuffer[6] = 0xff;
-                m_rxBuffer[7] = 0x00;
-                for (int i = 8; i < length; i++)
-                                m_rxBuffer[i] = 0xff;
                 DateTime end = DateTime.Now.AddMilliseconds(m_config.ReadTimeout);
                 // Re-reads until the full length is streamed and the first payload byte is 0x1A,
                 // or until ReadTimeout passes. Each pass costs at least _DELAY_ ms.
                 while (DateTime.Now < end)
                 {
+                    // Each pass streams the same 8-byte preamble as Send, and the payload area is
+                    // filled with 0xFF so the probe can drive the bits during the read.
+                    m_rxBuffer[0] = 0xff;
+                    m_rxBuffer[1] = 0xff;
+                    m_rxBuffer[2] = 0xff;
+                    m_rxBuffer[3] = 0xff;
+                    m_rxBuffer[4] = 0xff;
+                    m_rxBuffer[5] = 0xff;
+                    m_rxBuffer[6] = 0xff;
+                    m_rxBuffer[7] = 0x00;
+                    for (int i = 8; i < length; i++)
+                                m_rxBuffer[i] = 0xff;
                     
                    
                     short nRead = DS9490R.TMBlockStream(m_session_handle, ref m_rxBuffer, length);
