@@ -217,8 +217,8 @@ namespace Priteren.Downloadi
       return TPHandshake(m_lastHandshakeMode, m_lastHandshakeTimeout);
     }
 
-    private _HandshakeMode m_lastHandshakeMode = _HandshakeMode.Application1Wire;
-    private int m_lastHandshakeTimeout = 1000;
+    protected _HandshakeMode m_lastHandshakeMode = _HandshakeMode.Application1Wire;
+    protected int m_lastHandshakeTimeout = 1000;
 
 
     /// <summary>
@@ -482,6 +482,11 @@ namespace Priteren.Downloadi
           ret = ChooseProtocol(timeout);
         }
 
+      }
+      if (ret)
+      {
+        m_lastHandshakeMode = mode;
+        m_lastHandshakeTimeout = timeout;
       }
       return ret;
     }
