@@ -149,6 +149,18 @@ namespace Priteren.Tests
         }
 
         [Fact]
+        public void AboutBoxShowsTheProgramsTitleAndVersion()
+        {
+            Type type = typeof(GolCommReceiver).Assembly.GetType("PribeTix.fmAboutBox");
+            using (var about = (IDisposable)Activator.CreateInstance(type))
+            {
+                Assert.Equal("fmAboutBox", type.GetProperty("Name").GetValue(about));
+                object info = type.BaseType.GetField("richTextBoxApplicationInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(about);
+                Assert.EndsWith(typeof(GolCommReceiver).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version, (string)info.GetType().GetProperty("Text").GetValue(info));
+            }
+        }
+
+        [Fact]
         public void UnknownCommandAnswersStMinusOne()
         {
             string reply = Exchange("{\"cmd\":99}", 1)[0];

@@ -12,6 +12,7 @@ namespace PribeTix
     {
         public fmAboutBox()
         {
+            InitializeComponent();
             string strEnterprise = ((AssemblyCompanyAttribute)Attribute.
               GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyCompanyAttribute), false)).Company;
             string strCopyright = ((AssemblyCopyrightAttribute)Attribute.
