@@ -18,8 +18,8 @@ namespace WebSocket
     {
         private Socket m_socket;
         /// <summary>
-        /// Receives build up here until a frame with FIN set is complete, so a single message can
-        /// be at most 256 KB including its header.
+        /// Receives build up here until a frame is complete, so a single message can be at most
+        /// 256 KB including its header.
         /// </summary>
         private byte[] m_rcvBuffer = new byte[256 * 1024];
         private int m_bytesReceived = 0;
@@ -183,7 +183,7 @@ namespace WebSocket
         }
         /// <summary>
         /// Length of the masked client frame at the start of bytes, from its length field; 0 while
-        /// fewer than that many of the length bytes received are there.
+        /// the first length bytes do not hold the whole frame yet.
         /// </summary>
         private static int FrameLength(byte[] bytes, int length)
         {
