@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -7,6 +8,7 @@ using Priteren.Common.Constants;
 using Priteren.Common.Structs;
 using Priteren.Communication;
 using Priteren.Protocol.Application;
+using Priteren.Protocol.Hardware.CollectorGprs;
 using Priteren.Protocol.Hardware.Downloadi;
 using Priteren.Protocol.Hardware.GuardusGsm;
 using Priteren.Protocol.Hardware.GuardusGx;
@@ -127,6 +129,40 @@ namespace Priteren.Tests
                 Assert.Equal(data, back);
             }
             finally { device.StopReceive(); }
+        }
+
+        [Fact]
+        public void Gprs_SetConnectionInfoReachesTheCollectorWithEveryField()
+        {
+            CPipe devEnd;
+            CCollectorGPRSProtocol client = new CCollectorGPRSProtocol(CPipe.Pair(out devEnd));
+            CCollectorGPRSProtocol collector = new CCollectorGPRSProtocol(devEnd);
+            CCollectorGPRSProtocol.CGPRSConnectionInfo got = null;
+            collector.OnSetGPRSConnectionInfo = (CCollectorGPRSProtocol.CGPRSConnectionInfo info, ref string error) =>
+            {
+                got = info;
+                error = "sem SIM";
+                return CGxProtocol._GxErrorCode.Ok;
+            };
+            collector.StartReceive();
+            try
+            {
+                CCollectorGPRSProtocol.CGPRSConnectionInfo sent = new CCollectorGPRSProtocol.CGPRSConnectionInfo();
+                sent.Empty();
+                sent.AccessPointName = "apn";
+                sent.PrimaryDNS = IPAddress.Loopback;
+                sent.DownloadAddress = "localhost";
+                sent.DownloadPort = 5131;
+                sent.ClearGuardusData = true;
+                string gprsError = "";
+                Assert.True(client.SetGPRSConnectionInfo(sent, ref gprsError, 1000));
+                Assert.Equal("sem SIM", gprsError);
+                Assert.Equal("apn", got.AccessPointName);
+                Assert.Equal(IPAddress.Loopback, got.PrimaryDNS);
+                Assert.Equal(5131, got.DownloadPort);
+                Assert.True(got.ClearGuardusData);
+            }
+            finally { collector.StopReceive(); }
         }
 
         [Fact]

@@ -2042,6 +2042,7 @@ namespace Priteren.Protocol.Hardware.CollectorGprs
                 connectionInfo.SecundaryDNS = InfraredBufferReceived.GetNextIpAddress();
                 connectionInfo.DownloadAddress = InfraredBufferReceived.GetNextString();
                 connectionInfo.DownloadPort = InfraredBufferReceived.GetNextWord();                
+                connectionInfo.ClearGuardusData = InfraredBufferReceived.GetNextBool();
                 
                 // The handler's error code and its error text go back in one response, and the
                 // text stays empty if the handler does not set it.
