@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Priteren.Common.Constants;
 using Priteren.Common.CRC;
 using Priteren.Common.Structs;
@@ -96,6 +97,32 @@ namespace Priteren.Tests
             Assert.Equal(new byte[] { 0x05, 0x01, 0x25, 0x00 }, data);
             reply[6] ^= 1;
             Assert.False(new CGuardusGProtocol(link).TPReadE2P(0x28, ref data, 0, 4, 100));
+        }
+
+        /// <summary>Acknowledges each address and refuses each memory packet.</summary>
+        class CRefusingLink : CG1Link
+        {
+            public override bool Send(byte[] data, int offset, int dataLen)
+            {
+                Reply = new byte[] { (byte)(data[offset] == (byte)_GuardusCommand.TPRX_SETADDR ? 0x1A : 0x15), 0, 0 };
+                ushort crc = (ushort)~CCRC16.Calc(CCRC16.ResetValue, Reply, 1);
+                Reply[1] = (byte)crc;
+                Reply[2] = (byte)(crc >> 8);
+                return base.Send(data, offset, dataLen);
+            }
+        }
+
+        [Fact]
+        public void GMemoryReadAndWriteEndWhenTheReaderRefusesEveryPacket()
+        {
+            CGuardusGProtocol g = new CGuardusGProtocol(new CRefusingLink());
+            byte[] data = new byte[64];
+            Task<bool> write = Task.Run(() => g.TPWrite(0x100, data, 0, 64, 100));
+            Assert.True(write.Wait(5000));
+            Assert.False(write.Result);
+            Task<bool> read = Task.Run(() => g.TPRead(0x100, ref data, 0, 64, 100));
+            Assert.True(read.Wait(5000));
+            Assert.False(read.Result);
         }
 
         [Fact]

@@ -494,8 +494,8 @@ namespace Priteren.Protocol.Hardware.Guardus
 
             try
             {
-                // errorCounter rises only when setting the address fails, and each good packet
-                // clears it. Three address failures in a row end the loop with false.
+                // errorCounter rises when a packet or setting the address fails, and each good
+                // packet clears it. Three failures without a good packet end the loop with false.
                 while (bytesReceived < dataLen && errorCounter < 3)
                 {
                     if (addrSent)
@@ -531,6 +531,7 @@ namespace Priteren.Protocol.Hardware.Guardus
                         {
                             addrSent = false;
                             m_debug_errors++;
+                            errorCounter++;
                         }
 
                         // Once any error has occurred, every later packet reports the running
@@ -675,6 +676,7 @@ namespace Priteren.Protocol.Hardware.Guardus
                         if (TPSendData(dataBuffer, (UInt16)(dataOffset + bytesSent), bytesToSend, timeout))
                         {
                             bytesSent += bytesToSend;
+                            errorCounter = 0;
 
                             if (!info.IsEmpty())
                             {
@@ -694,6 +696,7 @@ namespace Priteren.Protocol.Hardware.Guardus
                         else
                         {
                             addrSent = false;
+                            errorCounter++;
                         }
                     }
 
@@ -701,11 +704,9 @@ namespace Priteren.Protocol.Hardware.Guardus
                     {
                         addrSent = TPSetAddress((UInt32)address + bytesSent, timeout);
                         System.Threading.Thread.Sleep(50);
-                        // A successful address set clears errorCounter, so only three address
-                        // failures in a row stop the loop.
-                        if (addrSent)
-                            errorCounter = 0;
-                        else
+                        // As in the read, a good packet clears errorCounter, and three failures
+                        // of a packet or of the address without one stop the loop.
+                        if (!addrSent)
                             errorCounter++;
                     }
                 }
