@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Priteren.Common;
 using Priteren.Common.Constants;
@@ -49,9 +50,10 @@ namespace Priteren.Tests
         [Fact]
         public void GuardusGXmlToImageAndBackKeepsValues()
         {
-            string cp = Id(1, 0xAB12).ToString();
+            string cp = Id(1, 0xAB12).ToString(), plain = Id(1, 0xAB13).ToString(), hall = Id(1, 0xAB14).ToString();
             string xml = "<Data><Download><Rec/></Download><Reader><Information><Rec SerialNumber=\"000000000001\" Description=\"Main\"/></Information>"
-                + "<IdentifierTable><Rec Type=\"01\" Identifier=\"" + cp + "\" Description=\"Gate\"/></IdentifierTable><Program>"
+                + "<IdentifierTable><Rec Type=\"01\" Identifier=\"" + cp + "\" Description=\"Gate\"/><Rec Type=\"01\" Identifier=\"" + plain + "\"/>"
+                + "<Rec Type=\"01\" Identifier=\"" + hall + "\" Description=\"Hall\"/></IdentifierTable><Program>"
                 + "<ParametersProgram><Rec SoundBeginPatrol=\"01\" PatrolTimeout=\"3C\"/></ParametersProgram><Schedule><Item><ParametersCircuit>"
                 + "<Rec Type=\"01\" BeginTime=\"3C\" EndTime=\"B4\" PatrolNumbers=\"02\" MaxDuration=\"0A\" AnyPointsCount=\"00\" SequenceExecution=\"01\" MinimalDifferentPatrol=\"00\"/>"
                 + "</ParametersCircuit><CircuitCheckPointTable><Rec CheckPoint=\"" + cp + "\"/></CircuitCheckPointTable></Item></Schedule>"
@@ -68,6 +70,25 @@ namespace Priteren.Tests
             Assert.Equal("3C", reader.Program.ParametersProgram[0].PatrolTimeout);
             Assert.Equal(cp, reader.Program.Schedule[0].CircuitCheckPointTable[0].CheckPoint);
             Assert.Equal("0010", reader.Program.GroupsTable[0].Identifier);
+            // A button without a description keeps the others' descriptions on their own buttons.
+            Assert.Equal(new[] { "Gate", "Hall" }, new[] { cp, hall }.Select(id => reader.IdentifierTable.Single(r => r.Identifier == id).Description));
+        }
+
+        [Fact]
+        public void GuardusGReportKeepsTheRecordAfterAnUnfinishedKeypadRunAndALastTemperature()
+        {
+            string cp = Id(1, 0xAB12).ToString();
+            CGuardusGData data = new CGuardusGData();
+            _GUARDSNUM button = new _GUARDSNUM();
+            button.ItemType = _GuardusButtonType.G1SN_CHECKPOINT;
+            button.SetSerialNum(cp);
+            data.GuardSNumTable.Add(button);
+            data.GuardDataTable.Add(new _GUARDREGDATA { RegType = _RecordTypes.Keypad, bRegSubType = (byte)_NumericButtons.One });
+            data.GuardDataTable.Add(new _GUARDREGDATA { RegType = _RecordTypes.Checkpoint, bRegSubType = 0 });
+            data.GuardDataTable.Add(new _GUARDREGDATA { RegType = _RecordTypes.Temperature, bRegSubType = 2, nUnixTime = 0x1234 });
+            FullReportRec[] report = new CConvertGuardusGDataToXmlData().GetReaderFullReportAttributes(data);
+            Assert.Equal(new[] { cp, "00001234" }, report.Select(r => r.Identifier));
+            Assert.Equal("12", report[1].Type);
         }
 
         [Theory]

@@ -290,7 +290,7 @@ namespace Priteren.Data.GuardusG {
         return A.CompareTo(B);
       }
       else {
-        return a.Description.CompareTo(b.Description);
+        return string.Compare(a.Description, b.Description);
       }
     }
     /// <summary>
@@ -651,22 +651,24 @@ namespace Priteren.Data.GuardusG {
                 additionalButtonEntry.SerialNumber = additionalButton.Serial;
                 guardusGData.Proguard1Data.AdditionalButtons.Add(additionalButtonEntry);
               }
-              else
+              else {
+                if (descriptionIndexType != buttonType) {
+                  descriptionIndexType = buttonType;
+                  descriptionIndex = 0;
+                }
                 if (xmlData.Reader.IdentifierTable[index].Description != null) {
                   _DWORD_STRING_PAIR descItem = new _DWORD_STRING_PAIR();
-                  if (descriptionIndexType != buttonType) {
-                    descriptionIndexType = buttonType;
-                    descriptionIndex = 0;
-                  }
                   // The key is (position within type << 8) + type. For example, the third button
                   // of type 3 gets (2 << 8) + 3 = 0x0203. GetButtonDesc on the read path counts
-                  // the same way, so both sides must agree. Buttons without a description still
-                  // take up no position here.
-                  descItem.key = ((uint)(descriptionIndex++) << 8);
+                  // the same way, so both sides must agree. Buttons without a description take
+                  // up their position too.
+                  descItem.key = ((uint)descriptionIndex << 8);
                   descItem.key += byte.Parse(xmlData.Reader.IdentifierTable[index].Type, NumberStyles.HexNumber);
                   descItem.Value = xmlData.Reader.IdentifierTable[index].Description;
                   guardusGData.Proguard1Data.ButtonsDescMap.Add(descItem);
                 }
+                descriptionIndex++;
+              }
             }
           }
         }
@@ -1259,7 +1261,7 @@ namespace Priteren.Data.GuardusG {
                     // Ok becomes its Value. The loop stops at the first record that is not Keypad.
                     // The record that ends it (Ok or Cancel) is consumed by the index++ after the
                     // switch.
-                    while ((!addEntryFlag && !addCancelFlag) && guardusGData.GuardDataTable[index].RegType == _RecordTypes.Keypad) {
+                    while ((!addEntryFlag && !addCancelFlag) && index < guardusGData.GuardDataTable.Count && guardusGData.GuardDataTable[index].RegType == _RecordTypes.Keypad) {
                       switch ((_NumericButtons)guardusGData.GuardDataTable[index].bRegSubType) {
                         case _NumericButtons.Zero:
                           eventCode *= 10;
@@ -1320,9 +1322,13 @@ namespace Priteren.Data.GuardusG {
                       if (!addEntryFlag && !addCancelFlag)
                         index++;
                     }
-                    // A run without a completed entry adds nothing to the report.
+                    // A run without a completed entry adds nothing to the report. A run that
+                    // ends without Ok or Cancel leaves index on the record after it, which the
+                    // index++ after the switch must reach, so it steps back to the run's last key.
                     if (!addEntryFlag)
                       newRecord = null;
+                    if (!addEntryFlag && !addCancelFlag)
+                      index--;
                     break;
                   }
                 case _RecordTypes.Temperature:
@@ -1331,8 +1337,8 @@ namespace Priteren.Data.GuardusG {
                   newRecord.Identifier = string.Format(conv, "{0:8}", guardusGData.GuardDataTable[index].UnixTime);
                   newRecord.ModuleCode = string.Format(conv, "{0:2}", guardusGData.GuardDataTable[index].RegSubType);
                   // A following Download record is merged into this entry. At the end of the table
-                  // the lookup throws, and the record is zeroed.
-                  if (guardusGData.GuardDataTable[index + 1].RegType == _RecordTypes.Download) {
+                  // there is none, and the entry keeps the reading.
+                  if (index + 1 < guardusGData.GuardDataTable.Count && guardusGData.GuardDataTable[index + 1].RegType == _RecordTypes.Download) {
                     index++;
                     newRecord.Type = string.Format(conv, "{0:2}", (byte)guardusGData.GuardDataTable[index].RegType);
                     newRecord.DateTime = string.Format(conv, "{0:8}", guardusGData.GuardDataTable[index].UnixTime);
