@@ -33,6 +33,7 @@ namespace Priteren.Downloadi
         protected CConfigCommunication m_config;
         private _TxMode m_txMode = _TxMode.OneWire115200;
         private int m_receiveByteIndex = -1;
+        private int m_receiveByteCount;
         
         private CProcessComunication m_processCommunication;
         private System.EventHandler m_onNotify;
@@ -123,7 +124,7 @@ namespace Priteren.Downloadi
         protected bool ReadFromDevice(int length)
         {
             bool result = true;
-            if (base.readFromDevice(ref m_rxBuffer, 0, length) > 0)
+            if ((m_receiveByteCount = base.readFromDevice(ref m_rxBuffer, 0, length)) > 0)
             {
                 m_receiveByteIndex = 0;
             }
@@ -389,16 +390,13 @@ namespace Priteren.Downloadi
             try
             {
                 // -1 means nothing has been buffered yet, either because Purge was called or no
-                // read has happened. Either that or reaching the end of the buffer triggers a
-                // fresh block read.
-                if ((m_receiveByteIndex == -1) || (m_receiveByteIndex >= RX_BUFFER_SIZE))
+                // read has happened. Either that or reaching the end of the bytes the last block
+                // read gave triggers a fresh block read.
+                if ((m_receiveByteIndex == -1) || (m_receiveByteIndex >= m_receiveByteCount))
                 {
                     if (!ReadFromDevice(RX_BUFFER_SIZE))
                         throw new Exception();
                 }
-                // This assumes each block read fills RX_BUFFER_SIZE bytes. A shorter read still
-                // sets the index to 0, and the bytes beyond it keep whatever an earlier read left
-                // there.
                 data = m_rxBuffer[m_receiveByteIndex++];
                 rc = true;
             }
