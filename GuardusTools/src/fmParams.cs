@@ -123,7 +123,15 @@ namespace GuardusTools
         {
             if (InvokeRequired)
             {
-                Invoke(new SetBooleanDelegate(SetWorking), value);
+                // The worker's last call can come after the form was closed, when there is
+                // nothing left to update.
+                try
+                {
+                    Invoke(new SetBooleanDelegate(SetWorking), value);
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 return;
             }
 
@@ -587,7 +595,7 @@ namespace GuardusTools
         private void OnFormClose(object sender, FormClosedEventArgs e)
         {
             // Closing the form stops the worker loop at its next check; the thread may still call
-            // back into the form through Invoke after this.
+            // back into the form through Invoke after this, which SetWorking lets fail quietly.
             OnCancelClick(sender, e);
 
         }
