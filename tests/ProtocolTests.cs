@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using Priteren.Common;
 using Priteren.Common.Constants;
 using Priteren.Common.Structs;
 using Priteren.Communication;
@@ -244,6 +247,45 @@ namespace Priteren.Tests
 
             wire[9] ^= 0x01;
             Assert.Null((GuardusGsmDatagram)wire);
+        }
+
+        [Fact]
+        public void GuardusGsm_DeviceDataThatCannotBeSavedIsReportedIncomplete()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient device = new TcpClient();
+            device.Connect((IPEndPoint)listener.LocalEndpoint);
+            Socket socket = listener.AcceptSocket();
+            listener.Stop();
+            // A file where the download folder should be: no data file can be made there.
+            string notAFolder = Path.GetTempFileName();
+            BlockingCollection<_TransactionStatus> notices = new BlockingCollection<_TransactionStatus>();
+            GuardusGsmProtocolHandle handle = new GuardusGsmProtocolHandle(socket, notAFolder, notAFolder, notAFolder, notAFolder, false, null);
+            handle.OnNotify += (sender, e) => notices.Add(((_DownloadTransaction)((CNotifyArgs)e).Args[0]).Status);
+            try
+            {
+                NetworkStream stream = device.GetStream();
+                // The data command with the reader's serial, one block of data, then an empty block.
+                foreach (byte[] data in new[] { new byte[] { 1, 2, 3, 4, 5, 6 }, new byte[] { 0x10, 0x20 }, new byte[0] })
+                {
+                    GuardusGsmDatagram d = new GuardusGsmDatagram();
+                    d.Function = (byte)GuardusGsmProtocol._GUARDUS_GPRS_CMD_GROUP0.GuardusData;
+                    d.Data = data;
+                    d.CRC = d.CRCCalc();
+                    Assert.True(d.WriteTo(stream));
+                    Assert.True(new GuardusGsmDatagram().ReadFrom(stream, 2000));
+                }
+                _TransactionStatus status;
+                Assert.True(notices.TryTake(out status, 5000));
+                Assert.Equal(_TransactionStatus.Incomplete, status);
+            }
+            finally
+            {
+                handle.Cancel();
+                device.Close();
+                File.Delete(notAFolder);
+            }
         }
     }
 }

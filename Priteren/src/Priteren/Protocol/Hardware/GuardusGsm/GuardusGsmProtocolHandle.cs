@@ -86,7 +86,8 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
                 Notify(m_dwlTransaction, m_dwlTransaction.TransactionCode);
                  
                 string file;
-                CUtil.SaveFile(dataBuffer.DataBuffer, dataBuffer.DataLen, m_pathDownload, "~GSM", serialNumber.ToString(), false, out file);
+                if (!CUtil.SaveFile(dataBuffer.DataBuffer, dataBuffer.DataLen, m_pathDownload, "~GSM", serialNumber.ToString(), false, out file))
+                    throw new IOException(file);
 
                 m_dwlTransaction.Status = _TransactionStatus.Completed;
                 m_dwlTransaction.FileName = Path.GetFileName(file);
@@ -364,15 +365,19 @@ namespace Priteren.Protocol.Hardware.GuardusGsm
             {
                 string file;
                 string s = CArray.ToString(serial, 0, (int)serial.Length);                
-                CUtil.SaveFile(data, data.Length, m_pathDownload, "~G1", s, false, out file);
+                if (!CUtil.SaveFile(data, data.Length, m_pathDownload, "~G1", s, false, out file))
+                    throw new IOException(file);
                 if (m_makeDownloadCopy)
                 {
-                     CUtil.SaveFile(data, data.Length, m_pathDownloadCopy, "~G1", s, false, out file);
+                     if (!CUtil.SaveFile(data, data.Length, m_pathDownloadCopy, "~G1", s, false, out file))
+                         throw new IOException(file);
                 }                
             }
             catch (Exception)
             {
-                
+                // As in SaveToFile, the transaction is reported incomplete.
+                m_dwlTransaction.Status = _TransactionStatus.Incomplete;
+                Notify(m_dwlTransaction, m_dwlTransaction.TransactionCode);
             }
             
         }
